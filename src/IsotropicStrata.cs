@@ -21,7 +21,7 @@ internal sealed class IsotropicStrata : NativeModeDef
         ("altlo", -10000f), ("althi", 10000f), ("depthlo", 0f), ("depthhi", 0f),
     };
 
-    protected override (string name, float dflt)[] ParamSpec => _spec;
+    protected override (string, float)[] ParamSpec => _spec;
 
     /// <summary>Isotropic strata kernel: writes one column of the mode's distance field.
     /// Per-feature noises are fetched once per column; the near-surface hole decision is

@@ -152,6 +152,7 @@ namespace ProceduralTerrain
             foreach (Placement p in spawnerP) if (p.LightRange > maxLightRange) maxLightRange = p.LightRange;
             // Null when no relevant placement has a LightRange above 0.
             LitField litField = maxLightRange > 0f ? ComputeLitField(f, width, S, maxLightRange) : null;
+            var ctx = new PlaceContext { states = st, litField = litField, s = S, zone = f, wg = wg, nearAtriums = nearAtriums, width = width, ox = ox, oz = oz, ghost = ghost, spawnedObjects = spawnedObjects };
 
             // Column sweep: every sign change between consecutive samples of a
             // column is a candidate crossing.
@@ -196,13 +197,13 @@ namespace ProceduralTerrain
                                 // Only a successful placement counts toward _ccObjectCap. The cap
                                 // spans the whole zone, and columns are swept by increasing cx,
                                 // then cz, so once it is reached the later columns get none.
-                                if (ho != null) { if (TryPlaceColumnCrossing(ho, cx, cz, crossN, ceiling, flat, zy, p0X, p0Z, angle, null, f, width, S, ox, oz, ghost, st, spawnedObjects, nearAtriums, litField, wg)) objSpawned++; }
+                                if (ho != null) { if (TryPlace(ref ctx, ho, cx, cz, crossN, ceiling, flat, zy, p0X, p0Z, angle, null)) objSpawned++; }
                             }
                             // Spawner group, capped by _ccSpawnerCap.
                             if (spawnerSpawned < _ccSpawnerCap && spawnerP.Count > 0 && CCRand(ox + cx, oz + cz, crossN, 2) < _ccSpawnerProb)
                             {
                                 Placement hs = PickPlacement(spawnerP, ceiling, conf, cx, cz, crossN, 10, ox, oz);
-                                if (hs != null) { if (TryPlaceColumnCrossing(hs, cx, cz, crossN, ceiling, flat, zy, p0X, p0Z, angle, null, f, width, S, ox, oz, ghost, st, spawnedObjects, nearAtriums, litField, wg)) spawnerSpawned++; }
+                                if (hs != null) { if (TryPlace(ref ctx, hs, cx, cz, crossN, ceiling, flat, zy, p0X, p0Z, angle, null)) spawnerSpawned++; }
                             }
                             // Field group: each active placement rolls its own
                             // probability, scaled by its ramp; wall-only ones are
@@ -220,7 +221,7 @@ namespace ProceduralTerrain
                                 if (CCRand(ox + cx, oz + cz, crossN, 20 + fi) >= p.Prob * ramp) continue;
                                 // The result is ignored because field placements have no zone-wide
                                 // cap.
-                                TryPlaceColumnCrossing(p, cx, cz, crossN, ceiling, flat, zy, p0X, p0Z, angle, null, f, width, S, ox, oz, ghost, st, spawnedObjects, nearAtriums, litField, wg);
+                                TryPlace(ref ctx, p, cx, cz, crossN, ceiling, flat, zy, p0X, p0Z, angle, null);
                             }
                         }
                     }
@@ -293,7 +294,7 @@ namespace ProceduralTerrain
                             if (acc.sqrMagnitude < 1e-4f) continue;
                             Vector3 nrm = acc.normalized;
                             if (Mathf.Abs(nrm.y) > smoothCoast) continue;
-                            wCand[DzKey(px, pz, cyAbs, width)] = nrm;
+                            wCand[ColumnKey(px, pz, cyAbs, ref ctx)] = nrm;
                         }
                     }
                 // Second stage: only 6-connected candidate patches of at least
@@ -318,8 +319,8 @@ namespace ProceduralTerrain
                             long col = key >> 20;
                             int cyAbs = (int)(key & 0xFFFFF);
                             int px = (int)(col / width), pz = (int)(col % width);
-                            foreach (long nk in new long[] { DzKey(px + 1, pz, cyAbs, width), DzKey(px - 1, pz, cyAbs, width),
-                                DzKey(px, pz + 1, cyAbs, width), DzKey(px, pz - 1, cyAbs, width), DzKey(px, pz, cyAbs + 1, width), DzKey(px, pz, cyAbs - 1, width) })
+                            foreach (long nk in new long[] { ColumnKey(px + 1, pz, cyAbs, ref ctx), ColumnKey(px - 1, pz, cyAbs, ref ctx),
+                                ColumnKey(px, pz + 1, cyAbs, ref ctx), ColumnKey(px, pz - 1, cyAbs, ref ctx), ColumnKey(px, pz, cyAbs + 1, ref ctx), ColumnKey(px, pz, cyAbs - 1, ref ctx) })
                                 if (wCand.ContainsKey(nk) && seen.Add(nk)) frontier.Push(nk);
                         }
                         // With minClump 0, every candidate is kept.
@@ -363,7 +364,7 @@ namespace ProceduralTerrain
                             if (p.Prob >= 0f && CCRand(ox + px, oz + pz, cyAbs, 23) >= p.Prob) continue;
                             // cyAbs goes in the crossing-count slot. The non-null normal marks
                             // this as a wall placement, with ceiling and flat false.
-                            TryPlaceColumnCrossing(p, px, pz, cyAbs, false, false, cyY, px0, pz0, wangle, nrm, f, width, S, ox, oz, ghost, st, spawnedObjects, nearAtriums, litField, wg);
+                            TryPlace(ref ctx, p, px, pz, cyAbs, false, false, cyY, px0, pz0, wangle, nrm);
                         }
                     }
                 }

@@ -331,15 +331,15 @@ public partial class Plugin : BaseUnityPlugin {
 					for (int i = 0; i < ms.px.Length; i++) ms.px[i] = Color.white;
 					// The halo (r + 10 m, pale) is drawn first and the red core second, so the
 					// core paints over the halo's centre.
-					foreach (var s in sites) { MapDot(MapX((float)s.x, ref ms), MapZ((float)s.z, ref ms), (float)(s.r + 10d) / ms.step, new Color(0.93f, 0.93f, 0.93f), ref ms);
-					  MapDot(MapX((float)s.x, ref ms), MapZ((float)s.z, ref ms), (float)s.r / ms.step, new Color(0.82f, 0.2f, 0.2f), ref ms); }
+					foreach (var s in sites) { Dot(X((float)s.x, ref ms), Z((float)s.z, ref ms), (float)(s.r + 10d) / ms.step, new Color(0.93f, 0.93f, 0.93f), ref ms);
+					  Dot(X((float)s.x, ref ms), Z((float)s.z, ref ms), (float)s.r / ms.step, new Color(0.82f, 0.2f, 0.2f), ref ms); }
 					foreach (var path in routed) {
 						if (path == null) continue;
 						// A path with fewer than two points draws nothing.
-						for (int k = 0; k < path.Count - 1; k++) MapLine(MapX(path[k].x, ref ms), MapZ(path[k].y, ref ms), MapX(path[k + 1].x, ref ms), MapZ(path[k + 1].y, ref ms), 2.2f, new Color(0.0f, 0.35f, 0.8f), ref ms);
+						for (int k = 0; k < path.Count - 1; k++) MapLine(X(path[k].x, ref ms), Z(path[k].y, ref ms), X(path[k + 1].x, ref ms), Z(path[k + 1].y, ref ms), 2.2f, new Color(0.0f, 0.35f, 0.8f), ref ms);
 					}
 					// Seed markers: green = routed to inland, grey = dead-ended.
-					for (int i = 0; i < seeds.Count; i++) MapDot(MapX(seeds[i].coast.x, ref ms), MapZ(seeds[i].coast.y, ref ms), 3.5f, routed[i] != null ? new Color(0f, 0.6f, 0f) : new Color(0.6f, 0.6f, 0.6f), ref ms);
+					for (int i = 0; i < seeds.Count; i++) Dot(X(seeds[i].coast.x, ref ms), Z(seeds[i].coast.y, ref ms), 3.5f, routed[i] != null ? new Color(0f, 0.6f, 0f) : new Color(0.6f, 0.6f, 0.6f), ref ms);
 
 					var tex = new Texture2D(res, res, TextureFormat.RGBA32, false);
 					tex.SetPixels(ms.px); tex.Apply();
@@ -1027,7 +1027,7 @@ public partial class Plugin : BaseUnityPlugin {
 						// The top pixel row comes from az + zone because rows grow southward.
 						// Rectangles fully outside the view are culled, and partial ones are
 						// clipped to the image.
-						int x0 = Cpx(ax, ref m), x1 = Cpx(ax + zone, ref m), z1 = Cpz(az + zone, ref m), z2 = Cpz(az, ref m);
+						int x0 = X(ax, ref m), x1 = X(ax + zone, ref m), z1 = Z(az + zone, ref m), z2 = Z(az, ref m);
 						if (x1 < 0 || z2 < 0 || x0 >= m.res || z1 >= m.res) continue;     // outside the view
 						bakedN++;
 						for (int iz = Mathf.Max(0, z1); iz <= Mathf.Min(m.res - 1, z2); iz++)

@@ -437,6 +437,7 @@ namespace ProceduralTerrain
         static readonly ConcurrentQueue<string> _sdfOrder = new ConcurrentQueue<string>();
         internal static readonly ConcurrentDictionary<(int, int), byte> _ptHeightmapWritten = new ConcurrentDictionary<(int, int), byte>();
         internal static readonly Dictionary<(int, int), (int, int, float, float[])> _surfHCache = new Dictionary<(int, int), (int, int, float, float[])>();
+        internal static readonly Dictionary<string, (HeightGrid, HeightGrid, int)> _groundworkCache = new Dictionary<string, (HeightGrid, HeightGrid, int)>();
         static readonly Queue<(int, int)> _surfHOrder = new Queue<(int, int)>();
         internal static readonly ConcurrentDictionary<(int, int), ZoneFaceCache> _zoneFaceCache = new ConcurrentDictionary<(int, int), ZoneFaceCache>();
         static readonly ConcurrentQueue<(int, int)> _zoneFaceOrder = new ConcurrentQueue<(int, int)>();
@@ -444,6 +445,245 @@ namespace ProceduralTerrain
         static float[] _crTemp2 = new float[777600];
         internal static int _mainThreadId = -1;
         internal static int _dumpZonesRemaining = 0;
+
+        /// <summary>
+        /// Out-of-range or missing blended data yields the default profile; the index is x-major
+        /// with row width cw4Early.
+        /// </summary>
+        private static CaveProfile ProfileAtCell(int cx4, int cz4, int cw4Early)
+        {
+            if (_blendedProfs == null || cx4 * cw4Early + cz4 >= _blendedProfs.Length)
+            {
+                return CaveProfile.Default;
+            }
+            return _blendedProfs[cx4 * cw4Early + cz4];
+        }
+
+        /// <summary>
+        /// Smooths buf in place and then mixes it with orig: weight 0 restores orig, weight 1 keeps
+        /// the full blur. Only the first pbSz cells are mixed.
+        /// </summary>
+        private static void BlurPass(float weight, float[] buf, float[] tmp, float[] orig, int bw, int bh, int extLo, CaveProfile blurProf, int pbSz)
+        {
+            // With perona_k > 0 this is one step of Perona-Malik diffusion: differences much
+            // larger than k pass almost no flux, so sharp walls survive while small noise is
+            // evened out.
+            if (blurProf.perona_k > 0f)
+            {
+                // Larger lambda takes a bigger step; with six neighbours it must stay small enough
+                // that the step does not overshoot.
+                float invK2 = 1f / (blurProf.perona_k * blurProf.perona_k);
+                float lambda = blurProf.perona_lambda;
+                for (int x = 0; x < bw; x++)
+                {
+                    for (int y = 0; y < bh; y++)
+                    {
+                        for (int z = 0; z < bw; z++)
+                        {
+                            int idx = (x * bh + y) * bw + z;
+                            float center = buf[idx];
+                            float flux = 0f;
+                            if (x > 0)
+                            {
+                                float d = buf[((x - 1) * bh + y) * bw + z] - center;
+                                flux += Mathf.Exp(-d * d * invK2) * d;
+                            }
+                            if (x < bw - 1)
+                            {
+                                float d = buf[((x + 1) * bh + y) * bw + z] - center;
+                                flux += Mathf.Exp(-d * d * invK2) * d;
+                            }
+                            if (y > 0)
+                            {
+                                float d = buf[(x * bh + (y - 1)) * bw + z] - center;
+                                flux += Mathf.Exp(-d * d * invK2) * d;
+                            }
+                            if (y < bh - 1)
+                            {
+                                float d = buf[(x * bh + (y + 1)) * bw + z] - center;
+                                flux += Mathf.Exp(-d * d * invK2) * d;
+                            }
+                            if (z > 0)
+                            {
+                                float d = buf[(x * bh + y) * bw + (z - 1)] - center;
+                                flux += Mathf.Exp(-d * d * invK2) * d;
+                            }
+                            if (z < bw - 1)
+                            {
+                                float d = buf[(x * bh + y) * bw + (z + 1)] - center;
+                                flux += Mathf.Exp(-d * d * invK2) * d;
+                            }
+                            tmp[idx] = center + lambda * flux;
+                        }
+                    }
+                }
+            }
+            else
+            {
+                // Otherwise a separable 1-4-6-4-1 binomial kernel (weights sum to 1) runs along x,
+                // then z, then y. Cells within 2 of an edge are copied unchanged in each pass.
+                for (int x = 0; x < bw; x++)
+                {
+                    bool inner = x >= 2 && x <= bw - 3;
+                    for (int y = 0; y < bh; y++)
+                    {
+                        for (int z = 0; z < bw; z++)
+                        {
+                            int idx = (x * bh + y) * bw + z;
+                            tmp[idx] = inner
+                                ? buf[((x - 2) * bh + y) * bw + z] * 0.0625f
+                                  + buf[((x - 1) * bh + y) * bw + z] * 0.25f
+                                  + buf[idx] * 0.375f
+                                  + buf[((x + 1) * bh + y) * bw + z] * 0.25f
+                                  + buf[((x + 2) * bh + y) * bw + z] * 0.0625f
+                                : buf[idx];
+                        }
+                    }
+                }
+                // The z pass reads tmp and writes buf, and the y pass writes tmp again, so after
+                // three passes the result is in tmp, which the final mix reads.
+                for (int x = 0; x < bw; x++)
+                {
+                    for (int y = 0; y < bh; y++)
+                    {
+                        for (int z = 0; z < bw; z++)
+                        {
+                            int row = (x * bh + y) * bw;
+                            int idx = row + z;
+                            buf[idx] = z >= 2 && z <= bw - 3
+                                ? tmp[row + (z - 2)] * 0.0625f
+                                  + tmp[row + (z - 1)] * 0.25f
+                                  + tmp[idx] * 0.375f
+                                  + tmp[row + (z + 1)] * 0.25f
+                                  + tmp[row + (z + 2)] * 0.0625f
+                                : tmp[idx];
+                        }
+                    }
+                }
+                for (int x = 0; x < bw; x++)
+                {
+                    for (int y = 0; y < bh; y++)
+                    {
+                        for (int z = 0; z < bw; z++)
+                        {
+                            int idx = (x * bh + y) * bw + z;
+                            tmp[idx] = y >= 2 && y <= bh - 3
+                                ? buf[(x * bh + (y - 2)) * bw + z] * 0.0625f
+                                  + buf[(x * bh + (y - 1)) * bw + z] * 0.25f
+                                  + buf[idx] * 0.375f
+                                  + buf[(x * bh + (y + 1)) * bw + z] * 0.25f
+                                  + buf[(x * bh + (y + 2)) * bw + z] * 0.0625f
+                                : buf[idx];
+                        }
+                    }
+                }
+            }
+
+            // In the diffusion branch the result is also in tmp, so both branches end with the
+            // same mix.
+            for (int i = 0; i < pbSz; i++)
+            {
+                buf[i] = orig[i] + weight * (tmp[i] - orig[i]);
+            }
+        }
+
+        /// <summary>
+        /// Seeds the flood fill from a neighbour zone's shared face: a flagged face cell lets solid
+        /// (negative) cells on our side start as visited. Neighbour Y is shifted by the difference
+        /// in extLo so rows line up across zones with different vertical extents.
+        /// </summary>
+        private static void SeedFromNeighbourFace(bool[] nFace, int nExtLo, int nBh, int nBw, int ourCx, bool xFace,
+            float[] buf, int extLo, int bh, int bw, int strideX, ref int qTail)
+        {
+            if (nFace == null)
+            {
+                return;
+            }
+            for (int c = 0; c < bw; c++)
+            {
+                for (int y = 0; y < bh; y++)
+                {
+                    int ny = extLo + y - nExtLo;
+                    if (ny < 0 || ny >= nBh)
+                    {
+                        continue;
+                    }
+                    int faceIdx = ny * nBw + c;
+                    // The length check skips face entries past the neighbour's stored face when
+                    // the two zones differ in width.
+                    if (faceIdx < nFace.Length && nFace[faceIdx])
+                    {
+                        int idx = xFace ? ourCx * strideX + y * bw + c : c * strideX + y * bw + ourCx;
+                        if (buf[idx] < 0f && !_cb.visitedBuf[idx])
+                        {
+                            _cb.visitedBuf[idx] = true;
+                            _cb.islandQueue[qTail++] = idx;
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Only open cells (field &gt;= 0) not yet visited are queued; marking visited when queuing
+        /// keeps each cell from being queued twice.
+        /// </summary>
+        private static void SeedAirCell(int i, float[] buf, ref int qTail)
+        {
+            if (!_cb.visitedBuf[i] && buf[i] >= 0f)
+            {
+                _cb.visitedBuf[i] = true;
+                _cb.islandQueue[qTail++] = i;
+            }
+        }
+
+        /// <summary>
+        /// Weighted pick by Weight times depth ramp, counting only placements valid for this
+        /// surface type. Example: weights 1 and 3 with full ramp give 25% and 75%. Returns null
+        /// when nothing qualifies.
+        /// </summary>
+        private static Placement PickPlacement(List<Placement> pool, bool isFloor, float depth, int ix, int iz, int ci, int salt, int ox, int oz)
+        {
+            float total = 0f;
+            for (int i = 0; i < pool.Count; i++)
+            {
+                Placement p = pool[i];
+                if (!p.FloorOnly || isFloor)
+                {
+                    float ramp = p.Ramp(depth);
+                    if (ramp > 0f)
+                    {
+                        total += p.Weight * ramp;
+                    }
+                }
+            }
+            if (total <= 0f)
+            {
+                return null;
+            }
+
+            // The second loop must apply the same filters as the first, or the roll could exceed
+            // the accumulated total and return null.
+            float roll = CCRand(ox + ix, oz + iz, ci, salt) * total;
+            float acc = 0f;
+            for (int i = 0; i < pool.Count; i++)
+            {
+                Placement p = pool[i];
+                if (!p.FloorOnly || isFloor)
+                {
+                    float ramp = p.Ramp(depth);
+                    if (ramp > 0f)
+                    {
+                        acc += p.Weight * ramp;
+                        if (roll < acc)
+                        {
+                            return p;
+                        }
+                    }
+                }
+            }
+            return null;
+        }
 
         /// <summary>
         /// Overlay keys are joined as profile name + "\x01" + key, so a profile name and a key

@@ -34,7 +34,7 @@ namespace ProceduralTerrain
             public Dictionary<Placement, PlaceState> states;
             public LitField litField;
             public float s;
-            public BakeZone zone;
+            public ZoneField zone;
             public WorldGenerator wg;
             public List<Vector3> nearAtriums;
             public int width;
@@ -44,11 +44,51 @@ namespace ProceduralTerrain
         }
 
         // Debug map pixel canvas centred on (cx, cz).
-        private struct MapCanvas
+        private struct MapSt
         {
             public float cx, cz, range, step;
             public int res;
             public Color[] px;
+            public int cw;
+            public string dir;
+        }
+
+        // Profile sections parsed so far, and their per-mode parameter overlays.
+        private struct ConfigParseAccumulator
+        {
+            public Dictionary<string, TerrainProfile> namedProfiles;
+            public Dictionary<string, Dictionary<string, Dictionary<string, float>>> allProfileParamOverrides;
+        }
+
+        // Per-bake context.
+        private struct BakeCtx
+        {
+            public Dictionary<Heightmap.Biome, CaveProfile> profs;
+        }
+
+        // Fill/blur working set of one zone's field buffer.
+        private struct FillWithCavesCtx
+        {
+            public int bw, bh, extLo, cw4Early;
+            public float[] buf, tmp, orig;
+        }
+
+        // The blur pass's profile and cell count.
+        private struct FillWithCavesLocalBufs
+        {
+            public CaveProfile blurProf;
+            public int pbSz;
+        }
+
+        // Flood-queue tail plus the x stride.
+        private struct FillWithCavesQueueTail
+        {
+            public int qTail, stride_x;
+        }
+
+        private struct FloodFillQueueTail
+        {
+            public int qTail;
         }
 
         /// <summary>
@@ -399,7 +439,7 @@ namespace ProceduralTerrain
             return (long)(cx * ctx.width + cz) << 20 | (uint)cy;
         }
 
-        private static Placement MakeObjectPlacement(string name, string[] cands, float weight, float embed, bool floor, float dMin, float dFull, float cover, IEnumerable<Heightmap.Biome> biomes)
+        private static Placement Die(string name, string[] cands, float weight, float embed, bool floorOnly, float depthMin, float depthFull, float spacing, IEnumerable<Heightmap.Biome> biomes)
         {
             return new Placement
             {
@@ -409,20 +449,20 @@ namespace ProceduralTerrain
                 PrefabCands = cands,
                 Weight = weight,
                 Embed = embed,
-                FloorOnly = floor,
-                DepthMin = dMin,
-                DepthFull = dFull,
-                Cover = cover
+                FloorOnly = floorOnly,
+                DepthMin = depthMin,
+                DepthFull = depthFull,
+                Spacing = spacing
             };
         }
 
-        private static Placement MakeSpawnerPlacement(string name, string[] cands, string creature, float weight, int cap, IEnumerable<Heightmap.Biome> biomes)
+        private static Placement Spawner(string name, string[] cands, string creature, float weight, int cap, IEnumerable<Heightmap.Biome> biomes = null)
         {
             return new Placement
             {
                 Name = name,
                 Kind = PlacementKind.Spawner,
-                Biomes = new HashSet<Heightmap.Biome>(biomes),
+                Biomes = new HashSet<Heightmap.Biome>(biomes ?? new[] { Heightmap.Biome.Mountain }),
                 PrefabCands = cands,
                 CreatureOverride = creature,
                 Weight = weight,
@@ -432,19 +472,19 @@ namespace ProceduralTerrain
             };
         }
 
-        private static int PixelX(float wx, ref MapCanvas m)
+        private static int X(float wx, ref MapSt m)
         {
             return Mathf.RoundToInt((wx - (m.cx - m.range)) / m.step);
         }
 
-        private static int PixelY(float wz, ref MapCanvas m)
+        private static int Z(float wz, ref MapSt m)
         {
             // Rows grow southward, so higher z sits nearer the top. With range 100 and step 1, wz
             // = cz + 100 maps to row 0.
             return Mathf.RoundToInt((m.cz + m.range - wz) / m.step);
         }
 
-        private static void FillDisc(int x, int y, float rad, Color c, ref MapCanvas m)
+        private static void Dot(int x, int y, float rad, Color c, ref MapSt m)
         {
             int r = Mathf.CeilToInt(rad);
             for (int dy = -r; dy <= r; dy++)
@@ -459,7 +499,7 @@ namespace ProceduralTerrain
             }
         }
 
-        private static void DrawThickLine(float x0, float y0, float x1, float y1, float th, Color c, ref MapCanvas m)
+        private static void MapLine(float x0, float y0, float x1, float y1, float th, Color c, ref MapSt m)
         {
             // Length plus one steps keeps samples at most one pixel apart, so the line has no
             // gaps.
@@ -467,11 +507,11 @@ namespace ProceduralTerrain
             for (int k = 0; k <= steps; k++)
             {
                 float t = (float)k / (float)steps;
-                FillDisc((int)(x0 + (x1 - x0) * t), (int)(y0 + (y1 - y0) * t), th, c, ref m);
+                Dot((int)(x0 + (x1 - x0) * t), (int)(y0 + (y1 - y0) * t), th, c, ref m);
             }
         }
 
-        private static void DrawLine(float x0, float y0, float x1, float y1, Color c, ref MapCanvas m)
+        private static void Line(float x0, float y0, float x1, float y1, Color c, ref MapSt m)
         {
             int steps = (int)Mathf.Sqrt((x1 - x0) * (x1 - x0) + (y1 - y0) * (y1 - y0)) + 1;
             for (int k = 0; k <= steps; k++)
@@ -484,7 +524,7 @@ namespace ProceduralTerrain
             }
         }
 
-        private static void DrawRing(int x, int y, float rad, Color c, ref MapCanvas m)
+        private static void DrawRing(int x, int y, float rad, Color c, ref MapSt m)
         {
             int r = Mathf.CeilToInt(rad);
             // The ring is about 1.3 pixels thick.
@@ -503,13 +543,15 @@ namespace ProceduralTerrain
             }
         }
 
-        private static void MarkPoint(float wx, float wz, Color c, ref MapCanvas m)
+        private static void Dot(float wx, float wz, Color c, ref MapSt m)
         {
-            FillDisc(PixelX(wx, ref m), PixelY(wz, ref m), 4f, c, ref m);
+            Dot(X(wx, ref m), Z(wz, ref m), 4f, c, ref m);
         }
 
-        private static void DumpGreyscale(float[] data, string name, int cw, string dir)
+        private static void SaveGrayPng(float[] data, string name, ref MapSt st)
         {
+            int cw = st.cw;
+            string dir = st.dir;
             float min = float.MaxValue;
             float max = float.MinValue;
             foreach (float v in data)
@@ -597,7 +639,7 @@ namespace ProceduralTerrain
                 }
             }
 
-            public static (float, float, float) Sample(WorldGenerator wg, float wx, float wz, float blurRadius)
+            public static (float dirx, float dirz, float mag) Sample(WorldGenerator wg, float wx, float wz, float blurRadius)
             {
                 // Subtracting 0.5 puts integer positions on zone centres. For example, wx = 96
                 // gives fx = 1, which is zone 1's centre, with weight 1 on g00.

@@ -13,8 +13,6 @@ namespace ProceduralTerrain;
 // with client-only runtime knobs kept in a separate client.cfg.
 //
 // This part owns the cfg parser/loader, client-config migration and noise initialisation.
-[BepInPlugin("com.jaldevo.procedural_terrain", "ProceduralTerrain", "0.0.3")]
-[BepInDependency("com.bogey.voxheim", BepInDependency.DependencyFlags.SoftDependency)]
 public partial class Plugin : BaseUnityPlugin
 {
     static void EnsureClientConfig()
@@ -121,9 +119,8 @@ public partial class Plugin : BaseUnityPlugin
         else
         {
             string path = ConfigPath;
-            // On a missing file the method returns here with default profiles only. client.cfg,
-            // modes and the pipeline are not loaded on this call.
-            if (!File.Exists(path)) { WriteDefaultBiomeConfig(path); _biomeProfiles = BuildDefaultProfiles(); return; }
+            // A missing file is first written from the embedded default, then read like any other.
+            if (!File.Exists(path)) WriteDefaultBiomeConfig(path);
             lines = File.ReadAllLines(path);
         }
 
@@ -154,8 +151,9 @@ public partial class Plugin : BaseUnityPlugin
         // Pass 2: Profile: sections -> named terrain-shape profiles, parsed on a fixpoint: each round
         // parses every profile whose composition resolves; whatever stays unresolved (missing or
         // cyclic parent) is parsed without it.
-        namedProfiles = new Dictionary<string, TerrainProfile>(StringComparer.OrdinalIgnoreCase);
-        allProfileParamOverrides = new Dictionary<string, Dictionary<string, Dictionary<string, float>>>(StringComparer.OrdinalIgnoreCase);
+        var namedProfiles = new Dictionary<string, TerrainProfile>(StringComparer.OrdinalIgnoreCase);
+        var allProfileParamOverrides = new Dictionary<string, Dictionary<string, Dictionary<string, float>>>(StringComparer.OrdinalIgnoreCase);
+        var acc = new ConfigParseAccumulator { namedProfiles = namedProfiles, allProfileParamOverrides = allProfileParamOverrides };
         var pendingProfiles = new List<(string RawName, List<(string Key, string Value)> Entries)>();
         foreach (var (section, kvs) in sections)
             if (section.StartsWith("Profile:", StringComparison.OrdinalIgnoreCase))
@@ -169,8 +167,8 @@ public partial class Plugin : BaseUnityPlugin
             parsedOne = false;
             for (int pi = pendingProfiles.Count - 1; pi >= 0; pi--)
             {
-                if (!TryResolveComposition(pendingProfiles[pi].Entries)) continue;
-                ApplyProfileSection(pendingProfiles[pi].RawName, pendingProfiles[pi].Entries);
+                if (!ProfileRefsReady(pendingProfiles[pi].Entries, ref acc)) continue;
+                ParseProfileSection(pendingProfiles[pi].RawName, pendingProfiles[pi].Entries, ref acc);
                 pendingProfiles.RemoveAt(pi);
                 parsedOne = true;
             }
@@ -180,7 +178,7 @@ public partial class Plugin : BaseUnityPlugin
         foreach (var (rawName, entries) in pendingProfiles)
         {
             Log.LogWarning($"[ProceduralTerrain] Profile '{rawName}': unresolved parent in profiles= (missing or cyclic); parsing without it.");
-            ApplyProfileSection(rawName, entries);
+            ParseProfileSection(rawName, entries, ref acc);
         }
 
         // Pass 3: Biomes -> BiomeProfile per enum value

@@ -318,14 +318,16 @@ namespace ProceduralTerrain
             // Each neighbour's facing boundary seeds this zone's matching terrace plane. The
             // neighbour's own extLo, bh and bw are passed because its vertical range can differ
             // from this one.
+            var scan = new IslandScan { bwZ = bwZ, bhZ = bhZ, extLo = exLo, stX = stXz, qTail = qTZ, buf = bufZ };
             if (_zoneFaceCache.TryGetValue((ox - w, oz), out var nX))
-                SeedTerraceFace(nX.posX, nX.extLo, nX.bh, nX.bw, terNXZ, true, bufZ, stXz, bwZ, ref qHZ, ref qTZ);
+                SeedFromNeighborFace(nX.posX, nX.extLo, nX.bh, nX.bw, terNXZ, true, ref scan);
             if (_zoneFaceCache.TryGetValue((ox + w, oz), out var pX))
-                SeedTerraceFace(pX.negX, pX.extLo, pX.bh, pX.bw, terPXZ, true, bufZ, stXz, bwZ, ref qHZ, ref qTZ);
+                SeedFromNeighborFace(pX.negX, pX.extLo, pX.bh, pX.bw, terPXZ, true, ref scan);
             if (_zoneFaceCache.TryGetValue((ox, oz - w), out var nZ))
-                SeedTerraceFace(nZ.posZ, nZ.extLo, nZ.bh, nZ.bw, terNZZ, false, bufZ, stXz, bwZ, ref qHZ, ref qTZ);
+                SeedFromNeighborFace(nZ.posZ, nZ.extLo, nZ.bh, nZ.bw, terNZZ, false, ref scan);
             if (_zoneFaceCache.TryGetValue((ox, oz + w), out var pZ))
-                SeedTerraceFace(pZ.negZ, pZ.extLo, pZ.bh, pZ.bw, terPZZ, false, bufZ, stXz, bwZ, ref qHZ, ref qTZ);
+                SeedFromNeighborFace(pZ.negZ, pZ.extLo, pZ.bh, pZ.bw, terPZZ, false, ref scan);
+            qTZ = scan.qTail;
             while (qHZ < qTZ)
             {
                 int cell = _cb.islandQueue[qHZ++];
@@ -371,25 +373,26 @@ namespace ProceduralTerrain
                     zc.negZ[kf] = _cb.visitedBuf[bx * stXz + bz * bwZ + terNZZ];
                     zc.posZ[kf] = _cb.visitedBuf[bx * stXz + bz * bwZ + terPZZ];
                 }
-            // Second flood, over non-negative cells, with PercolPush handed every cell of the top
+            // Second flood, over non-negative cells, with TryEnqueue handed every cell of the top
             // layer and of the four outer walls.
             Array.Clear(_cb.visitedBuf, 0, nTotZ);
-            qHZ = 0; qTZ = 0;
+            qHZ = 0; qTZ = 0; scan.qTail = 0;
             for (int ix = 0; ix < bwZ; ix++)
                 for (int iz2 = 0; iz2 < bwZ; iz2++)
-                    PercolPush(ix * stXz + (bhZ - 1) * bwZ + iz2, bufZ, _cb.islandQueue, ref qHZ, ref qTZ, _cb.visitedBuf);
+                    TryEnqueue(ix * stXz + (bhZ - 1) * bwZ + iz2, ref scan);
             for (int imin = 0; imin < bhZ; imin++)
                 for (int ix = 0; ix < bwZ; ix++)
                 {
-                    PercolPush(imin * bwZ + ix, bufZ, _cb.islandQueue, ref qHZ, ref qTZ, _cb.visitedBuf);
-                    PercolPush((bwZ - 1) * stXz + imin * bwZ + ix, bufZ, _cb.islandQueue, ref qHZ, ref qTZ, _cb.visitedBuf);
+                    TryEnqueue(imin * bwZ + ix, ref scan);
+                    TryEnqueue((bwZ - 1) * stXz + imin * bwZ + ix, ref scan);
                 }
             for (int ix = 0; ix < bwZ; ix++)
                 for (int iy = 0; iy < bhZ; iy++)
                 {
-                    PercolPush(ix * stXz + iy * bwZ, bufZ, _cb.islandQueue, ref qHZ, ref qTZ, _cb.visitedBuf);
-                    PercolPush(ix * stXz + iy * bwZ + (bwZ - 1), bufZ, _cb.islandQueue, ref qHZ, ref qTZ, _cb.visitedBuf);
+                    TryEnqueue(ix * stXz + iy * bwZ, ref scan);
+                    TryEnqueue(ix * stXz + iy * bwZ + (bwZ - 1), ref scan);
                 }
+            qTZ = scan.qTail;
             while (qHZ < qTZ)
             {
                 int cell = _cb.islandQueue[qHZ++];

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 using BepInEx;
@@ -117,5 +118,36 @@ internal static class TerrainLodHidePatch
         }
         if (_hidden) { SetAll(__instance, true); _hidden = false; }
         return true;
+    }
+}
+
+// Drops the cached field and surface heights of a destroyed voxel zone.
+[HarmonyPatch]
+internal static class VoxelZoneDestroyPatch
+{
+    /// <summary>
+    /// The type is looked up by name at patch time. A null result means there is no method to
+    /// patch.
+    /// </summary>
+    private static MethodBase TargetMethod()
+        => Plugin.FindType("Voxheim.Unity.VoxelZone", "Voxheim")
+                 ?.GetMethod("OnDestroy", BindingFlags.Instance | BindingFlags.NonPublic);
+
+    private static void Postfix(object __instance)
+    {
+        // Without the reflected origin fields the zone cannot be keyed, so nothing is evicted.
+        if (Plugin._zoneOriginX == null || Plugin._zoneOriginZ == null) return;
+        int ox = (int)Plugin._zoneOriginX.GetValue(__instance);
+        int oz = (int)Plugin._zoneOriginZ.GetValue(__instance);
+        // The key has to match the "x,z" format used when _sdfCache entries are stored, or the
+        // entry stays cached.
+        string key = $"{ox},{oz}";
+        Plugin._sdfCache.TryRemove(key, out Plugin.ZoneField _);
+        // _surfHCache is a plain collection, so removals take its lock, unlike the concurrent
+        // _sdfCache.
+        lock (Plugin._surfHCache)
+        {
+            Plugin._surfHCache.Remove((ox, oz));
+        }
     }
 }

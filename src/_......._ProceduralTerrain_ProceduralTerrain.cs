@@ -153,6 +153,9 @@ namespace ProceduralTerrain
         [System.ThreadStatic] private static float[] _colFloatScratch;
         [System.ThreadStatic] private static sbyte[] _rehydrateScratch;
 
+        internal static int _gwTransientFallbacks;
+        internal static int _gwExtractorOk;
+        internal static int _gwExtractorEmpty;
         internal static int _gwCalls;
 
         // ---- helpers ----
