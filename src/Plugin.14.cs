@@ -364,7 +364,7 @@ namespace ProceduralTerrain
             = new Dictionary<Biome, VegOverride>();
 
         // Location exclusion data (captured on main thread, read from background threads)
-        internal static readonly System.Collections.Generic.List<(Vector2, float)> _locationPositions = new System.Collections.Generic.List<(Vector2, float)>();
+        internal static readonly System.Collections.Generic.List<(Vector2 pos, float r)> _locationPositions = new System.Collections.Generic.List<(Vector2 pos, float r)>();
 
         // Location exclusion — configured at load time
         internal static bool _protectLocations = true;
