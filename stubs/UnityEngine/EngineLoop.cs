@@ -20,7 +20,7 @@ namespace UnityEngine
         /// <summary>Number of frames run so far.</summary>
         public static int Frames => _frames;
 
-        /// <summary>The text drawn by GUI/GUILayout during the last frame's OnGUI, lines joined by '\n', in draw order.</summary>
+        /// <summary>The text drawn by GUI.Label/GUI.Box during the last frame's OnGUI, lines joined by '\n', in draw order.</summary>
         public static string GuiText => _guiText;
 
         /// <summary>Makes Input.GetKeyDown(k) and Input.GetKey(k) true during the next Frame only.</summary>
@@ -55,10 +55,13 @@ namespace UnityEngine
             }
 
             _guiLines = new List<string>();
-            GUI.ResetState();
             foreach (MonoBehaviour mb in LiveScripts())
             {
-                if (Runs(mb) && mb._started && Messages.Has(mb.GetType(), "OnGUI")) Messages.Call(mb, "OnGUI");
+                if (Runs(mb) && mb._started && Messages.Has(mb.GetType(), "OnGUI"))
+                {
+                    GUI.ResetState();
+                    Messages.Call(mb, "OnGUI");
+                }
             }
             _guiText = string.Join("\n", _guiLines);
 

@@ -57,12 +57,6 @@ namespace UnityEngine
                 constantMax = max;
             }
 
-            public float constant
-            {
-                get => constantMax;
-                set => constantMin = constantMax = value;
-            }
-
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
@@ -89,7 +83,6 @@ namespace UnityEngine
             public MinMaxGradient startColor = Color.white;
             public int maxParticles = 1000;
             public ParticleSystemSimulationSpace simulationSpace = ParticleSystemSimulationSpace.Local;
-            public bool playOnAwake = true;
         }
 
         public sealed class EmissionModule
@@ -103,16 +96,13 @@ namespace UnityEngine
             public bool enabled = true;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
             public Vector3 scale = Vector3.one;
-            public float radius = 1f;
         }
 
         public sealed class VelocityOverLifetimeModule
         {
             public bool enabled;
             public ParticleSystemSimulationSpace space = ParticleSystemSimulationSpace.Local;
-            public MinMaxCurve x;
             public MinMaxCurve y;
-            public MinMaxCurve z;
         }
 
         public sealed class NoiseModule
@@ -130,7 +120,6 @@ namespace UnityEngine
         private bool _playing = true;
         private float _since;      // game time of the last Play/Clear
         private bool _cleared;     // a prewarmed system starts full until it is first cleared
-        private int _frozen;       // count kept while stopped
 
         public MainModule main => _main;
         public EmissionModule emission => _emission;
@@ -138,14 +127,12 @@ namespace UnityEngine
         public VelocityOverLifetimeModule velocityOverLifetime => _velocity;
         public NoiseModule noise => _noise;
         public bool isPlaying => _playing && gameObject.activeInHierarchy;
-        public bool isStopped => !_playing;
 
         public int particleCount
         {
             get
             {
-                if (!_playing) return _frozen;
-                if (!gameObject.activeInHierarchy || !_emission.enabled) return 0;
+                if (!_playing || !gameObject.activeInHierarchy || !_emission.enabled) return 0;
                 float life = _main.startLifetime.constantMax;
                 float t = _main.prewarm && _main.loop && !_cleared ? life : Math.Min(Time.time - _since, life);
                 if (!_main.loop) t = Math.Min(t, _main.duration);
@@ -154,9 +141,7 @@ namespace UnityEngine
             }
         }
 
-        public void Play() => Play(true);
-
-        public void Play(bool withChildren)
+        public void Play()
         {
             if (_playing) return;
             _playing = true;
@@ -164,19 +149,12 @@ namespace UnityEngine
             _since = Time.time;
         }
 
-        public void Stop() => Stop(true);
-
-        public void Stop(bool withChildren)
-        {
-            _frozen = 0;
-            _playing = false;
-        }
+        public void Stop() => _playing = false;
 
         public void Clear() => Clear(true);
 
         public void Clear(bool withChildren)
         {
-            _frozen = 0;
             _cleared = true;
             _since = Time.time;
         }
@@ -191,7 +169,9 @@ namespace UnityEngine
             _since = Time.time;
         }
 
-        private static object Copy(object o) => typeof(object).GetMethod("MemberwiseClone",
-            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(o, null);
+        private static readonly System.Reflection.MethodInfo CloneMethod = typeof(object).GetMethod("MemberwiseClone",
+            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+
+        private static object Copy(object o) => CloneMethod.Invoke(o, null);
     }
 }

@@ -1,5 +1,5 @@
-// Plain stand-in for the Unity engine's rendering side (Shader, Material, Renderer, LineRenderer, MeshRenderer,
-// MeshFilter, Mesh, Camera, UnityEngine.Rendering enums): nothing is drawn; the state scripts set is kept and read back.
+// Plain stand-in for the Unity engine's rendering side (Shader, Material, Renderer, LineRenderer, Camera,
+// UnityEngine.Rendering enums): nothing is drawn; the state scripts set is kept and read back.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -78,20 +78,6 @@ namespace UnityEngine
             _props["_MainTex"] = null;
         }
 
-        public Material(Material source)
-        {
-            shader = source.shader;
-            name = source.name;
-            renderQueue = source.renderQueue;
-            foreach (var kv in source._props) _props[kv.Key] = kv.Value;
-        }
-
-        public Color color
-        {
-            get => GetColor("_Color");
-            set => SetColor("_Color", value);
-        }
-
         public Texture mainTexture
         {
             get => GetTexture("_MainTex");
@@ -103,7 +89,6 @@ namespace UnityEngine
         public void SetFloat(string propertyName, float value) => _props[propertyName] = value;
         public void SetColor(string propertyName, Color value) => _props[propertyName] = value;
         public void SetTexture(string propertyName, Texture value) => _props[propertyName] = value;
-        public int GetInt(string propertyName) => (int)GetFloat(propertyName);
         public float GetFloat(string propertyName) => _props.TryGetValue(propertyName, out object v) && v is float f ? f : 0f;
         public Color GetColor(string propertyName) => _props.TryGetValue(propertyName, out object v) && v is Color c ? c : default;
         public Texture GetTexture(string propertyName) => _props.TryGetValue(propertyName, out object v) ? v as Texture : null;
@@ -123,43 +108,9 @@ namespace UnityEngine
             set => _materials = new[] { value };
         }
 
-        public Material sharedMaterial
-        {
-            get => material;
-            set => material = value;
-        }
-
-        public Material[] sharedMaterials
-        {
-            get => (Material[])_materials.Clone();
-            set => _materials = (Material[])value.Clone();
-        }
-
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
-
         internal override void ResetForClone()
         {
             _materials = (Material[])_materials.Clone();
-        }
-    }
-
-    public sealed class MeshRenderer : Renderer
-    {
-    }
-
-    public sealed class Mesh : Object
-    {
-        public Vector3[] vertices = Array.Empty<Vector3>();
-        public int[] triangles = Array.Empty<int>();
-    }
-
-    public sealed class MeshFilter : Component
-    {
-        public Mesh mesh;
-        public Mesh sharedMesh
-        {
-            get => mesh;
-            set => mesh = value;
         }
     }
 
@@ -169,13 +120,9 @@ namespace UnityEngine
 
         public bool useWorldSpace = true;
         public float widthMultiplier = 1f;
-        public float startWidth = 1f;
-        public float endWidth = 1f;
         public Color startColor = Color.white;
         public Color endColor = Color.white;
         public int numCapVertices;
-        public int numCornerVertices;
-        public bool loop;
 
         public int positionCount
         {
@@ -183,20 +130,12 @@ namespace UnityEngine
             set => Array.Resize(ref _positions, Math.Max(0, value));
         }
 
-        public void SetPosition(int index, Vector3 position) => _positions[index] = position;
         public Vector3 GetPosition(int index) => _positions[index];
 
         public void SetPositions(Vector3[] positions)
         {
             int n = Math.Min(positions.Length, _positions.Length);
             Array.Copy(positions, _positions, n);
-        }
-
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, _positions.Length);
-            Array.Copy(_positions, positions, n);
-            return n;
         }
 
         internal override void ResetForClone()
@@ -209,10 +148,6 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         private static readonly List<Camera> Cameras = new List<Camera>();
-
-        public float fieldOfView = 60f;
-        public float nearClipPlane = 0.3f;
-        public float farClipPlane = 1000f;
 
         public Camera()
         {

@@ -8,33 +8,14 @@ namespace UnityEngine
 {
     public enum TextureFormat
     {
-        Alpha8 = 1,
         RGB24 = 3,
         RGBA32 = 4,
-        ARGB32 = 5,
-    }
-
-    public enum FilterMode
-    {
-        Point,
-        Bilinear,
-        Trilinear,
-    }
-
-    public enum TextureWrapMode
-    {
-        Repeat,
-        Clamp,
-        Mirror,
-        MirrorOnce,
     }
 
     public class Texture : Object
     {
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
-        public FilterMode filterMode = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode = TextureWrapMode.Repeat;
+        public int width { get; protected set; }
+        public int height { get; protected set; }
     }
 
     public class Texture2D : Texture
@@ -55,19 +36,10 @@ namespace UnityEngine
             _pixels = new Color32[width * height];
         }
 
-        public TextureFormat format => _format;
-
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= width || y >= height) return;
             _pixels[y * width + x] = Quantize(color);
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            x = Math.Clamp(x, 0, width - 1);
-            y = Math.Clamp(y, 0, height - 1);
-            return _pixels[y * width + x];
         }
 
         public void SetPixels(Color[] colors)
@@ -76,27 +48,7 @@ namespace UnityEngine
             for (int i = 0; i < colors.Length; i++) _pixels[i] = Quantize(colors[i]);
         }
 
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            if (colors.Length < blockWidth * blockHeight) throw new ArgumentException("SetPixels: array too small");
-            for (int j = 0; j < blockHeight; j++)
-            {
-                for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
-            }
-        }
-
-        public Color[] GetPixels()
-        {
-            var res = new Color[_pixels.Length];
-            for (int i = 0; i < res.Length; i++) res[i] = _pixels[i];
-            return res;
-        }
-
         public void Apply()
-        {
-        }
-
-        public void Apply(bool updateMipmaps)
         {
         }
 
