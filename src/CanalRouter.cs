@@ -14,7 +14,7 @@ internal static class CanalRouter
 {
     public struct Site { public double x, z, r; public Site(double xx, double zz, double rr) { x = xx; z = zz; r = rr; } }
 
-    private struct V { public double x, z; public V(double xx, double zz) { x = xx; z = zz; } }
+    internal struct V { public double x, z; public V(double xx, double zz) { x = xx; z = zz; } }
 
     public class Params
     {
@@ -57,7 +57,7 @@ internal static class CanalRouter
     }
 
     /// <summary>Distance from a point to the nearest site's rim (negative inside a site).</summary>
-    private static double GroundClearance(V p, List<Site> sites)
+    internal static double GroundClearance(V p, List<Site> sites)
     {
         double best = double.MaxValue;
         for (int i = 0; i < sites.Count; i++)
@@ -73,7 +73,7 @@ internal static class CanalRouter
 
     /// <summary>Edge length scaled up by how much of the edge runs within ClearR0 of a site; an edge that
     /// passes within BoatClear of a site gets a prohibitive cost.</summary>
-    private static double EdgeCost(V a, V b, List<Site> sites, Params pr)
+    internal static double EdgeCost(V a, V b, List<Site> sites, Params pr)
     {
         double len = Dist(a, b);
         if (len < 1e-6) return 0;
@@ -105,7 +105,7 @@ internal static class CanalRouter
     /// lateral offset, overshoot past InlandGoal and path cost.
     /// </summary>
     /// <param name="clearance">Site clearance of a node; goals must keep at least half of ClearR0.</param>
-    private static List<V> RouteOne(
+    internal static List<V> RouteOne(
         List<V> vverts, List<(int a, int b)> vedges, V start, V dir, Params pr, Func<V, double> clearance, Func<V, V, double> edgeCost)
     {
         var nodes = new List<V>(vverts);
@@ -162,7 +162,7 @@ internal static class CanalRouter
 
     // ───────────────────────── Delaunay (Bowyer-Watson) + dual Voronoi ─────────────────────────
 
-    private static List<int[]> Delaunay(List<V> pts)
+    internal static List<int[]> Delaunay(List<V> pts)
     {
         var all = new List<V>(pts);
         double minx = all.Min(v => v.x), minz = all.Min(v => v.z), maxx = all.Max(v => v.x), maxz = all.Max(v => v.z);
@@ -212,7 +212,7 @@ internal static class CanalRouter
     }
 
     /// <summary>Dual: a Voronoi vertex per Delaunay triangle (circumcentre) + an edge per shared Delaunay edge.</summary>
-    private static (List<V> verts, List<(int, int)> edges) Voronoi(List<int[]> tris, List<V> pts)
+    internal static (List<V> verts, List<(int, int)> edges) Voronoi(List<int[]> tris, List<V> pts)
     {
         var verts = new List<V>();
         foreach (var t in tris) verts.Add(Circumcenter(pts[t[0]], pts[t[1]], pts[t[2]]));
@@ -277,7 +277,7 @@ internal static class CanalRouter
         return (dist, prv);
     }
 
-    private static List<V> Chaikin(List<V> pts, int iters)
+    internal static List<V> Chaikin(List<V> pts, int iters)
     {
         var cur = pts;
         for (int it = 0; it < iters; it++)

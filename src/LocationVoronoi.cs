@@ -1,9 +1,6 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace ProceduralTerrain;
@@ -115,17 +112,15 @@ public partial class Plugin
             }
 
             var vpts = VList(pts);
-            var tris = (List<int[]>)Call("Delaunay", vpts);
-            var vor = (ITuple)Call("Voronoi", tris, vpts);
-            var vv = (IList)vor[0];
-            var ve = (List<(int, int)>)vor[1];
+            var tris = CanalRouter.Delaunay(vpts);
+            var (vv, ve) = CanalRouter.Voronoi(tris, vpts);
             // Hull triangles put circumcentres far outside; keep vertices near the sites.
             float bound = pts.Max(p => p.magnitude) + Mathf.Max(spacing, 500f);
             var remap = new int[vv.Count];
             var verts = new List<Vector2>();
             for (int i = 0; i < vv.Count; i++)
             {
-                var p = ToV2(vv[i]);
+                var p = new Vector2((float)vv[i].x, (float)vv[i].z);
                 remap[i] = p.magnitude <= bound ? verts.Count : -1;
                 if (remap[i] >= 0) verts.Add(p);
             }
@@ -324,13 +319,13 @@ public partial class Plugin
             foreach (var (p, r) in g.Sites)
                 if ((p - endXZ).sqrMagnitude <= cut * cut) sites.Add(new CanalRouter.Site(p.x, p.y, Mathf.Max(r, LocProtectR)));
 
-            var path = Call("RouteOne", VList(local), edges, NewV(endXZ.x, endXZ.y), NewV(startDir.x, startDir.y), opts,
-                Gen(nameof(ClearFn), sites), Gen(nameof(CostFn), sites, opts));
+            var path = CanalRouter.RouteOne(VList(local), edges, new CanalRouter.V(endXZ.x, endXZ.y), new CanalRouter.V(startDir.x, startDir.y),
+                opts, v => CanalRouter.GroundClearance(v, sites), (a, b) => CanalRouter.EdgeCost(a, b, sites, opts));
             if (path == null) return null;
-            var smooth = (IList)Call("Chaikin", path, opts.Smooth);
+            var smooth = CanalRouter.Chaikin(path, opts.Smooth);
             if (smooth.Count < 2) return null;
             var res = new List<Vector3>(smooth.Count);
-            foreach (var v in smooth) { var p = ToV2(v); res.Add(new Vector3(p.x, waterLevel, p.y)); }
+            foreach (var v in smooth) res.Add(new Vector3((float)v.x, waterLevel, (float)v.z));
             return res;
         }
 
@@ -341,38 +336,6 @@ public partial class Plugin
             return (h & 0xFFFFFF) / 16777216f;
         }
 
-        // ── CanalRouter bridge: its point type V and its Delaunay/Voronoi/RouteOne/Chaikin/GroundClearance/
-        // EdgeCost are private, so they are reached by reflection and the geometry stays in one place. ──
-        private static readonly Type VT = typeof(CanalRouter).GetNestedType("V", BindingFlags.NonPublic);
-        private static readonly FieldInfo VX = VT.GetField("x"), VZ = VT.GetField("z");
-
-        private static MethodInfo CR(string name) => typeof(CanalRouter).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static);
-        private static object Call(string name, params object[] a) => CR(name).Invoke(null, a);
-        private static object NewV(double x, double z) => Activator.CreateInstance(VT, x, z);
-        private static Vector2 ToV2(object v) => new Vector2((float)(double)VX.GetValue(v), (float)(double)VZ.GetValue(v));
-
-        private static IList VList(List<Vector2> pts)
-        {
-            var l = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(VT));
-            foreach (var p in pts) l.Add(NewV(p.x, p.y));
-            return l;
-        }
-
-        private static object Gen(string name, params object[] a) =>
-            typeof(LocationVoronoi).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod(VT).Invoke(null, a);
-
-        // Closures over CanalRouter's site clearance and edge cost, instantiated with T = CanalRouter.V.
-        private static Func<T, double> ClearFn<T>(List<CanalRouter.Site> s)
-        {
-            var f = (Func<T, List<CanalRouter.Site>, double>)Delegate.CreateDelegate(typeof(Func<T, List<CanalRouter.Site>, double>), CR("GroundClearance"));
-            return v => f(v, s);
-        }
-
-        private static Func<T, T, double> CostFn<T>(List<CanalRouter.Site> s, CanalRouter.Params pr)
-        {
-            var f = (Func<T, T, List<CanalRouter.Site>, CanalRouter.Params, double>)Delegate.CreateDelegate(
-                typeof(Func<T, T, List<CanalRouter.Site>, CanalRouter.Params, double>), CR("EdgeCost"));
-            return (a, b) => f(a, b, s, pr);
-        }
+        private static List<CanalRouter.V> VList(List<Vector2> pts) => pts.Select(p => new CanalRouter.V(p.x, p.y)).ToList();
     }
 }

@@ -177,9 +177,11 @@ namespace ProceduralTerrain
             int e0 = cell * SdfBiomeStride;
             float presentW = 0f;
             int present = 0;
+            // A biome whose mode is off (slot 0 <= 0) bakes a zero column, not a distance: it only fades slot 0.
+            bool On(float[] v) => v != null && v.Length > 0 && v[0] > 0f;
             for (int k = 0; k < n; k++)
             {
-                if (BiomeModeParams(biomeParams, _sdfBiomeInt[e0 + k], mi) == null) continue;
+                if (!On(BiomeModeParams(biomeParams, _sdfBiomeInt[e0 + k], mi))) continue;
                 present++;
                 presentW += _sdfBiomeW[e0 + k];
             }
@@ -206,7 +208,7 @@ namespace ProceduralTerrain
             for (int k = 0; k < n; k++)
             {
                 float[] vals = BiomeModeParams(biomeParams, _sdfBiomeInt[e0 + k], mi);
-                if (vals == null) continue;
+                if (!On(vals)) continue;
                 float wn = _sdfBiomeW[e0 + k] / presentW;
                 for (int f = 0; f < pc; f++) prm[f][cell] = f < vals.Length ? vals[f] : 0f;
                 prm[0][cell] *= presentW / totW;

@@ -460,8 +460,9 @@ public partial class Plugin : BaseUnityPlugin
 
     static void WatchBiomeConfig()
     {
-        // Stores the current last-write time as the reference for later change checks.
+        // Stores the current last-write times as the reference for later change checks.
         _configLastWrite = File.GetLastWriteTimeUtc(ConfigPath);
+        _clientConfigLastWrite = File.Exists(ClientConfigPath) ? File.GetLastWriteTimeUtc(ClientConfigPath) : DateTime.MinValue;
     }
 
     // ====================== Noise init ======================

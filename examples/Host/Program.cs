@@ -4,7 +4,7 @@
 // of standard input into the game console until input ends.
 //
 //   dotnet run --project examples/Host -- [--game DIR] [--world NAME] [--seed SEED]
-//                                         [--server PORT | --connect 127.0.0.1:PORT] [--farlands] [--wait SECONDS] [--debug]
+//                                         [--server PORT | --connect 127.0.0.1:PORT] [--farlands] [--vanilla] [--wait SECONDS] [--debug]
 //
 // Lines of input: a console command (pt_*, goto x z, pos, ...); `yes`/`no` to answer a popup; `key F8` to
 // press a key; `wait S` to run frames for S seconds before the next line.
@@ -23,7 +23,7 @@ internal static class Program
     {
         string game = "game", world = "Dev", seed = "ptseed", connect = null;
         int server = 0;
-        bool farlands = false;
+        bool farlands = false, vanilla = false;
         float endWait = 1f;
         for (int i = 0; i < args.Length; i++)
         {
@@ -35,6 +35,7 @@ internal static class Program
                 case "--server": server = int.Parse(args[++i]); break;
                 case "--connect": connect = args[++i]; break;
                 case "--farlands": farlands = true; break;
+                case "--vanilla": vanilla = true; break;
                 case "--debug": BepInEx.Logging.ManualLogSource.ConsoleLevels = BepInEx.Logging.LogLevel.All; break;
                 case "--wait": endWait = float.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture); break;
                 default: System.Console.Error.WriteLine("unknown option " + args[i]); return 2;
@@ -46,7 +47,7 @@ internal static class Program
         // BepInEx's part: the dependencies first, then the plug-in.
         Chainloader.Register(new GameObject("Voxheim").AddComponent<Voxheim.VoxheimPlugin>());
         if (farlands) Chainloader.Register(new GameObject("FarLands").AddComponent<FarLands.FarLandsPlugin>());
-        Chainloader.Register(new GameObject("ProceduralTerrain").AddComponent<ProceduralTerrain.Plugin>());
+        if (!vanilla) Chainloader.Register(new GameObject("ProceduralTerrain").AddComponent<ProceduralTerrain.Plugin>());
 
         // The game's part: network role, then the world.
         if (connect != null)

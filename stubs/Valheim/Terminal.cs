@@ -1,6 +1,7 @@
 // Plain stand-in for Valheim's console (assembly_valheim): Terminal with its command table (ConsoleCommand
-// registers itself on construction), TryRunCommand parsing a typed line, the game's own `goto` and `pos`,
-// and Console, whose output lines go to standard output.
+// registers itself on construction), TryRunCommand parsing a typed line, the game's own `goto`, `pos` and
+// `find` (objects of the world by name: place, active, particles), and Console, whose output lines go to
+// standard output.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -97,6 +98,21 @@ public class Terminal : MonoBehaviour
             Vector3 v = p.transform.position;
             args.Context.AddString(string.Format(CultureInfo.InvariantCulture, "Player position (X,Y,Z): ({0:0.0}, {1:0.0}, {2:0.0})", v.x, v.y, v.z));
         });
+        new ConsoleCommand("find", "find text — list the world's objects whose name holds text", args =>
+        {
+            if (args.Length < 2) { args.Context.AddString("Usage: find text"); return; }
+            foreach (UnityEngine.Object o in Resources.FindObjectsOfTypeAll(typeof(GameObject)))
+            {
+                var go = (GameObject)o;
+                Transform root = go.transform;
+                while (root.parent != null) root = root.parent;
+                if (!root.gameObject.activeSelf || go.name.IndexOf(args[1], StringComparison.OrdinalIgnoreCase) < 0) continue;
+                Vector3 v = go.transform.position;
+                ParticleSystem ps = go.GetComponent<ParticleSystem>();
+                args.Context.AddString(string.Format(CultureInfo.InvariantCulture, "{0} ({1:0.00}, {2:0.00}, {3:0.00}) active={4}{5}",
+                    go.name, v.x, v.y, v.z, go.activeSelf, ps != null ? " particles=" + ps.particleCount : ""));
+            }
+        }, true);
         new ConsoleCommand("help", "help — list the commands", args =>
         {
             var names = new List<string>(commands.Keys);

@@ -1,6 +1,7 @@
 // Plain stand-in for Valheim's networked-object layer (assembly_valheim): ZNetScene (the prefab registry,
-// filled on Awake from GameData, and the live networked objects, of which those outside the loaded zones
-// are removed), ZNetView (gives each instance a ZDO), ZDO (the object's key/value data) and the plain
+// filled on Awake from GameData, and the live networked objects: those outside the loaded zones are removed
+// and their ZDOs kept, and made again from their ZDOs when their zone loads), ZNetView (gives each instance
+// a ZDO, or the one it is made from), ZDO (the object's prefab, place and key/value data) and the plain
 // object behaviours the plug-in looks for (TreeBase, Pickable, Destructible, WearNTear, Plant, Vine,
 // TimedDestruction).
 using System.Collections.Generic;
@@ -15,6 +16,7 @@ public class ZNetScene : MonoBehaviour
 
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly List<ZNetView> m_instances = new List<ZNetView>();
+    private readonly List<ZDO> m_stored = new List<ZDO>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
@@ -43,15 +45,29 @@ public class ZNetScene : MonoBehaviour
 
     internal void RemoveInstance(ZNetView nv) => m_instances.Remove(nv);
 
-    /// <summary>Every tenth frame: objects (top-level) in zones that are not loaded are destroyed.</summary>
+    /// <summary>Every tenth frame: objects (top-level) in zones that are not loaded are destroyed and their ZDOs
+    /// kept; kept ZDOs in loaded zones get their objects again (Awake sees the ZDO with its data).</summary>
     private void Update()
     {
         ZoneSystem zs = ZoneSystem.instance;
         if (zs == null || Time.frameCount % 10 != 0) return;
         foreach (ZNetView nv in m_instances.ToArray())
         {
-            if (nv == null || nv.transform.parent != null) continue;
-            if (!zs.IsZoneLoaded(nv.transform.position)) Destroy(nv.gameObject);
+            if (nv == null || nv.transform.parent != null || zs.IsZoneLoaded(nv.transform.position)) continue;
+            nv.GetZDO().SetPosition(nv.transform.position);
+            nv.GetZDO().SetRotation(nv.transform.rotation);
+            m_stored.Add(nv.GetZDO());
+            Destroy(nv.gameObject);
+        }
+        for (int i = m_stored.Count - 1; i >= 0; i--)
+        {
+            ZDO zdo = m_stored[i];
+            if (!zs.IsZoneLoaded(zdo.GetPosition())) continue;
+            m_stored.RemoveAt(i);
+            GameObject prefab = GetPrefab(zdo.GetPrefab()) ?? zs.GetLocationPrefab(zdo.GetPrefab());
+            if (prefab == null) continue;
+            ZNetView.m_initZDO = zdo;
+            Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
         }
     }
 }
@@ -59,6 +75,7 @@ public class ZNetScene : MonoBehaviour
 public class ZNetView : MonoBehaviour
 {
     private static bool m_ghostInit;
+    internal static ZDO m_initZDO;
 
     private ZDO m_zdo;
     private bool m_ghost;
@@ -67,7 +84,8 @@ public class ZNetView : MonoBehaviour
     private void Awake()
     {
         m_ghost = m_ghostInit;
-        m_zdo = new ZDO(Utils.GetPrefabName(gameObject).GetStableHashCode(), transform.position);
+        m_zdo = m_initZDO ?? new ZDO(Utils.GetPrefabName(gameObject).GetStableHashCode(), transform.position);
+        m_initZDO = null;
         ZNetScene.instance?.AddInstance(this);
     }
 
@@ -91,7 +109,8 @@ public class ZNetView : MonoBehaviour
 public class ZDO
 {
     private readonly int m_prefab;
-    private readonly Vector3 m_position;
+    private Vector3 m_position;
+    private Quaternion m_rotation = Quaternion.identity;
     private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
 
     public ZDO(int prefab, Vector3 position)
@@ -103,6 +122,12 @@ public class ZDO
     public int GetPrefab() => m_prefab;
 
     public Vector3 GetPosition() => m_position;
+
+    public void SetPosition(Vector3 pos) => m_position = pos;
+
+    public Quaternion GetRotation() => m_rotation;
+
+    public void SetRotation(Quaternion rot) => m_rotation = rot;
 
     public void Set(int hash, int value) => m_ints[hash] = value;
 

@@ -1,6 +1,7 @@
 // Plain stand-in for Valheim's ZoneSystem (assembly_valheim): the 64 m zones around the local player are
-// spawned one per frame (SpawnZone: heightmap -> Heightmap.Built -> locations -> vegetation) and removed
-// again when the player is two rings away; the location table and the instances generated from the world
+// spawned one per frame (SpawnZone: heightmap -> Heightmap.Built -> locations -> vegetation, the latter two
+// only the first time; later ZNetScene brings the objects back) and removed again when the player is two
+// rings away; the location table and the instances generated from the world
 // seed; the vegetation table; ground queries; the world's global keys (saved beside the world, sent to
 // clients).
 using System;
@@ -147,6 +148,8 @@ public class ZoneSystem : MonoBehaviour
 
     private bool IsZoneGenerated(Vector2s zoneID) => m_generatedZones.Contains(zoneID);
 
+    internal GameObject GetLocationPrefab(int hash) => m_locationsByHash.TryGetValue(hash, out ZoneLocation l) ? l.m_prefab : null;
+
     private void Update()
     {
         Player player = Player.m_localPlayer;
@@ -172,8 +175,9 @@ public class ZoneSystem : MonoBehaviour
                     if (Math.Max(Math.Abs(dx), Math.Abs(dz)) != ring) continue;
                     var id = new Vector2s(c.x + dx, c.y + dz);
                     if (m_zones.ContainsKey(id)) continue;
-                    // A spawn that is held back (false) is tried again next frame.
-                    if (SpawnZone(id, SpawnMode.Full, out GameObject root)) m_zones[id] = root;
+                    // One spawn per frame; a spawn held back (false) is retried next frame and the next zone tried now.
+                    if (!SpawnZone(id, SpawnMode.Full, out GameObject root)) continue;
+                    m_zones[id] = root;
                     return;
                 }
             }
@@ -188,7 +192,7 @@ public class ZoneSystem : MonoBehaviour
         root.transform.position = zonePos;
         Heightmap hmap = root.AddComponent<Heightmap>();
         hmap.Regenerate();
-        if (mode == SpawnMode.Full || mode == SpawnMode.Ghost)
+        if ((mode == SpawnMode.Full || mode == SpawnMode.Ghost) && !IsZoneGenerated(zoneID))
         {
             var clearAreas = new List<ClearArea>();
             var spawned = new List<GameObject>();

@@ -1,8 +1,10 @@
 // Stand-in for the Voxheim mod's plug-in class and its smaller namespaces (Voxheim, Voxheim.API,
 // Voxheim.Generation, Voxheim.Generation.Biomes, VoxelLib, VoxelLib.Sources): the plug-in turns every
 // zone heightmap the game builds into a VoxelZone; the rest is the default ground fill, the height
-// sampling and small read helpers.
+// sampling and small read helpers, and one console command (vx_column) to read a column's voxels.
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using BepInEx;
 using UnityEngine;
 using Voxheim.Core;
@@ -18,6 +20,9 @@ namespace Voxheim
         private void Awake()
         {
             Heightmap.Built += OnHeightmapBuilt;
+            new Terminal.ConsoleCommand("vx_column", "vx_column x z — the solid/air runs of that world column's voxels",
+                args => args.Context.AddString(args.Length >= 3 && float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+                    && float.TryParse(args[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float z) ? DescribeColumn(x, z) : "usage: vx_column x z"));
             Logger.LogInfo($"Voxheim ready: voxel size {VoxelZone.Scale} m.");
         }
 
@@ -30,6 +35,28 @@ namespace Voxheim
         public static void OnHeightmapBuilt(Heightmap hmap)
         {
             VoxelZone.SkinZone(hmap);
+        }
+
+        /// <summary>"vx_column x z zone (ox,oz): air 90..61 solid 60..20 ..." from the top of the zone's range down to its floor.</summary>
+        public static string DescribeColumn(float x, float z)
+        {
+            VoxelZone zone = VoxelZone.FindAt(x, z);
+            VoxelField f = zone?.Field;
+            if (f == null) return $"vx_column {x} {z}: no voxel zone loaded there";
+            float s = VoxelZone.Scale;
+            int wx = Mathf.FloorToInt(x / s), wz = Mathf.FloorToInt(z / s);
+            int hi = Math.Max(zone.Context.InitialScanHi, f.YHi + 1), lo = Math.Min(zone.Context.Floor.Y, f.YLo);
+            var runs = new List<string>();
+            int start = hi;
+            bool solid = f.IsSolid(wx, hi, wz);
+            for (int y = hi - 1; y >= lo - 1; y--)
+            {
+                bool sy = y >= lo && f.IsSolid(wx, y, wz);
+                if (y >= lo && sy == solid) continue;
+                runs.Add($"{(solid ? "solid" : "air")} {start}..{y + 1}");
+                start = y; solid = sy;
+            }
+            return $"vx_column {x} {z} zone ({zone.OriginX},{zone.OriginZ}): {string.Join(" ", runs)}";
         }
     }
 }

@@ -137,7 +137,8 @@ namespace Voxheim.Unity
         /// <summary>
         /// A zone's context: heights (metres) from WorldGenerator.GetHeight at every column corner
         /// (OriginX + x) * scale with HeightMargin columns of margin, the Y range of that ground padded by 2
-        /// voxels, and a floor 32 m under that range.
+        /// voxels, and a floor 8 m under that range (unwritten voxels read solid below it, air from it up, so it
+        /// stays above the bottom of the band a generator writes under the ground).
         /// </summary>
         public static VoxelBaselineContext MakeContext(int originX, int originZ, int width, float scale, float centerY)
         {
@@ -147,7 +148,7 @@ namespace Voxheim.Unity
                 out float lo, out float hi);
             int scanLo = Mathf.FloorToInt(lo / scale) - 2;
             int scanHi = Mathf.CeilToInt(hi / scale) + 2;
-            var floor = new VoxelFloor(scanLo - Mathf.RoundToInt(32f / scale));
+            var floor = new VoxelFloor(scanLo - Mathf.RoundToInt(8f / scale));
             return new VoxelBaselineContext(originX, originZ, width, scale,
                 (originX + width * 0.5f) * scale, centerY, (originZ + width * 0.5f) * scale,
                 new HeightGrid(width, scale, heights, m), scanLo, scanHi, floor);
