@@ -1061,9 +1061,8 @@ public partial class Plugin : BaseUnityPlugin {
 					if (tok == "server") clearServer = true;
 					else if (tok == "all") clearAll = true;
 				}
-				// A file name is taken only when neither keyword is present. It is lowercased
-				// before being resolved.
-				string filename = (!clearServer && !clearAll && args.Length >= 2) ? args[1].ToLower() : "";
+				// A file name is taken only when neither keyword is present.
+				string filename = (!clearServer && !clearAll && args.Length >= 2) ? args[1] : "";
 
 				// --- server path ---
 				if (clearServer) {

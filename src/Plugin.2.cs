@@ -400,7 +400,7 @@ namespace ProceduralTerrain
             float rate = secs > 0L ? (float)index.Count / secs : 0f;
             Log.LogInfo(string.Format("[ProceduralTerrain] Bake written (v{0} streamed): {1} zones in {2}:{3:00} ({4:F1} zones/s), radius={5:F0}m → {6}",
                 _bakeCrossings ? 6 : 5, index.Count, secs / 60L, secs % 60L, rate, radius, bakePath));
-            BakeStats.Write(bakePath, seed, cfgHash, toCarve.Count, index.Count - toCarve.Count, bakeSw.Elapsed.TotalSeconds,
+            BakeStats.Write(bakePath, seed, cfgHash, doneCount, carried.Count, bakeSw.Elapsed.TotalSeconds,
                 threads, _bakeCoarseXZ, _bakeCoarseY, radius, centerX, centerZ, _bakeCrossings, cancelled);
         }
 

@@ -7,7 +7,8 @@
 //                                         [--server PORT | --connect 127.0.0.1:PORT] [--farlands] [--vanilla] [--wait SECONDS] [--debug]
 //
 // Lines of input: a console command (pt_*, goto x z, pos, ...); `yes`/`no` to answer a popup; `key F8` to
-// press a key; `wait S` to run frames for S seconds before the next line.
+// press a key; `tab text` to complete text as the Tab key does and run it; `wait S` to run frames for S
+// seconds before the next line.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -90,6 +91,12 @@ internal static class Program
             System.Console.Out.WriteLine("> " + t);
             if (t.StartsWith("wait ")) waitUntil = clock.Elapsed.TotalSeconds + double.Parse(t.Substring(5), System.Globalization.CultureInfo.InvariantCulture);
             else if (t.StartsWith("key ")) EngineLoop.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), t.Substring(4), true));
+            else if (t.StartsWith("tab ") && Console.instance != null)
+            {
+                string done = Console.instance.TabComplete(t.Substring(4));
+                System.Console.Out.WriteLine("> " + done);
+                Game.TypeLine(done);
+            }
             else Game.TypeLine(t);
         }
         Game.Logout();
@@ -109,7 +116,7 @@ internal static class Program
         if (gui != _gui)
         {
             _gui = gui;
-            if (gui.Length > 0) System.Console.Out.WriteLine("[HUD] " + gui.Replace("\n", " | "));
+            System.Console.Out.WriteLine("[HUD] " + (gui.Length > 0 ? gui.Replace("\n", " | ") : "(none)"));
         }
         Thread.Sleep(5);
     }

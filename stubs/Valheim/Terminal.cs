@@ -1,7 +1,7 @@
 // Plain stand-in for Valheim's console (assembly_valheim): Terminal with its command table (ConsoleCommand
 // registers itself on construction), TryRunCommand parsing a typed line, the game's own `goto`, `pos` and
-// `find` (objects of the world by name: place, active, particles), and Console, whose output lines go to
-// standard output.
+// `find` (objects of the world by name: place, active, particles, children), tab completion, and Console,
+// whose output lines go to standard output.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -109,8 +109,11 @@ public class Terminal : MonoBehaviour
                 if (!root.gameObject.activeSelf || go.name.IndexOf(args[1], StringComparison.OrdinalIgnoreCase) < 0) continue;
                 Vector3 v = go.transform.position;
                 ParticleSystem ps = go.GetComponent<ParticleSystem>();
-                args.Context.AddString(string.Format(CultureInfo.InvariantCulture, "{0} ({1:0.00}, {2:0.00}, {3:0.00}) active={4}{5}",
-                    go.name, v.x, v.y, v.z, go.activeSelf, ps != null ? " particles=" + ps.particleCount : ""));
+                int kids = go.transform.childCount, on = 0;
+                for (int i = 0; i < kids; i++) if (go.transform.GetChild(i).gameObject.activeSelf) on++;
+                args.Context.AddString(string.Format(CultureInfo.InvariantCulture, "{0} ({1:0.00}, {2:0.00}, {3:0.00}) active={4}{5}{6}",
+                    go.name, v.x, v.y, v.z, go.activeSelf, ps != null ? " particles=" + ps.particleCount : "",
+                    kids > 0 ? $" children={kids} ({on} active)" : ""));
             }
         }, true);
         new ConsoleCommand("help", "help — list the commands", args =>
@@ -143,6 +146,22 @@ public class Terminal : MonoBehaviour
         {
             AddString("Command " + args[0] + " failed: " + ex.Message);
         }
+    }
+
+    /// <summary>Tab in the input line: the last word is completed from the command's tab options (the command
+    /// names for the first word); the first option that starts with it wins.</summary>
+    public string TabComplete(string text)
+    {
+        int sp = text.LastIndexOf(' ');
+        string word = text.Substring(sp + 1);
+        IEnumerable<string> options = sp < 0 ? commands.Keys
+            : commands.TryGetValue(text.Substring(0, text.IndexOf(' ')).ToLowerInvariant(), out ConsoleCommand cmd)
+                ? cmd.m_tabOptionsFetcher?.Invoke() : null;
+        foreach (string o in options ?? new List<string>())
+        {
+            if (o.StartsWith(word, StringComparison.OrdinalIgnoreCase)) return text.Substring(0, sp + 1) + o;
+        }
+        return text;
     }
 
     /// <summary>A console line: written to standard output.</summary>

@@ -22,7 +22,7 @@ namespace ProceduralTerrain.Tests
             var h = new HostRun();
             var input = "goto -60 10\nwait 4\npt_linedump 20 2\n";
             for (int z = 10; z <= 30; z += 2) input += $"vx_column -60 {z}\n";
-            input += "pt_probe 0 0\npt_carvezone 0 0\npt_carvezone\npt_dump\npt_interp trilinear\nwait 4\n";
+            input += "pt_probe 0 0\npt_dump\npt_interp trilinear\nwait 4\npt_carvezone 0 0\npt_carvezone\nwait 2\n";
             string log = h.Run(input);
 
             Assert.Contains("PTGenerator registered with Voxheim.", log);
@@ -49,7 +49,7 @@ namespace ProceduralTerrain.Tests
             Assert.Matches(@"\[0\] formation  amplitude=14 ", log);
             Assert.Matches(@"\[PT-carvezone\] DONE zone \(0,0\) in \d+ms", log);
             Assert.Contains("usage: pt_carvezone <ox> <oz>", log);
-            Assert.True(log.IndexOf("Hot-reload: re-activating") > log.IndexOf("bake interp = trilinear"), log);
+            Assert.True(log.LastIndexOf("Hot-reload: re-activating") > log.IndexOf("bake interp = trilinear"), log);
             var dumps = Directory.GetFiles(Path.Combine(h.GameDir, "BepInEx", "config"), "voxcaves_dump_*.json");
             Assert.Equal(9, dumps.Length);
             using var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllText(dumps[0]));
@@ -71,7 +71,9 @@ namespace ProceduralTerrain.Tests
         public void EmptyGameFolderGetsTheThreeConfigsWithClientKeysApart()
         {
             var h = new HostRun();
-            string log = h.Run("");
+            string log = h.Run("wait 5\n");
+            // Loaded at start, at world start and at logout: the change poll sees no edit.
+            Assert.Equal(3, Regex.Matches(log, "Config reloaded").Count);
             string[] biomes = { "Meadows", "BlackForest", "Swamp", "Mountain", "Plains", "Mistlands", "AshLands", "DeepNorth", "Ocean", "None" };
             foreach (string b in biomes) Assert.Contains($"[PT-modes] {b}: formation=14", log);
             Assert.Contains("Config reloaded: 1 modes, 11 profiles, 10 biomes, pipeline=1.", log);
@@ -106,6 +108,32 @@ namespace ProceduralTerrain.Tests
             Assert.Contains("rollingradius = 300", Cfg(h, "client.cfg"));
             Assert.DoesNotContain("rollingradius", Cfg(h, "biomes.cfg"));
             Assert.Contains("Placement config loaded: 12 placements, cavecontent=True", log);
+        }
+
+        [Fact]
+        public void SdfBlendWithTheModeOffInOneBiomeMatchesTheParameterBlend()
+        {
+            // Meadows switches formation off next to BlackForest: in "sdf" mode its zero column only fades the
+            // amplitude, so the field equals the blended-parameter one (blendmode 0).
+            string cfg = Cfg0().Replace("[Profile:Meadows]\nprofiles = Base\n", "[Profile:Meadows]\nprofiles = Base\nformation.amplitude = 0\n");
+            var input = "goto -600 400\nwait 5\n";
+            for (int x = -640; x <= -560; x += 20) input += $"vx_column {x} 380\nvx_column {x} 420\n";
+            List<string> Run(string c)
+            {
+                var h = new HostRun();
+                Directory.CreateDirectory(h.ConfigDir);
+                File.WriteAllText(Path.Combine(h.ConfigDir, "biomes.cfg"), c);
+                return Columns(h.Run(input));
+            }
+            var sdf = Run(cfg);
+            Assert.Equal(10, sdf.Count);
+            Assert.Equal(string.Join("|", Run(Regex.Replace(cfg, @"blendmode = sdf", "blendmode = 0"))), string.Join("|", sdf));
+        }
+
+        private static string Cfg0()
+        {
+            using var r = new StreamReader(typeof(Plugin).Assembly.GetManifestResourceStream("ProceduralTerrain.biomes.cfg"));
+            return r.ReadToEnd();
         }
 
         [Fact]

@@ -25,12 +25,13 @@ namespace ProceduralTerrain.Tests
         {
             var run = new HostRun();
             string log = run.Run("pt_noisemap 50\npt_forestmap 200\npt_locmap 300\npt_canalmap 600\npt_voronoi 2000 400 50 1\n"
-                + "pt_gradmap 1 32\npt_atriums 2000\npt_gotoatrium 1\npos\n");
+                + "pt_gradmap 1 32\npt_atriums 2000\npt_gotoatrium 1\npos\npt_bake 100\nwait 12\npt_bakemap\n");
             foreach (string f in new[] { "pt_noise_raw", "pt_noise_warped", "pt_grad", "pt_sdf_slice", "pt_forest_raw", "pt_forest_mask",
-                         "pt_locmap", "pt_canalmap", "pt_voronoi" })
+                         "pt_locmap", "pt_canalmap", "pt_voronoi", "pt_bakemap" })
                 AssertPng(Path.Combine(run.ConfigDir, f + ".png"));
             foreach (string f in new[] { "gradmap_height", "gradmap_smooth", "gradmap_field" })
                 AssertPng(Path.Combine(run.GameDir, "BepInEx", f + ".png"));
+            Assert.Contains("bakemap: 4/4 baked zones in window (centre 0,0,", log);
             Assert.Matches(@"canalmap: \d+ sites, [1-9]\d* coast seeds, routed [1-9]", log);
             Assert.Matches(@"voronoi \(global graph\): \d+ locs \(spacing 400, ≥25m clearance\) → \d+ verts / \d+ edges \([1-9]\d* steiner-touching\), "
                 + @"\d+ junctions \(green\), [1-9]\d* network canals \(black\), [1-9]\d* atriums .*corridor MST [1-9]", log);

@@ -166,9 +166,8 @@ namespace ProceduralTerrain.Tests
             listener.Start();
             var client = new HostRun();
             using var c = client.Start("--connect 127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
-            var accept = listener.AcceptTcpClientAsync();
-            Assert.True(accept.Wait(60_000), c.Output);
-            using TcpClient peer = accept.Result;
+            Assert.True(listener.Server.Poll(60_000_000, SelectMode.SelectRead), c.Output);
+            using TcpClient peer = listener.AcceptTcpClient();
             listener.Stop();
             peer.ReceiveTimeout = 60_000;
             Stream s = peer.GetStream();

@@ -1,0 +1,168 @@
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace ProceduralTerrain.Tests
+{
+    public class BakeTests
+    {
+        private static HostRun WithClientCfg(string text)
+        {
+            var run = new HostRun();
+            Directory.CreateDirectory(run.ConfigDir);
+            File.WriteAllText(Path.Combine(run.ConfigDir, "client.cfg"), "[Debug]\n" + text);
+            return run;
+        }
+
+        private static string Bin(HostRun run) => Directory.GetFiles(run.ConfigDir, "*.bin").Single();
+
+        // The first config poll after the spawn reloads and recarves the loaded zones; wait it out.
+        private static void Settle(HostRun.Live h)
+        {
+            Assert.True(h.WaitFor("[Game] player spawned"), h.Output);
+            int spawned = h.Output.IndexOf("[Game] player spawned");
+            Assert.True(h.WaitFor("Config reloaded", 60, spawned), h.Output);
+            Assert.True(h.WaitFor("Hot-reload: re-activating", 60, h.Output.IndexOf("Config reloaded", spawned)), h.Output);
+        }
+
+        [Fact]
+        public void BakeIsWrittenWithProgressServedAfterRestartAndCleared()
+        {
+            var run = new HostRun();
+            string log;
+            using (var h = run.Start())
+            {
+                h.Type("pt_bake 200");
+                Assert.True(h.WaitFor("bake stats →", 120), h.Output);
+                h.Type("pt_bakestats");
+                log = h.Stop();
+            }
+            Assert.Contains("bake: 32/32 zones — 0:00 remaining", log);
+            Assert.Contains("Bake written (v5 streamed): 32 zones", log);
+            Assert.Contains("\"zonesCarved\": 32,\n  \"zonesPreserved\": 0,", log);
+            string bin = Bin(run);
+            Assert.True(File.Exists(Path.ChangeExtension(bin, ".json")));
+            // The progress box rises while the bake runs and is gone when it ends.
+            var pct = Regex.Matches(log, @"\[HUD\] ProceduralTerrain \| Baking terrain…  (\d+)%").Select(m => int.Parse(m.Groups[1].Value)).ToList();
+            Assert.True(pct.Distinct().Count() >= 3 && pct.SequenceEqual(pct.OrderBy(p => p)), string.Join(",", pct));
+            Assert.Contains("[HUD] (none)", log.Substring(log.LastIndexOf("Baking terrain…")));
+
+            // A restart serves the baked zones (all the loaded ones) from the file instead of carving them.
+            using (var h = run.Start("--debug --farlands"))
+            {
+                Assert.True(h.WaitFor("[PT-serve] (-32,-32)") && h.WaitFor("[PT-serve] (-96,-96)"), h.Output);
+                Settle(h);
+                h.Type("pt_bakeinfo");
+                // Tab completes the file name; the file is deleted and none is listed.
+                h.Type("tab pt_clearbake proc");
+                h.Type("pt_listbakes");
+                Assert.True(h.WaitFor("No local bake files found."), h.Output);
+                // A changed terrain config gives a new hash and file name.
+                string cfg = Path.Combine(run.ConfigDir, "biomes.cfg");
+                File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("bakestep = 8", "bakestep = 4"));
+                int mark = h.Output.Length;
+                Assert.True(h.WaitFor("Config reloaded", 60, mark), h.Output);
+                h.Type("pt_bakeinfo");
+                Assert.True(h.WaitFor("  network:", 60, mark), h.Output);
+                log = h.Stop();
+            }
+            Assert.Contains("Bake streamed: 32 zones (v5), index-only, from " + bin, log);
+            Assert.DoesNotMatch(@"\] zone \(-?\d+,-?\d+\) biome=", log);
+            Assert.Contains("[PT-FarLands] delta registered", log);
+            Assert.Contains("> pt_clearbake " + Path.GetFileName(bin), log);
+            Assert.False(File.Exists(bin));
+            var hashes = Regex.Matches(log, @"cfgHash=([0-9A-F]{8})\n  file: procedural_terrain_bake_[0-9A-F]{8}_\1\.bin").Select(m => m.Groups[1].Value).Distinct();
+            Assert.Equal(2, hashes.Count());
+        }
+
+        [Fact]
+        public void CancelledBakeIsAValidPartialFileAndACutFileIsRefused()
+        {
+            var run = new HostRun();
+            using var h = run.Start();
+            h.Type("pt_cancel");
+            h.Type("pt_bake 300");
+            Assert.True(h.WaitFor("zones)"), h.Output);
+            h.Type("pt_cancel");
+            Assert.True(h.WaitFor("bake stats →"), h.Output);
+            h.Type("pt_bakereload");
+            Assert.True(h.WaitFor("[PT] bakereload:"), h.Output);
+            // Cut the file short: the loader refuses it and the world carves live again.
+            string bin = Bin(run);
+            using (var f = new FileStream(bin, FileMode.Open, FileAccess.Write, FileShare.ReadWrite)) f.SetLength(f.Length - 5);
+            int mark = h.Output.Length;
+            h.Type("pt_bakereload");
+            Assert.True(h.WaitFor("Hot-reload: re-activating", 60, mark), h.Output);
+            string log = h.Stop();
+            Assert.Contains("[ProceduralTerrain] no bake in progress.", log);
+            int n = int.Parse(Regex.Match(log, @"bake cancelled after (\d+) zones; finalizing partial bake").Groups[1].Value);
+            Assert.True(n > 0 && n < 68, log);
+            Assert.Contains($"Bake streamed: {n} zones (v5)", log);
+            Match stats = Regex.Match(File.ReadAllText(Path.ChangeExtension(bin, ".json")), "\"cancelled\": true,\n  \"zonesCarved\": (\\d+),\n  \"zonesPreserved\": 0,");
+            Assert.True(stats.Success && int.Parse(stats.Groups[1].Value) is int c && c >= n && c < 68, log);
+            Assert.Matches(@"bake: incomplete/corrupt \(cnt=\d+, indexOff=-?\d+\) — likely an interrupted bake", log.Substring(mark));
+            Assert.Contains("[PT] bakereload: no bake found — still live-carving; scheduling recarve.", log);
+        }
+
+        [Fact]
+        public void RollingBakeGrowsTheFileAsThePlayerWalksAndF8TogglesItsHud()
+        {
+            var run = WithClientCfg("rollingbake = 1\nrollingradius = 100\nrollingthreads = 2\nrollingflushseconds = 1\n");
+            using var h = run.Start();
+            Assert.True(h.WaitFor("[PT-rolling] armed: radius=100m, 2 worker(s)") && h.WaitFor("[PT-rolling] flushed"), h.Output);
+            int mark = h.Output.Length;
+            h.Type("key F8");
+            Assert.True(h.WaitFor("[HUD] (none)", 30, mark), h.Output);
+            mark = h.Output.Length;
+            h.Type("key F8");
+            Assert.True(h.WaitFor("[HUD] PT rolling bake  ·  2 worker(s)", 30, mark), h.Output);
+            long size = new FileInfo(Bin(run)).Length;
+            h.Type("goto 600 600");
+            Assert.True(h.WaitFor("> goto") && h.WaitFor("current zone: FULL-RES (baked)", 120, h.Output.IndexOf("> goto")), h.Output);
+            h.Type("pt_bakeinfo");
+            string log = h.Stop();
+            Assert.True(new FileInfo(Bin(run)).Length > size);
+            Assert.Matches(@"queue \d+   carving \d+ \(oldest \d+s\)   [\d.]+ z/s \| saved [1-9]\d* zones", log);
+            Assert.Matches(@"rolling: ON, running \(radius 100m, \+[1-9]\d* zones this session\)", log);
+            Assert.Contains("[PT-rolling] stopped", log);
+        }
+
+        [Fact]
+        public void PrefetchCarvesZonesAheadOfTheirSpawn()
+        {
+            var run = WithClientCfg("prefetch = 1\nprefetchthreads = 2\n");
+            using var h = run.Start("--debug");
+            Assert.True(h.WaitFor("[PT-prefetch] started 2 worker(s)"), h.Output);
+            Settle(h);
+            h.Type("goto 600 600");
+            Assert.True(h.WaitFor("> goto"), h.Output);
+            int mark = h.Output.IndexOf("> goto");
+            Assert.True(h.WaitFor("PlaceVegetation zone(640,640)", 120, mark), h.Output);
+            // Every zone there was carved by a prefetch worker before the game spawned it.
+            Assert.DoesNotContain("(live/unbaked)", h.Stop().Substring(mark));
+        }
+
+        [Fact]
+        public void DebugVizBuildsLineObjectsPerZoneAndClears()
+        {
+            var run = WithClientCfg("debugviz = 1\n");
+            string cfg = new StreamReader(typeof(Plugin).Assembly.GetManifestResourceStream("ProceduralTerrain.biomes.cfg")).ReadToEnd();
+            File.WriteAllText(Path.Combine(run.ConfigDir, "biomes.cfg"), cfg.Replace("modes = formation", "modes = formation, blobs")
+                .Replace("composemode = 0", "composemode = sequential") + "\n[Mode:blobs]\ntype = surface_blobs\n");
+            using var h = run.Start();
+            Settle(h);
+            foreach (string line in new[] { "find PTViz_-32_-32", "pt_lightfield 64", "wait 1", "find PTViz_-32_-32", "goto 600 600", "wait 1",
+                "find PTViz_-32_-32", "pt_viz_clear", "wait 1", "find PTViz_-32_-32" })
+                h.Type(line);
+            string log = h.Stop();
+            var kids = Regex.Matches(log, @"PTViz_-32_-32 \(0\.00, 0\.00, 0\.00\) active=True(?: children=(\d+) \((\d+) active\))?")
+                .Select(m => (n: m.Groups[1].Success ? int.Parse(m.Groups[1].Value) : 0, on: m.Groups[2].Success ? int.Parse(m.Groups[2].Value) : 0)).ToList();
+            Assert.True(kids.Count == 4, log);
+            // Carved zone lines, more with the light-seed markers, all culled far away, none after the clear.
+            Assert.True(kids[0].n > 0 && kids[1].n > kids[0].n && kids[1].on > 0, log);
+            Assert.True(kids[2].n == kids[1].n && kids[2].on == 0 && kids[3].n == 0, log);
+            Assert.Contains("lit-air markers within 64m", log);
+        }
+    }
+}
