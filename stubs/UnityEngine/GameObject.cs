@@ -117,7 +117,9 @@ namespace UnityEngine
 
         private void CollectChildren(Type type, bool includeInactive, List<Component> res)
         {
-            if (_destroyed || (!includeInactive && !activeInHierarchy)) return;
+            // Activity counts from the searched object down, so a prefab template under an inactive holder is
+            // searched as Unity searches a prefab asset.
+            if (_destroyed || (!includeInactive && !_activeSelf)) return;
             foreach (Component c in ComponentList())
             {
                 if (IsAlive(c) && type.IsInstanceOfType(c)) res.Add(c);
