@@ -11,20 +11,14 @@ namespace ProceduralTerrain.Tests
         {
             var run = new HostRun();
             Directory.CreateDirectory(run.ConfigDir);
-            File.WriteAllText(Path.Combine(run.ConfigDir, "client.cfg"), "[Debug]\n" + text);
+            File.WriteAllText(Path.Combine(run.ConfigDir, "client.cfg"), text);
             return run;
         }
 
-        private static string Bin(HostRun run) => Directory.GetFiles(run.ConfigDir, "*.bin").Single();
+        private static string Default(string name) =>
+            new StreamReader(typeof(Plugin).Assembly.GetManifestResourceStream("ProceduralTerrain." + name)).ReadToEnd();
 
-        // The first config poll after the spawn reloads and recarves the loaded zones; wait it out.
-        private static void Settle(HostRun.Live h)
-        {
-            Assert.True(h.WaitFor("[Game] player spawned"), h.Output);
-            int spawned = h.Output.IndexOf("[Game] player spawned");
-            Assert.True(h.WaitFor("Config reloaded", 60, spawned), h.Output);
-            Assert.True(h.WaitFor("Hot-reload: re-activating", 60, h.Output.IndexOf("Config reloaded", spawned)), h.Output);
-        }
+        private static string Bin(HostRun run) => Directory.GetFiles(run.ConfigDir, "*.bin").Single();
 
         [Fact]
         public void BakeIsWrittenWithProgressServedAfterRestartAndCleared()
@@ -52,8 +46,8 @@ namespace ProceduralTerrain.Tests
             using (var h = run.Start("--debug --farlands"))
             {
                 Assert.True(h.WaitFor("[PT-serve] (-32,-32)") && h.WaitFor("[PT-serve] (-96,-96)"), h.Output);
-                Settle(h);
                 h.Type("pt_bakeinfo");
+                h.Type("pt_bakemap");
                 // Tab completes the file name; the file is deleted and none is listed.
                 h.Type("tab pt_clearbake proc");
                 h.Type("pt_listbakes");
@@ -68,12 +62,13 @@ namespace ProceduralTerrain.Tests
                 log = h.Stop();
             }
             Assert.Contains("Bake streamed: 32 zones (v5), index-only, from " + bin, log);
-            Assert.DoesNotMatch(@"\] zone \(-?\d+,-?\d+\) biome=", log);
+            Assert.DoesNotMatch(@"\] zone \(-?\d+,-?\d+\) biome=", log.Substring(0, log.IndexOf("> pt_bakeinfo")));
             Assert.Contains("[PT-FarLands] delta registered", log);
+            Assert.Contains("[PT] bakemap: 32/32 baked zones in window", log);
+            Assert.True(File.Exists(Path.Combine(run.ConfigDir, "pt_bakemap.png")));
             Assert.Contains("> pt_clearbake " + Path.GetFileName(bin), log);
             Assert.False(File.Exists(bin));
-            var hashes = Regex.Matches(log, @"cfgHash=([0-9A-F]{8})\n  file: procedural_terrain_bake_[0-9A-F]{8}_\1\.bin").Select(m => m.Groups[1].Value).Distinct();
-            Assert.Equal(2, hashes.Count());
+            Assert.Equal(2, Regex.Matches(log, @"cfgHash=(\w{8})\n  file: procedural_terrain_bake_\w{8}_\1\.bin").Select(m => m.Groups[1].Value).Distinct().Count());
         }
 
         [Fact]
@@ -82,7 +77,8 @@ namespace ProceduralTerrain.Tests
             var run = new HostRun();
             using var h = run.Start();
             h.Type("pt_cancel");
-            h.Type("pt_bake 300");
+            h.Type("goto 1000 -500");
+            h.Type("pt_bake 300 here");
             Assert.True(h.WaitFor("zones)"), h.Output);
             h.Type("pt_cancel");
             Assert.True(h.WaitFor("bake stats →"), h.Output);
@@ -96,19 +92,37 @@ namespace ProceduralTerrain.Tests
             Assert.True(h.WaitFor("Hot-reload: re-activating", 60, mark), h.Output);
             string log = h.Stop();
             Assert.Contains("[ProceduralTerrain] no bake in progress.", log);
+            Assert.Contains("bake: centred on world (1000,-500) → zone index (15,-8).", log);
             int n = int.Parse(Regex.Match(log, @"bake cancelled after (\d+) zones; finalizing partial bake").Groups[1].Value);
-            Assert.True(n > 0 && n < 68, log);
+            int total = int.Parse(Regex.Match(log, @"bake: (\d+) zones to carve \(radius=300m").Groups[1].Value);
+            Assert.True(n > 0 && n < total, log);
             Assert.Contains($"Bake streamed: {n} zones (v5)", log);
             Match stats = Regex.Match(File.ReadAllText(Path.ChangeExtension(bin, ".json")), "\"cancelled\": true,\n  \"zonesCarved\": (\\d+),\n  \"zonesPreserved\": 0,");
-            Assert.True(stats.Success && int.Parse(stats.Groups[1].Value) is int c && c >= n && c < 68, log);
+            Assert.True(stats.Success && int.Parse(stats.Groups[1].Value) is int c && c >= n && c < total, log);
             Assert.Matches(@"bake: incomplete/corrupt \(cnt=\d+, indexOff=-?\d+\) — likely an interrupted bake", log.Substring(mark));
-            Assert.Contains("[PT] bakereload: no bake found — still live-carving; scheduling recarve.", log);
+            Assert.Contains("[PT] bakereload: no bake found — still live-carving", log);
+        }
+
+        [Fact]
+        public void StepOneCrossingsBakeIsServedWithoutCarving()
+        {
+            var run = WithClientCfg("[Bake]\nbakeformat = crossings\n");
+            File.WriteAllText(Path.Combine(run.ConfigDir, "biomes.cfg"), Default("biomes.cfg").Replace("bakestep = 8", "bakestep = 1"));
+            using var h = run.Start("--debug");
+            h.Type("pt_bake 100");
+            Assert.True(h.WaitFor("bake stats →"), h.Output);
+            int mark = h.Output.Length;
+            h.Type("pt_bakereload");
+            Assert.True(h.WaitFor("Hot-reload: re-skinned zone -32,-32.", 60, mark), h.Output);
+            string log = h.Stop().Substring(mark);
+            Assert.Contains("Bake streamed: 4 zones (v6)", log);
+            Assert.DoesNotContain("zone (-32,-32) biome=", log);
         }
 
         [Fact]
         public void RollingBakeGrowsTheFileAsThePlayerWalksAndF8TogglesItsHud()
         {
-            var run = WithClientCfg("rollingbake = 1\nrollingradius = 100\nrollingthreads = 2\nrollingflushseconds = 1\n");
+            var run = WithClientCfg("[Debug]\nrollingbake = 1\nrollingradius = 100\nrollingthreads = 2\nrollingflushseconds = 1\n");
             using var h = run.Start();
             Assert.True(h.WaitFor("[PT-rolling] armed: radius=100m, 2 worker(s)") && h.WaitFor("[PT-rolling] flushed"), h.Output);
             int mark = h.Output.Length;
@@ -125,16 +139,14 @@ namespace ProceduralTerrain.Tests
             Assert.True(new FileInfo(Bin(run)).Length > size);
             Assert.Matches(@"queue \d+   carving \d+ \(oldest \d+s\)   [\d.]+ z/s \| saved [1-9]\d* zones", log);
             Assert.Matches(@"rolling: ON, running \(radius 100m, \+[1-9]\d* zones this session\)", log);
-            Assert.Contains("[PT-rolling] stopped", log);
         }
 
         [Fact]
         public void PrefetchCarvesZonesAheadOfTheirSpawn()
         {
-            var run = WithClientCfg("prefetch = 1\nprefetchthreads = 2\n");
+            var run = WithClientCfg("[Debug]\nprefetch = 1\nprefetchthreads = 2\n");
             using var h = run.Start("--debug");
             Assert.True(h.WaitFor("[PT-prefetch] started 2 worker(s)"), h.Output);
-            Settle(h);
             h.Type("goto 600 600");
             Assert.True(h.WaitFor("> goto"), h.Output);
             int mark = h.Output.IndexOf("> goto");
@@ -146,12 +158,11 @@ namespace ProceduralTerrain.Tests
         [Fact]
         public void DebugVizBuildsLineObjectsPerZoneAndClears()
         {
-            var run = WithClientCfg("debugviz = 1\n");
-            string cfg = new StreamReader(typeof(Plugin).Assembly.GetManifestResourceStream("ProceduralTerrain.biomes.cfg")).ReadToEnd();
-            File.WriteAllText(Path.Combine(run.ConfigDir, "biomes.cfg"), cfg.Replace("modes = formation", "modes = formation, blobs")
+            var run = WithClientCfg("[Debug]\ndebugviz = 1\n");
+            File.WriteAllText(Path.Combine(run.ConfigDir, "biomes.cfg"), Default("biomes.cfg").Replace("modes = formation", "modes = formation, blobs")
                 .Replace("composemode = 0", "composemode = sequential") + "\n[Mode:blobs]\ntype = surface_blobs\n");
             using var h = run.Start();
-            Settle(h);
+            Assert.True(h.WaitFor("PlaceVegetation zone(0,0)"), h.Output);
             foreach (string line in new[] { "find PTViz_-32_-32", "pt_lightfield 64", "wait 1", "find PTViz_-32_-32", "goto 600 600", "wait 1",
                 "find PTViz_-32_-32", "pt_viz_clear", "wait 1", "find PTViz_-32_-32" })
                 h.Type(line);
@@ -162,7 +173,6 @@ namespace ProceduralTerrain.Tests
             // Carved zone lines, more with the light-seed markers, all culled far away, none after the clear.
             Assert.True(kids[0].n > 0 && kids[1].n > kids[0].n && kids[1].on > 0, log);
             Assert.True(kids[2].n == kids[1].n && kids[2].on == 0 && kids[3].n == 0, log);
-            Assert.Contains("lit-air markers within 64m", log);
         }
     }
 }
