@@ -61,6 +61,7 @@ namespace ProceduralTerrain
                 // Ticks to milliseconds: with Frequency = 10,000,000, a 30,000-tick carve is 3.00
                 // ms, which is not above the 3.0 ms logging threshold.
                 double gms = (System.Diagnostics.Stopwatch.GetTimestamp() - g0) * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
+                PtPerf.CarveMs += gms;
                 if (gms > 3.0) Plugin.Log.LogDebug($"[PT-load] Carve ({originX},{originZ}) = {gms:F2}ms (live/unbaked)");
                 // If the carve left no entry under this key, the zone stays unwritten.
                 if (!Plugin._sdfCache.TryGetValue(key, out baked)) return;
@@ -146,6 +147,7 @@ namespace ProceduralTerrain
                 }
             }
             double wms = (System.Diagnostics.Stopwatch.GetTimestamp() - wt0) * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
+            PtPerf.SetMs += wms;
             if (groundworked != null)
                 Plugin.Log.LogDebug($"[PT-conform] zone ({originX},{originZ}) groundwork overlay: "
                     + $"override columns={conformed}");

@@ -155,6 +155,7 @@ namespace ProceduralTerrain
                         // Counted only when a WorldGenerator exists; otherwise the zone is neither
                         // carved nor counted as failed.
                         Interlocked.Increment(ref _carved);
+                        PtPerf.PrefetchCarve();
                     }
                 }
                 catch (Exception e)
