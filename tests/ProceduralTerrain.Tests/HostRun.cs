@@ -21,21 +21,9 @@ namespace ProceduralTerrain.Tests
 
         public string Run(string input, string options = "")
         {
-            string host = Path.Combine(AppContext.BaseDirectory, "Host.dll");
-            var psi = new ProcessStartInfo("dotnet", $"\"{host}\" --game \"{GameDir}\" {options}")
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false,
-            };
-            using var p = Process.Start(psi);
-            var err = p.StandardError.ReadToEndAsync();
-            var outp = p.StandardOutput.ReadToEndAsync();
-            p.StandardInput.Write(input);
-            p.StandardInput.Close();
-            if (!p.WaitForExit(300_000)) { p.Kill(true); throw new TimeoutException("host did not finish"); }
-            return outp.Result + err.Result;
+            using var live = Start(options);
+            live.Type(input.TrimEnd('\n'));
+            return live.Stop();
         }
 
         /// <summary>Starts the host and leaves it running with its input open: Type sends a line, WaitFor waits
@@ -91,7 +79,7 @@ namespace ProceduralTerrain.Tests
             public string Stop()
             {
                 _p.StandardInput.Close();
-                if (!_p.WaitForExit(60_000)) _p.Kill(true);
+                if (!_p.WaitForExit(300_000)) _p.Kill(true);
                 _p.WaitForExit();
                 return Output;
             }
