@@ -102,8 +102,8 @@ public partial class Plugin
                     for (int j = 0; minZ - sp + j * sp <= maxZ + sp; j++)
                     {
                         // Jitter (±0.35 spacing) keeps the lattice off co-circular degeneracies.
-                        var q = new Vector2(minX - sp + (i + 0.7f * (Hash01(i, j, 1) - 0.5f)) * sp,
-                                            minZ - sp + (j + 0.7f * (Hash01(i, j, 2) - 0.5f)) * sp);
+                        var q = new Vector2(minX - sp + (i + 0.7f * (HashNoise01(i, j, 1) - 0.5f)) * sp,
+                                            minZ - sp + (j + 0.7f * (HashNoise01(i, j, 2) - 0.5f)) * sp);
                         bool clear = true;
                         foreach (var (p, r) in sites)
                             if ((q - p).sqrMagnitude < (r + clearance) * (r + clearance)) { clear = false; break; }
@@ -284,7 +284,7 @@ public partial class Plugin
                     if (!done.Add(sea)) continue;
                     exits++;
                     var sp = g.Verts[sea];
-                    if (density < 1f && Hash01(Mathf.RoundToInt(sp.x), Mathf.RoundToInt(sp.y), 7) >= density) continue;
+                    if (density < 1f && HashNoise01(Mathf.RoundToInt(sp.x), Mathf.RoundToInt(sp.y), 7) >= density) continue;
                     seeded++;
                     var pr = new CanalRouter.Params { InlandGoal = reach, MinProgress = Math.Min(80.0, 0.5 * reach) };
                     pr.ClearR0 = Math.Max(pr.ClearR0, atriumClearance);
@@ -327,13 +327,6 @@ public partial class Plugin
             var res = new List<Vector3>(smooth.Count);
             foreach (var v in smooth) res.Add(new Vector3((float)v.x, waterLevel, (float)v.z));
             return res;
-        }
-
-        private static float Hash01(int x, int z, int salt)
-        {
-            uint h = (uint)x * 73856093u ^ (uint)z * 19349663u ^ (uint)salt * 83492791u;
-            h ^= h >> 13; h *= 0x5bd1e995u; h ^= h >> 15;
-            return (h & 0xFFFFFF) / 16777216f;
         }
 
         private static List<CanalRouter.V> VList(List<Vector2> pts) => pts.Select(p => new CanalRouter.V(p.x, p.y)).ToList();
