@@ -327,6 +327,8 @@ namespace ProceduralTerrain
                     // neighbours already built. Neighbours sit exactly width voxels away, and a
                     // west neighbour's posX face seeds this zone's negX face.
                     EnsureFixpoint(ox, oz, width, leakNegX, leakPosX, leakNegZ, leakPosZ);
+                    // The neighbours' flood may have grown _cb.visitedBuf, which Flood marks.
+                    visited = _cb.visitedBuf;
                     Array.Clear(visited, 0, total);
                     queueTail = 0;
                     SeedSolidFloor(ref queueTail);

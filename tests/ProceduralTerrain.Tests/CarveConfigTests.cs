@@ -130,6 +130,27 @@ namespace ProceduralTerrain.Tests
             Assert.Equal(string.Join("|", Run(Regex.Replace(cfg, @"blendmode = sdf", "blendmode = 0"))), string.Join("|", sdf));
         }
 
+        [Fact]
+        public void TheFaceFixpointEmptiesNoZone()
+        {
+            // A tunnel mode makes zones leak at their faces; the neighbours' flood then grows the shared marks.
+            var h = new HostRun();
+            Directory.CreateDirectory(h.ConfigDir);
+            string cfg = "[Mode:formation]\ntype = isotropic_formation\nblend = min\n[Mode:tunnels]\ntype = isotropic_tunnel\n" +
+                "blend = max\namplitude = 0.6\ndepthlo = 4\ndepthhi = 30\n[Pipeline]\nmodes = formation, tunnels\n" +
+                "[Profile:Caves]\nmodes = formation, tunnels\nfloordepth = 40\n";
+            foreach (string b in new[] { "Meadows", "BlackForest", "Swamp", "Mountain", "Plains", "Mistlands", "AshLands", "DeepNorth", "Ocean", "None" })
+                cfg += $"[{b}]\nprofile = Caves\n";
+            File.WriteAllText(Path.Combine(h.ConfigDir, "biomes.cfg"), cfg);
+            string input = "";
+            for (int x = -80; x <= 80; x += 40)
+                for (int z = -80; z <= 80; z += 40) input += $"vx_column {x} {z}\n";
+            var cols = Columns(h.Run(input));
+            Assert.Equal(25, cols.Count);
+            Assert.All(cols, c => Assert.Contains("solid", c));
+            Assert.True(cols.Count(c => Regex.Matches(c, "solid").Count > 1) > 10, string.Join("\n", cols));
+        }
+
         private static string Cfg0()
         {
             using var r = new StreamReader(typeof(Plugin).Assembly.GetManifestResourceStream("ProceduralTerrain.biomes.cfg"));
