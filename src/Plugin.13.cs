@@ -342,7 +342,7 @@ public partial class Plugin : BaseUnityPlugin {
 					for (int i = 0; i < seeds.Count; i++) Dot(X(seeds[i].coast.x, ref ms), Z(seeds[i].coast.y, ref ms), 3.5f, routed[i] != null ? new Color(0f, 0.6f, 0f) : new Color(0.6f, 0.6f, 0.6f), ref ms);
 
 					var tex = new Texture2D(res, res, TextureFormat.RGBA32, false);
-					tex.SetPixels(ms.px); tex.Apply();
+					tex.SetPixels(NorthUp(ref ms)); tex.Apply();
 					string dir = Path.GetDirectoryName(ConfigPath);
 					File.WriteAllBytes(Path.Combine(dir, "pt_canalmap.png"), tex.EncodeToPNG());
 					UnityEngine.Object.Destroy(tex);
@@ -495,7 +495,7 @@ public partial class Plugin : BaseUnityPlugin {
 					}
 
 					var tex = new Texture2D(v.res, v.res, TextureFormat.RGBA32, false);
-					tex.SetPixels(v.px); tex.Apply();
+					tex.SetPixels(NorthUp(ref v)); tex.Apply();
 					string dir = Path.GetDirectoryName(ConfigPath);
 					File.WriteAllBytes(Path.Combine(dir, "pt_voronoi.png"), tex.EncodeToPNG());
 					UnityEngine.Object.Destroy(tex);
@@ -1039,7 +1039,7 @@ public partial class Plugin : BaseUnityPlugin {
 					if (Player.m_localPlayer != null) Dot(pp.x, pp.z, new Color(0.95f, 0.15f, 0.1f), ref m);
 
 					var tex = new Texture2D(m.res, m.res, TextureFormat.RGBA32, false);
-					tex.SetPixels(m.px); tex.Apply();
+					tex.SetPixels(NorthUp(ref m)); tex.Apply();
 					string path = Path.Combine(Path.GetDirectoryName(ConfigPath), "pt_bakemap.png");
 					File.WriteAllBytes(path, tex.EncodeToPNG());
 					string msg = $"[PT] bakemap: {bakedN}/{zones.Count} baked zones in window (centre {m.cx:F0},{m.cz:F0}, range {m.range:F0}m, zone {zone:F0}m) → {path}";

@@ -484,6 +484,15 @@ namespace ProceduralTerrain
             return Mathf.RoundToInt((m.cz + m.range - wz) / m.step);
         }
 
+        // The canvas keeps row 0 at the top (maximum z); a texture's row 0 is its bottom row.
+        private static Color[] NorthUp(ref MapSt m)
+        {
+            var rows = new Color[m.px.Length];
+            for (int r = 0; r < m.res; r++)
+                Array.Copy(m.px, r * m.res, rows, (m.res - 1 - r) * m.res, m.res);
+            return rows;
+        }
+
         private static void Dot(int x, int y, float rad, Color c, ref MapSt m)
         {
             int r = Mathf.CeilToInt(rad);

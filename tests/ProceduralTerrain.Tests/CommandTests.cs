@@ -1,5 +1,8 @@
+using System;
+using System.Buffers.Binary;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -16,6 +19,27 @@ namespace ProceduralTerrain.Tests
             Assert.True(b.Length > 100 && b[1] == 'P' && b[2] == 'N' && b[3] == 'G', path);
         }
 
+        // A map PNG's size and unfiltered RGBA rows, top row first, as the stand-in writes them.
+        private static (int res, byte[] rows) ReadPng(string path)
+        {
+            byte[] b = File.ReadAllBytes(path);
+            var idat = new MemoryStream();
+            for (int i = 8; i < b.Length; i += BinaryPrimitives.ReadInt32BigEndian(b.AsSpan(i)) + 12)
+                if (b[i + 4] == 'I' && b[i + 5] == 'D') idat.Write(b, i + 8, BinaryPrimitives.ReadInt32BigEndian(b.AsSpan(i)));
+            idat.Position = 0;
+            var raw = new MemoryStream();
+            new ZLibStream(idat, CompressionMode.Decompress).CopyTo(raw);
+            return (BinaryPrimitives.ReadInt32BigEndian(b.AsSpan(16)), raw.ToArray());
+        }
+
+        private static bool Rgb((int res, byte[] rows) p, int x, int row, Func<byte, byte, byte, bool> test)
+        {
+            int o = row * (p.res * 4 + 1) + 1 + x * 4;
+            return test(p.rows[o], p.rows[o + 1], p.rows[o + 2]);
+        }
+
+        private static bool LocationRed(byte r, byte g, byte b) => r > 200 && g < 60 && b < 60;
+
         private static double P(Group g) => double.Parse(g.Value, CultureInfo.InvariantCulture);
 
         private static string Last(string log, string pattern) => Regex.Match(log, pattern, RegexOptions.RightToLeft).Groups[1].Value;
@@ -24,7 +48,7 @@ namespace ProceduralTerrain.Tests
         public void MapCommandsWritePngsAndGotoAtriumMovesThePlayer()
         {
             var run = new HostRun();
-            string log = run.Run("pt_noisemap 50\npt_forestmap 200\npt_locmap 300\npt_canalmap 600\npt_voronoi 2000 400 50 1\n"
+            string log = run.Run("pt_noisemap 50\npt_forestmap 200\npt_locmap 1000\npt_canalmap 1000\npt_voronoi 2000 400 50 1\n"
                 + "pt_gradmap 1 32\npt_atriums 2000\npt_gotoatrium 1\npos\npt_bake 100\nwait 12\npt_bakemap\n");
             foreach (string f in new[] { "pt_noise_raw", "pt_noise_warped", "pt_grad", "pt_sdf_slice", "pt_forest_raw", "pt_forest_mask",
                          "pt_locmap", "pt_canalmap", "pt_voronoi", "pt_bakemap" })
@@ -32,6 +56,24 @@ namespace ProceduralTerrain.Tests
             foreach (string f in new[] { "gradmap_height", "gradmap_smooth", "gradmap_field" })
                 AssertPng(Path.Combine(run.GameDir, "BepInEx", f + ".png"));
             Assert.Contains("bakemap: 4/4 baked zones in window (centre 0,0,", log);
+            // North up: the northmost whole location core of pt_locmap (1000 m around the player) is where the
+            // canal and corridor maps, centred on the player too, draw a location.
+            var loc = ReadPng(Path.Combine(run.ConfigDir, "pt_locmap.png"));
+            int top = Enumerable.Range(40 * 512, 472 * 512).First(i => Rgb(loc, i % 512, i / 512, LocationRed));
+            var core = Enumerable.Range(0, 512 * 512).Where(i => Math.Abs(i / 512 - top / 512) < 30 && Math.Abs(i % 512 - top % 512) < 30
+                && Rgb(loc, i % 512, i / 512, LocationRed)).ToList();
+            double wx = (core.Average(i => i % 512) - 255.5) * 1000 / 256, wz = (255.5 - core.Average(i => i / 512)) * 1000 / 256;
+            Assert.True(wz > 100, $"{wx},{wz}");
+            foreach (var (map, range) in new[] { ("pt_canalmap", 1000.0), ("pt_voronoi", 2000.0) })
+            {
+                var png = ReadPng(Path.Combine(run.ConfigDir, map + ".png"));
+                double step = range * 2 / png.res;
+                Assert.True(Rgb(png, (int)Math.Round((wx + range) / step), (int)Math.Round((range - wz) / step), LocationRed), map);
+            }
+            // pt_bakemap fits its window's centre to the zones' origins, so the zones' squares lie north of it.
+            var bake = ReadPng(Path.Combine(run.ConfigDir, "pt_bakemap.png"));
+            var green = Enumerable.Range(0, bake.res * bake.res).Where(i => Rgb(bake, i % bake.res, i / bake.res, (r, g, b) => g > 200 && r < 100)).ToList();
+            Assert.True(green.Count > 0 && green.Min() / bake.res + green.Max() / bake.res < bake.res - 20, $"{green.Min() / bake.res}..{green.Max() / bake.res}");
             Assert.Matches(@"canalmap: \d+ sites, [1-9]\d* coast seeds, routed [1-9]", log);
             Assert.Matches(@"voronoi \(global graph\): \d+ locs \(spacing 400, ≥25m clearance\) → \d+ verts / \d+ edges \([1-9]\d* steiner-touching\), "
                 + @"\d+ junctions \(green\), [1-9]\d* network canals \(black\), [1-9]\d* atriums .*corridor MST [1-9]", log);
