@@ -424,7 +424,7 @@ namespace ProceduralTerrain
             }
 
             if (sender == 0L)
-                RPC_ListBakesResult(0L, resp);
+                RPC_ListBakesResult(0L, new ZPackage(resp.GetArray()));
             else
                 ZRoutedRpc.instance.InvokeRoutedRPC(sender, "PTListBakesResult", resp);
         }

@@ -1075,7 +1075,7 @@ public partial class Plugin : BaseUnityPlugin {
 					} else {
 						// On the host, or with no connection, the handler is called directly with
 						// sender id 0.
-						RPC_ClearBake(0L, pkg);
+						RPC_ClearBake(0L, new ZPackage(pkg.GetArray()));
 					}
 					return;
 				}

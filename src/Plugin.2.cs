@@ -402,6 +402,15 @@ namespace ProceduralTerrain
                 _bakeCrossings ? 6 : 5, index.Count, secs / 60L, secs % 60L, rate, radius, bakePath));
             BakeStats.Write(bakePath, seed, cfgHash, doneCount, carried.Count, bakeSw.Elapsed.TotalSeconds,
                 threads, _bakeCoarseXZ, _bakeCoarseY, radius, centerX, centerZ, _bakeCrossings, cancelled);
+            // A cancelled or aborted bake sent no last progress report: with the partial file in
+            // place, this one ends the bake for the clients as after a finished one.
+            if (doneCount < toCarve.Count)
+            {
+                var endPkg = new ZPackage();
+                endPkg.Write(doneCount);
+                endPkg.Write(doneCount);
+                ZRoutedRpc.instance?.InvokeRoutedRPC(0L, "PTBakeProgress", endPkg);
+            }
         }
 
         internal static void ResetWorldState()

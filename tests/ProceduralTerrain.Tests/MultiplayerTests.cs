@@ -112,23 +112,32 @@ namespace ProceduralTerrain.Tests
             c.Type("pt_bake 300");
             Assert.True(c.WaitFor("[HUD] ProceduralTerrain | Baking terrain…"), c.Output);
 
-            // pt_cancel stops a running bake; pt_download fetches the partial file.
+            // pt_cancel stops a running bake; its end closes the client's box, which then fetches the partial file.
             Assert.True(c.WaitFor("Bake streamed:", 60, c.Output.LastIndexOf("Baking terrain")), c.Output);
             int mark = s.Output.Length;
             c.Type("pt_bake 700");
             Assert.True(s.WaitFor(" zones — ", 60, mark), s.Output);
+            Assert.True(c.WaitFor("[HUD] ProceduralTerrain | Baking terrain…", 60, c.Output.LastIndexOf("> pt_bake 700")), c.Output);
+            mark = c.Output.Length;
             c.Type("pt_cancel");
             Assert.True(s.WaitFor("bake cancelled after"), s.Output);
-            mark = c.Output.Length;
-            c.Type("pt_download");
+            Assert.True(c.WaitFor("[HUD] (none)", 60, mark) && c.WaitFor("Sent PTBakeQuery to server (server bake complete", 60, mark), c.Output);
             Assert.True(c.WaitFor("bake download promoted", 60, mark), c.Output);
 
-            foreach (string cmd in new[] { "pt_listbakes server", "pt_clearbake server", "pt_listbakes server" })
+            // A bake of another world: the client's clear takes this world's file, "all" on the server's console the rest.
+            string name = Path.GetFileName(m.Groups[2].Value), other = "procedural_terrain_bake_00000000_00000000.bin";
+            File.Copy(Path.Combine(server.ConfigDir, name), Path.Combine(server.ConfigDir, other));
+            foreach (string cmd in new[] { "pt_listbakes server", "pt_clearbake server" })
                 c.Type(cmd);
+            Assert.True(c.WaitFor("Server: Deleted 1 server bake file(s)."), c.Output);
+            Assert.Matches($"Server: 2 bake file\\(s\\):\n(  \\S+ +\\(\\d+ MB\\)\n)*  {name} +\\(", c.Output);
+            mark = s.Output.Length;
+            foreach (string cmd in new[] { "pt_listbakes server", "pt_clearbake all server" })
+                s.Type(cmd);
+            Assert.True(s.WaitFor("Deleted 1 server bake file(s).", 60, mark), s.Output);
+            Assert.Contains($"Server: 1 bake file(s):\n  {other}  (0 MB)", s.Output.Substring(mark));
+            c.Type("pt_listbakes server");
             Assert.True(c.WaitFor("Server: No bake files found."), c.Output);
-            string log = c.Output;
-            Assert.Contains("Server: 1 bake file(s):\n  " + Path.GetFileName(m.Groups[2].Value), log);
-            Assert.Contains("Server: Deleted 1 server bake file(s).", log);
             Assert.Empty(Directory.GetFiles(server.ConfigDir, "*.bin"));
         }
 
