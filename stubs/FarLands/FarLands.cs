@@ -1,8 +1,10 @@
 // Stand-in for the optional FarLands mod (ru.ivest.farlands): its plug-in class and FarLandsLand, the
 // registry of height-delta contributors that other mods join by reflection (ApiVersion, Add, Remove).
-// The distant-land renderer itself is not stood in for; SampleDelta and RegionHash give what it would read.
+// The distant-land renderer itself is not stood in for; SampleDelta and RegionHash give what it would read,
+// and the console command fl_delta prints them.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using BepInEx;
 
 namespace FarLands
@@ -12,6 +14,11 @@ namespace FarLands
     {
         private void Awake()
         {
+            new Terminal.ConsoleCommand("fl_delta", "fl_delta x z — the summed height delta at (x, z) and the hash of the 64 m region around it",
+                args => args.Context.AddString(args.Length >= 3 && float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+                    && float.TryParse(args[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float z)
+                    ? $"fl_delta {x} {z}: delta={FarLandsLand.SampleDelta(x, z, 1f).ToString("F2", CultureInfo.InvariantCulture)} hash={FarLandsLand.RegionHash(x - 32f, z - 32f, x + 32f, z + 32f, 1f):X8}"
+                    : "usage: fl_delta x z"));
             Logger.LogInfo($"FarLands ready (land API v{FarLandsLand.ApiVersion}).");
         }
     }

@@ -108,15 +108,35 @@ namespace ProceduralTerrain.Tests
         {
             var run = WithClientCfg("[Bake]\nbakeformat = crossings\n");
             File.WriteAllText(Path.Combine(run.ConfigDir, "biomes.cfg"), Default("biomes.cfg").Replace("bakestep = 8", "bakestep = 1"));
-            using var h = run.Start("--debug");
+            using var h = run.Start("--debug --farlands");
             h.Type("pt_bake 100");
             Assert.True(h.WaitFor("bake stats →"), h.Output);
             int mark = h.Output.Length;
             h.Type("pt_bakereload");
             Assert.True(h.WaitFor("Hot-reload: re-skinned zone -32,-32.", 60, mark), h.Output);
+            // FarLands reads the baked surface less the game's height (pt_linedump's surfH - vanillaH from the
+            // player at the origin looking north), 0 outside the bake, and a hash that follows biomes.cfg.
+            foreach (string line in new[] { "pt_linedump 20 10", "fl_delta 0 10", "fl_delta 0 20", "fl_delta 400 400" })
+                h.Type(line);
+            Assert.True(h.WaitFor("fl_delta 400 400: delta=0.00 hash=", 60, mark), h.Output);
+            string cfg = Path.Combine(run.ConfigDir, "biomes.cfg");
+            File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("bakestep = 1", "bakestep = 2"));
+            Assert.True(h.WaitFor("Config reloaded", 60, h.Output.IndexOf("fl_delta 400 400:")), h.Output);
+            h.Type("fl_delta 400 400");
             string log = h.Stop().Substring(mark);
             Assert.Contains("Bake streamed: 4 zones (v6)", log);
             Assert.DoesNotContain("zone (-32,-32) biome=", log);
+            var rows = File.ReadAllLines(Path.Combine(run.ConfigDir, "pt_linedump.csv")).Skip(2)
+                .Select(l => l.Split(',').Select(v => double.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray()).ToList();
+            var deltas = Regex.Matches(log, @"fl_delta 0 (\d+): delta=(-?[\d.]+)").Select(m => double.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture)).ToList();
+            Assert.Equal(2, deltas.Count);
+            for (int i = 0; i < 2; i++)
+                Assert.Equal(rows[i][4] - rows[i][3], deltas[i], 2);
+            Assert.True(deltas[0] != 0 && deltas[0] != deltas[1], log);
+            var hashes = Regex.Matches(log, @"fl_delta \S+ \S+: delta=\S+ hash=(\w+)").Select(m => m.Groups[1].Value).ToList();
+            Assert.Equal(4, hashes.Count);
+            Assert.Single(hashes.Take(3).Distinct());
+            Assert.NotEqual(hashes[0], hashes[3]);
         }
 
         [Fact]
