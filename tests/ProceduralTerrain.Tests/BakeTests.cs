@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -127,8 +128,8 @@ namespace ProceduralTerrain.Tests
             Assert.Contains("Bake streamed: 4 zones (v6)", log);
             Assert.DoesNotContain("zone (-32,-32) biome=", log);
             var rows = File.ReadAllLines(Path.Combine(run.ConfigDir, "pt_linedump.csv")).Skip(2)
-                .Select(l => l.Split(',').Select(v => double.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray()).ToList();
-            var deltas = Regex.Matches(log, @"fl_delta 0 (\d+): delta=(-?[\d.]+)").Select(m => double.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture)).ToList();
+                .Select(l => l.Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray()).ToList();
+            var deltas = Regex.Matches(log, @"fl_delta 0 (\d+): delta=(-?[\d.]+)").Select(m => double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture)).ToList();
             Assert.Equal(2, deltas.Count);
             for (int i = 0; i < 2; i++)
                 Assert.Equal(rows[i][4] - rows[i][3], deltas[i], 2);

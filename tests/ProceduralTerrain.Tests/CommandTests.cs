@@ -24,8 +24,11 @@ namespace ProceduralTerrain.Tests
         {
             byte[] b = File.ReadAllBytes(path);
             var idat = new MemoryStream();
-            for (int i = 8; i < b.Length; i += BinaryPrimitives.ReadInt32BigEndian(b.AsSpan(i)) + 12)
-                if (b[i + 4] == 'I' && b[i + 5] == 'D') idat.Write(b, i + 8, BinaryPrimitives.ReadInt32BigEndian(b.AsSpan(i)));
+            for (int i = 8, n; i < b.Length; i += n + 12)
+            {
+                n = BinaryPrimitives.ReadInt32BigEndian(b.AsSpan(i));
+                if (b[i + 4] == 'I' && b[i + 5] == 'D') idat.Write(b, i + 8, n);
+            }
             idat.Position = 0;
             var raw = new MemoryStream();
             new ZLibStream(idat, CompressionMode.Decompress).CopyTo(raw);
