@@ -38,8 +38,8 @@ internal static class DebugViz
         if (pts == null || pts.Count < 2) return;
         // Copy the points so later changes by the caller cannot alter stored lines.
         var a = new Vector3[pts.Count]; for (int i = 0; i < pts.Count; i++) a[i] = pts[i];
-        // Lines are dropped silently when no current zone is set on this thread.
-        lock (_lk) { if (_cur is (int, int) k && _zones.TryGetValue(k, out var l)) l.Add(new Poly { pts = a, col = col, width = width }); }
+        // Lines are dropped silently when no current zone is set on this thread. Like AddToZone, this bumps the zone version.
+        lock (_lk) { if (_cur is (int, int) k && _zones.TryGetValue(k, out var l)) { l.Add(new Poly { pts = a, col = col, width = width }); _zoneVer[k] = (_zoneVer.TryGetValue(k, out int v) ? v : 0) + 1; } }
     }
     internal static void AddToZone(int ox, int oz, IReadOnlyList<Vector3> pts, Color col, float width)
     {

@@ -52,9 +52,11 @@ namespace ProceduralTerrain {
             var arr = new Vector3[pts.Count];
             for (int i = 0; i < pts.Count; i++) arr[i] = pts[i];
             lock (_lk) {
-                // Unlike AddToZone, this does not bump the zone version.
-                if (_cur is (int, int) k && _zones.TryGetValue(k, out var list))
+                // Like AddToZone, this bumps the zone version.
+                if (_cur is (int, int) k && _zones.TryGetValue(k, out var list)) {
                     list.Add(new Poly { pts = arr, col = col, width = width });
+                    _zoneVer[k] = (_zoneVer.TryGetValue(k, out int v) ? v : 0) + 1;
+                }
             }
         }
 
