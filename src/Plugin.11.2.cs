@@ -389,6 +389,11 @@ namespace ProceduralTerrain
 
         internal static void RPC_ReceiveCfgSync(long sender, ZPackage pkg)
         {
+            if (ZRoutedRpc.instance == null || sender != ZRoutedRpc.instance.GetServerPeerID())
+            {
+                Log.LogWarning(string.Format("[ProceduralTerrain] Cfg sync from non-server peer {0} ignored.", sender));
+                return;
+            }
             string text = pkg.ReadString();
             uint hash = pkg.ReadUInt();
             _serverCfgLines = text.Split('\n', StringSplitOptions.None);
