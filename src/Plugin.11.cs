@@ -199,6 +199,8 @@ namespace ProceduralTerrain
 
         internal static void RPC_ReceiveCfgSync(long sender, ZPackage pkg)
         {
+            if (ZRoutedRpc.instance == null || sender != ZRoutedRpc.instance.GetServerPeerID())
+            { Log.LogWarning($"[ProceduralTerrain] Cfg sync from non-server peer {sender} rejected."); return; }
             // Store the RAW server cfg + hash; clients hash the received raw text.
             string text = pkg.ReadString();
             uint hash = pkg.ReadUInt();

@@ -48,8 +48,11 @@ public class ZRoutedRpc
     /// <summary>Calls <paramref name="method"/> on the server.</summary>
     public void InvokeRoutedRPC(string method, params object[] args)
     {
-        InvokeRoutedRPC(ZNet.instance != null ? ZNet.instance.GetServerUID() : m_id, method, args);
+        InvokeRoutedRPC(GetServerPeerID(), method, args);
     }
+
+    /// <summary>The server's peer id (this peer's own id on the server).</summary>
+    public long GetServerPeerID() => ZNet.instance != null ? ZNet.instance.GetServerUID() : m_id;
 
     /// <summary>Calls <paramref name="method"/> on peer <paramref name="target"/> (Everybody = all, this one included). Any thread.</summary>
     public void InvokeRoutedRPC(long target, string method, params object[] args)
