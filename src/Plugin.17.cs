@@ -215,13 +215,20 @@ namespace ProceduralTerrain
             => i < _dynDefaults.Length ? _dynDefaults[i] : 0f;
 
         // Lua modes declare surface anchoring via SurfaceAnchoredFlag.
-        // SampleBaselineFull gives the native ground height.
+        // SampleBaselineFull gives the native ground height, or the cached
+        // composed baseline when chaining.
         public bool SurfaceAnchoredFlag;
         public override bool SurfaceAnchored => SurfaceAnchoredFlag;
 
         public override float SampleBaselineFull(
             ref CarveBuffers cb, in ColumnCtx col, WorldGenerator wg)
-            => Plugin.GroundHeight(col.worldX, col.worldZ, wg ?? WorldGenerator.instance);
+            => Plugin._composeIncoming && Plugin._composeInH != null &&
+               cb.bkModeBaseline != null && PipelineIndex < cb.bkModeBaseline.Length &&
+               cb.bkModeBaseline[PipelineIndex] != null
+                ? Plugin.BL(cb.bkModeBaseline[PipelineIndex],
+                            col.b200, col.b210, col.b201, col.b211,
+                            col.bfx, col.bfz)
+                : Plugin.GroundHeight(col.worldX, col.worldZ, wg ?? WorldGenerator.instance);
 
         // Lua modes do NOT use the shared Gradients layer.
         public override bool NeedsGradField => false;
