@@ -91,7 +91,7 @@ namespace ProceduralTerrain
                 _mdPeakX = 0f; _mdPeakZ = 0f;
                 for (int cx = 0; cx < cw4; cx++) for (int cy = 0; cy < cw4; cy++)
                 {
-                    float h = _cb.bk2dBlurH[cx * cw4 + cy];
+                    float h = _cb.bk2dBlurH[cx * (cw4 + 1) + cy];
                     // The strict > keeps the first cell on ties.
                     if (h > peak) { peak = h; _mdPeakX = (ox - overlap + cx * CellVox) * s; _mdPeakZ = (oz - overlap + cy * CellVox) * s; }
                 }
