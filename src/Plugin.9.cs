@@ -699,9 +699,10 @@ namespace ProceduralTerrain
                 float floorLevel = BL(_cb.bk2dFlLevel, i00, i10, i01, i11, fx, fz);
 
                 float groundH;
-                if (heightGrid != null)
+                int hgx = lx - overlap, hgz = lz - overlap, hgn = bw - 2 * overlap;
+                if (heightGrid != null && hgx >= 0 && hgx < hgn && hgz >= 0 && hgz < hgn)
                 {
-                    groundH = heightGrid[lx - overlap, lz - overlap] * s;
+                    groundH = heightGrid[hgx, hgz] * s;
                 }
                 else if (wg == null)
                 {
