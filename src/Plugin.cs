@@ -114,7 +114,7 @@ namespace ProceduralTerrain
                                 sbyte v;
                                 if (by < 0) v = -127;
                                 else if (by >= zone.bh) v = 127;
-                                else v = by < yLo ? below : by < yLo + yLen ? zone.samples[off + (by - yLo)] : above;
+                                else v = ToSDFByte((by < yLo ? below : by < yLo + yLen ? zone.samples[off + (by - yLo)] : above) * (32f * s / 127f), s);
                                 colV[y] = v;
                                 if (v < 0) top = (extLo + y) * s;
                             }
