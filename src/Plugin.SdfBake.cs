@@ -101,8 +101,8 @@ namespace ProceduralTerrain
             {
                 // The last sample is clamped onto the zone's final voxel. Example: CellVox 4, bw
                 // 64: cx4 16 gives 64, which is clamped to 63.
-                int gXl = Math.Min(cx4 * CellVox, (int)bw - 1);
-                int gZl = Math.Min(cz4 * CellVox, (int)bw - 1);
+                int gXl = Math.Min(cx4 * CellVox, bw - 1);
+                int gZl = Math.Min(cz4 * CellVox, bw - 1);
                 int gXg = ox - overlap + gXl, gZg = oz - overlap + gZl;
                 float worldX = gXg * s, worldZ = gZg * s;
                 int cellIdx = cx4 * cw4 + cz4;
@@ -159,8 +159,8 @@ namespace ProceduralTerrain
                 {
                     int c = cx4 * cw4 + cz4;
                     int off = c * ch;
-                    int gXl = Math.Min(cx4 * cvXZ, (int)bw - 1);
-                    int gZl = Math.Min(cz4 * cvXZ, (int)bw - 1);
+                    int gXl = Math.Min(cx4 * cvXZ, bw - 1);
+                    int gZl = Math.Min(cz4 * cvXZ, bw - 1);
                     float worldX = (ox - overlap + gXl) * s;
                     float worldZ = (oz - overlap + gZl) * s;
                     // Base ground: the supplied height grid when there is one, else the generator's ground height.
