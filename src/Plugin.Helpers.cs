@@ -439,7 +439,7 @@ namespace ProceduralTerrain
             return (long)(cx * ctx.width + cz) << 20 | (uint)cy;
         }
 
-        private static Placement Die(string name, string[] cands, float weight, float embed, bool floorOnly, float depthMin, float depthFull, float spacing, IEnumerable<Heightmap.Biome> biomes)
+        private static Placement MakeObjectPlacement(string name, string[] cands, float weight, float embed, bool floorOnly, float depthMin, float depthFull, float spacing, IEnumerable<Heightmap.Biome> biomes)
         {
             return new Placement
             {

@@ -26,27 +26,27 @@ namespace ProceduralTerrain
             // the others unchanged.
             HashSet<Heightmap.Biome> mtn = new HashSet<Heightmap.Biome> { Heightmap.Biome.Mountain };
             List<Placement> l = new List<Placement>();
-            l.Add(Die(
+            l.Add(MakeObjectPlacement(
                 name: "tin", cands: new[] { "MineRock_Tin" }, weight: 10f, 0f,
                 floorOnly: false,
                 depthMin: 0f, depthFull: 60f, spacing: 4f, biomes: mtn));
-            l.Add(Die(
+            l.Add(MakeObjectPlacement(
                 name: "flint", cands: new[] { "Pickable_Flint" }, weight: 7f, 0f,
                 floorOnly: false,
                 depthMin: 0f, depthFull: 60f, spacing: 4f, biomes: mtn));
-            l.Add(Die(
+            l.Add(MakeObjectPlacement(
                 name: "obsidian", cands: new[] { "MineRock_Obsidian" }, weight: 4f, 0f,
                 floorOnly: false,
                 depthMin: 0f, depthFull: 60f, spacing: 4f, biomes: mtn));
-            l.Add(Die(
+            l.Add(MakeObjectPlacement(
                 name: "copper", cands: new[] { "rock4_copper" }, weight: 10f, 1f,
                 floorOnly: true,
                 depthMin: 0f, depthFull: 60f, spacing: 6f, biomes: mtn));
-            l.Add(Die(
+            l.Add(MakeObjectPlacement(
                 name: "muddyscrap", cands: new[] { "mudpile2", "mudpile" }, weight: 10f, 4f,
                 floorOnly: true,
                 depthMin: 0f, depthFull: 60f, spacing: 4f, biomes: mtn));
-            l.Add(Die(
+            l.Add(MakeObjectPlacement(
                 name: "silver", cands: new[] { "silvervein" }, weight: 2f, 4f,
                 floorOnly: true,
                 depthMin: 0f, depthFull: 60f, spacing: 4f, biomes: mtn));
