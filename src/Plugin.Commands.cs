@@ -326,20 +326,20 @@ public partial class Plugin : BaseUnityPlugin {
 					float storedRange = range;
 					// The map step is range × 2 / res, e.g. 2000 / 640 = 3.125 m per pixel for the
 					// default 1000 m range.
-					var ms = new MapSt { res = res, cx = cx, cz = cz, range = storedRange, step = storedRange * 2f / res };
+					var ms = new MapCanvas { res = res, cx = cx, cz = cz, range = storedRange, step = storedRange * 2f / res };
 					ms.px = new Color[res * res];
 					for (int i = 0; i < ms.px.Length; i++) ms.px[i] = Color.white;
 					// The halo (r + 10 m, pale) is drawn first and the red core second, so the
 					// core paints over the halo's centre.
-					foreach (var s in sites) { Dot(X((float)s.x, ref ms), Z((float)s.z, ref ms), (float)(s.r + 10d) / ms.step, new Color(0.93f, 0.93f, 0.93f), ref ms);
-					  Dot(X((float)s.x, ref ms), Z((float)s.z, ref ms), (float)s.r / ms.step, new Color(0.82f, 0.2f, 0.2f), ref ms); }
+					foreach (var s in sites) { Dot(PixelX((float)s.x, ref ms), PixelY((float)s.z, ref ms), (float)(s.r + 10d) / ms.step, new Color(0.93f, 0.93f, 0.93f), ref ms);
+					  Dot(PixelX((float)s.x, ref ms), PixelY((float)s.z, ref ms), (float)s.r / ms.step, new Color(0.82f, 0.2f, 0.2f), ref ms); }
 					foreach (var path in routed) {
 						if (path == null) continue;
 						// A path with fewer than two points draws nothing.
-						for (int k = 0; k < path.Count - 1; k++) MapLine(X(path[k].x, ref ms), Z(path[k].y, ref ms), X(path[k + 1].x, ref ms), Z(path[k + 1].y, ref ms), 2.2f, new Color(0.0f, 0.35f, 0.8f), ref ms);
+						for (int k = 0; k < path.Count - 1; k++) MapLine(PixelX(path[k].x, ref ms), PixelY(path[k].y, ref ms), PixelX(path[k + 1].x, ref ms), PixelY(path[k + 1].y, ref ms), 2.2f, new Color(0.0f, 0.35f, 0.8f), ref ms);
 					}
 					// Seed markers: green = routed to inland, grey = dead-ended.
-					for (int i = 0; i < seeds.Count; i++) Dot(X(seeds[i].coast.x, ref ms), Z(seeds[i].coast.y, ref ms), 3.5f, routed[i] != null ? new Color(0f, 0.6f, 0f) : new Color(0.6f, 0.6f, 0.6f), ref ms);
+					for (int i = 0; i < seeds.Count; i++) Dot(PixelX(seeds[i].coast.x, ref ms), PixelY(seeds[i].coast.y, ref ms), 3.5f, routed[i] != null ? new Color(0f, 0.6f, 0f) : new Color(0.6f, 0.6f, 0.6f), ref ms);
 
 					var tex = new Texture2D(res, res, TextureFormat.RGBA32, false);
 					tex.SetPixels(NorthUp(ref ms)); tex.Apply();
@@ -353,7 +353,7 @@ public partial class Plugin : BaseUnityPlugin {
 
 		new Terminal.ConsoleCommand("pt_voronoi", "pt_voronoi [radius] [steinerSpacing] [clearance] — build the location Voronoi corridor graph for a window, render it with the COASTLINE overlaid. With steinerSpacing>0, overlay a jittered background lattice at that spacing and triangulate the union; edges that touch a Steiner point (the densified fill) draw in a DISTINCT color. clearance>0 prunes Steiner points within (loc.extR + clearance) of any location, guaranteeing ≥clearance/2 margin on orange edges. select=1 overlays the selected corridor network (length-weighted MST; only fully-at-sea edges excluded, so coastal exits are kept) in magenta. atriumMerge (arg6) clusters merge-junctions within that radius into cyan atrium sites (dome candidates); defaults to 0.6×steiner. -> BepInEx/config/ProceduralTerrain/pt_voronoi.png",
 			delegate(Terminal.ConsoleEventArgs args) {
-				MapSt v = default;
+				MapCanvas v = default;
 				try {
 					var p = Player.m_localPlayer; var wg = WorldGenerator.instance;
 					if (p == null || wg == null) { Log.LogWarning("[PT] voronoi: no player/worldgen."); return; }
@@ -409,7 +409,7 @@ public partial class Plugin : BaseUnityPlugin {
 					for (int ei = 0; ei < edges.Length; ei++) {
 						var e = edges[ei];
 						if (e.Steiner) steinerEdgeCount++;
-						Line(X(verts[e.A].x, ref v), Z(verts[e.A].y, ref v), X(verts[e.B].x, ref v), Z(verts[e.B].y, ref v), e.Steiner ? steinerEdgeCol : dualCol, ref v);
+						DrawLine(PixelX(verts[e.A].x, ref v), PixelY(verts[e.A].y, ref v), PixelX(verts[e.B].x, ref v), PixelY(verts[e.B].y, ref v), e.Steiner ? steinerEdgeCol : dualCol, ref v);
 					}
 					foreach (var (pos, locR) in _locationPositions) {
 						// Locations are filtered by a circle of radius range, not by the square
@@ -418,7 +418,7 @@ public partial class Plugin : BaseUnityPlugin {
 						// Dot size in pixels is the larger of the location's own radius and
 						// LocProtectR, divided by the map step. It is never smaller than 1.5 px,
 						// so tiny sites stay visible.
-						Dot(X(pos.x, ref v), Z(pos.y, ref v), Mathf.Max(1.5f, Mathf.Max(locR, LocProtectR) / v.step), new Color(0.82f, 0.2f, 0.2f), ref v);
+						Dot(PixelX(pos.x, ref v), PixelY(pos.y, ref v), Mathf.Max(1.5f, Mathf.Max(locR, LocProtectR) / v.step), new Color(0.82f, 0.2f, 0.2f), ref v);
 					}
 
 					// Junctions (deg>=3) — highlight in green
@@ -434,7 +434,7 @@ public partial class Plugin : BaseUnityPlugin {
 						float vx2 = verts[i].x, vz2 = verts[i].y;
 						if ((vx2 - v.cx) * (vx2 - v.cx) + (vz2 - v.cz) * (vz2 - v.cz) >= v.range * v.range) continue;
 						junctionCount++;
-						Dot(X(vx2, ref v), Z(vz2, ref v), 2.6f, junctionCol, ref v);
+						Dot(PixelX(vx2, ref v), PixelY(vz2, ref v), 2.6f, junctionCol, ref v);
 					}
 
 					// Corridor selection (length-weighted MST; only fully-at-sea segments excluded).
@@ -447,12 +447,12 @@ public partial class Plugin : BaseUnityPlugin {
 							var e = edges[ei];
 							corridorCount++;
 							corridorLength += e.Length;
-							float ax = X(verts[e.A].x, ref v), az = Z(verts[e.A].y, ref v);
-							float bx2 = X(verts[e.B].x, ref v), bz2 = Z(verts[e.B].y, ref v);
+							float ax = PixelX(verts[e.A].x, ref v), az = PixelY(verts[e.A].y, ref v);
+							float bx2 = PixelX(verts[e.B].x, ref v), bz2 = PixelY(verts[e.B].y, ref v);
 							// Drawn three times, offset by a pixel, so it reads as selected.
-							Line(ax, az, bx2, bz2, selCol, ref v);
-							Line(ax + 1f, az, bx2 + 1f, bz2, selCol, ref v);
-							Line(ax, az + 1f, bx2, bz2 + 1f, selCol, ref v);
+							DrawLine(ax, az, bx2, bz2, selCol, ref v);
+							DrawLine(ax + 1f, az, bx2 + 1f, bz2, selCol, ref v);
+							DrawLine(ax, az + 1f, bx2, bz2 + 1f, selCol, ref v);
 						}
 					}
 
@@ -479,7 +479,7 @@ public partial class Plugin : BaseUnityPlugin {
 								// outside is also skipped.
 								if ((ax - v.cx) * (ax - v.cx) + (az - v.cz) * (az - v.cz) >= v.range * v.range &&
 								    (bx2 - v.cx) * (bx2 - v.cx) + (bz2 - v.cz) * (bz2 - v.cz) >= v.range * v.range) continue;
-								Line(X(ax, ref v), Z(az, ref v), X(bx2, ref v), Z(bz2, ref v), netCol, ref v);
+								DrawLine(PixelX(ax, ref v), PixelY(az, ref v), PixelX(bx2, ref v), PixelY(bz2, ref v), netCol, ref v);
 								any = true;
 							}
 							if (any) netCount++;
@@ -490,7 +490,7 @@ public partial class Plugin : BaseUnityPlugin {
 							netAtriums++;
 							// Dot radius in pixels is 3 + Conv clamped to [4, 10]. Conv 0 draws 4
 							// px, and any Conv of 7 or more draws 10 px.
-							Dot(X(at.Pos.x, ref v), Z(at.Pos.y, ref v), Mathf.Clamp(3f + at.Conv, 4f, 10f), atriumCol, ref v);
+							Dot(PixelX(at.Pos.x, ref v), PixelY(at.Pos.y, ref v), Mathf.Clamp(3f + at.Conv, 4f, 10f), atriumCol, ref v);
 						}
 					}
 
@@ -967,7 +967,7 @@ public partial class Plugin : BaseUnityPlugin {
 		// outline. Auto-fits the baked extent; an optional radius centres the view on the player instead.
 		new Terminal.ConsoleCommand("pt_bakemap", "pt_bakemap [radius] — render a PNG of which zones ARE/AREN'T baked for the current world, over a coastline map. auto-fits to the baked extent; pass a radius (m, centred on you) to override. -> BepInEx/config/ProceduralTerrain/pt_bakemap.png",
 			delegate(Terminal.ConsoleEventArgs args) {
-				MapSt m = default;
+				MapCanvas m = default;
 				try {
 					var wg = WorldGenerator.instance;
 					if (wg == null) { Log.LogWarning("[PT] bakemap: no worldgen."); return; }
@@ -1027,7 +1027,7 @@ public partial class Plugin : BaseUnityPlugin {
 						// The top pixel row comes from az + zone because rows grow southward.
 						// Rectangles fully outside the view are culled, and partial ones are
 						// clipped to the image.
-						int x0 = X(ax, ref m), x1 = X(ax + zone, ref m), z1 = Z(az + zone, ref m), z2 = Z(az, ref m);
+						int x0 = PixelX(ax, ref m), x1 = PixelX(ax + zone, ref m), z1 = PixelY(az + zone, ref m), z2 = PixelY(az, ref m);
 						if (x1 < 0 || z2 < 0 || x0 >= m.res || z1 >= m.res) continue;     // outside the view
 						bakedN++;
 						for (int iz = Mathf.Max(0, z1); iz <= Mathf.Min(m.res - 1, z2); iz++)
@@ -1293,7 +1293,7 @@ public partial class Plugin : BaseUnityPlugin {
 		//   blurRadius = smoothing radius in world units (default 64)
 		new Terminal.ConsoleCommand("pt_gradmap", "pt_gradmap [zones] [blurRadius] — save height/smooth/gradient PNGs at terrain coarse resolution (4wu/px); zones=half-radius in zones (default 3), blurRadius in wu (default 64)",
 			delegate(Terminal.ConsoleEventArgs args) {
-				MapSt st = default;
+				MapCanvas st = default;
 				var wg = WorldGenerator.instance;
 				if (wg == null) { Console.instance?.Print("[PT] WorldGenerator not ready."); return; }
 				var player = Player.m_localPlayer;

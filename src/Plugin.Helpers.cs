@@ -44,7 +44,7 @@ namespace ProceduralTerrain
         }
 
         // Debug map pixel canvas centred on (cx, cz).
-        private struct MapSt
+        private struct MapCanvas
         {
             public float cx, cz, range, step;
             public int res;
@@ -472,12 +472,12 @@ namespace ProceduralTerrain
             };
         }
 
-        private static int X(float wx, ref MapSt m)
+        private static int PixelX(float wx, ref MapCanvas m)
         {
             return Mathf.RoundToInt((wx - (m.cx - m.range)) / m.step);
         }
 
-        private static int Z(float wz, ref MapSt m)
+        private static int PixelY(float wz, ref MapCanvas m)
         {
             // Rows grow southward, so higher z sits nearer the top. With range 100 and step 1, wz
             // = cz + 100 maps to row 0.
@@ -485,7 +485,7 @@ namespace ProceduralTerrain
         }
 
         // The canvas keeps row 0 at the top (maximum z); a texture's row 0 is its bottom row.
-        private static Color[] NorthUp(ref MapSt m)
+        private static Color[] NorthUp(ref MapCanvas m)
         {
             var rows = new Color[m.px.Length];
             for (int r = 0; r < m.res; r++)
@@ -493,7 +493,7 @@ namespace ProceduralTerrain
             return rows;
         }
 
-        private static void Dot(int x, int y, float rad, Color c, ref MapSt m)
+        private static void Dot(int x, int y, float rad, Color c, ref MapCanvas m)
         {
             int r = Mathf.CeilToInt(rad);
             for (int dy = -r; dy <= r; dy++)
@@ -508,7 +508,7 @@ namespace ProceduralTerrain
             }
         }
 
-        private static void MapLine(float x0, float y0, float x1, float y1, float th, Color c, ref MapSt m)
+        private static void MapLine(float x0, float y0, float x1, float y1, float th, Color c, ref MapCanvas m)
         {
             // Length plus one steps keeps samples at most one pixel apart, so the line has no
             // gaps.
@@ -520,7 +520,7 @@ namespace ProceduralTerrain
             }
         }
 
-        private static void Line(float x0, float y0, float x1, float y1, Color c, ref MapSt m)
+        private static void DrawLine(float x0, float y0, float x1, float y1, Color c, ref MapCanvas m)
         {
             int steps = (int)Mathf.Sqrt((x1 - x0) * (x1 - x0) + (y1 - y0) * (y1 - y0)) + 1;
             for (int k = 0; k <= steps; k++)
@@ -533,7 +533,7 @@ namespace ProceduralTerrain
             }
         }
 
-        private static void DrawRing(int x, int y, float rad, Color c, ref MapSt m)
+        private static void DrawRing(int x, int y, float rad, Color c, ref MapCanvas m)
         {
             int r = Mathf.CeilToInt(rad);
             // The ring is about 1.3 pixels thick.
@@ -552,12 +552,12 @@ namespace ProceduralTerrain
             }
         }
 
-        private static void Dot(float wx, float wz, Color c, ref MapSt m)
+        private static void Dot(float wx, float wz, Color c, ref MapCanvas m)
         {
-            Dot(X(wx, ref m), Z(wz, ref m), 4f, c, ref m);
+            Dot(PixelX(wx, ref m), PixelY(wz, ref m), 4f, c, ref m);
         }
 
-        private static void SaveGrayPng(float[] data, string name, ref MapSt st)
+        private static void SaveGrayPng(float[] data, string name, ref MapCanvas st)
         {
             int cw = st.cw;
             string dir = st.dir;
