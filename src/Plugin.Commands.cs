@@ -331,15 +331,15 @@ public partial class Plugin : BaseUnityPlugin {
 					for (int i = 0; i < ms.px.Length; i++) ms.px[i] = Color.white;
 					// The halo (r + 10 m, pale) is drawn first and the red core second, so the
 					// core paints over the halo's centre.
-					foreach (var s in sites) { Dot(PixelX((float)s.x, ref ms), PixelY((float)s.z, ref ms), (float)(s.r + 10d) / ms.step, new Color(0.93f, 0.93f, 0.93f), ref ms);
-					  Dot(PixelX((float)s.x, ref ms), PixelY((float)s.z, ref ms), (float)s.r / ms.step, new Color(0.82f, 0.2f, 0.2f), ref ms); }
+					foreach (var s in sites) { FillDisc(PixelX((float)s.x, ref ms), PixelY((float)s.z, ref ms), (float)(s.r + 10d) / ms.step, new Color(0.93f, 0.93f, 0.93f), ref ms);
+					  FillDisc(PixelX((float)s.x, ref ms), PixelY((float)s.z, ref ms), (float)s.r / ms.step, new Color(0.82f, 0.2f, 0.2f), ref ms); }
 					foreach (var path in routed) {
 						if (path == null) continue;
 						// A path with fewer than two points draws nothing.
-						for (int k = 0; k < path.Count - 1; k++) MapLine(PixelX(path[k].x, ref ms), PixelY(path[k].y, ref ms), PixelX(path[k + 1].x, ref ms), PixelY(path[k + 1].y, ref ms), 2.2f, new Color(0.0f, 0.35f, 0.8f), ref ms);
+						for (int k = 0; k < path.Count - 1; k++) DrawThickLine(PixelX(path[k].x, ref ms), PixelY(path[k].y, ref ms), PixelX(path[k + 1].x, ref ms), PixelY(path[k + 1].y, ref ms), 2.2f, new Color(0.0f, 0.35f, 0.8f), ref ms);
 					}
 					// Seed markers: green = routed to inland, grey = dead-ended.
-					for (int i = 0; i < seeds.Count; i++) Dot(PixelX(seeds[i].coast.x, ref ms), PixelY(seeds[i].coast.y, ref ms), 3.5f, routed[i] != null ? new Color(0f, 0.6f, 0f) : new Color(0.6f, 0.6f, 0.6f), ref ms);
+					for (int i = 0; i < seeds.Count; i++) FillDisc(PixelX(seeds[i].coast.x, ref ms), PixelY(seeds[i].coast.y, ref ms), 3.5f, routed[i] != null ? new Color(0f, 0.6f, 0f) : new Color(0.6f, 0.6f, 0.6f), ref ms);
 
 					var tex = new Texture2D(res, res, TextureFormat.RGBA32, false);
 					tex.SetPixels(NorthUp(ref ms)); tex.Apply();
@@ -418,7 +418,7 @@ public partial class Plugin : BaseUnityPlugin {
 						// Dot size in pixels is the larger of the location's own radius and
 						// LocProtectR, divided by the map step. It is never smaller than 1.5 px,
 						// so tiny sites stay visible.
-						Dot(PixelX(pos.x, ref v), PixelY(pos.y, ref v), Mathf.Max(1.5f, Mathf.Max(locR, LocProtectR) / v.step), new Color(0.82f, 0.2f, 0.2f), ref v);
+						FillDisc(PixelX(pos.x, ref v), PixelY(pos.y, ref v), Mathf.Max(1.5f, Mathf.Max(locR, LocProtectR) / v.step), new Color(0.82f, 0.2f, 0.2f), ref v);
 					}
 
 					// Junctions (deg>=3) — highlight in green
@@ -434,7 +434,7 @@ public partial class Plugin : BaseUnityPlugin {
 						float vx2 = verts[i].x, vz2 = verts[i].y;
 						if ((vx2 - v.cx) * (vx2 - v.cx) + (vz2 - v.cz) * (vz2 - v.cz) >= v.range * v.range) continue;
 						junctionCount++;
-						Dot(PixelX(vx2, ref v), PixelY(vz2, ref v), 2.6f, junctionCol, ref v);
+						FillDisc(PixelX(vx2, ref v), PixelY(vz2, ref v), 2.6f, junctionCol, ref v);
 					}
 
 					// Corridor selection (length-weighted MST; only fully-at-sea segments excluded).
@@ -490,7 +490,7 @@ public partial class Plugin : BaseUnityPlugin {
 							netAtriums++;
 							// Dot radius in pixels is 3 + Conv clamped to [4, 10]. Conv 0 draws 4
 							// px, and any Conv of 7 or more draws 10 px.
-							Dot(PixelX(at.Pos.x, ref v), PixelY(at.Pos.y, ref v), Mathf.Clamp(3f + at.Conv, 4f, 10f), atriumCol, ref v);
+							FillDisc(PixelX(at.Pos.x, ref v), PixelY(at.Pos.y, ref v), Mathf.Clamp(3f + at.Conv, 4f, 10f), atriumCol, ref v);
 						}
 					}
 
@@ -1035,8 +1035,8 @@ public partial class Plugin : BaseUnityPlugin {
 								m.px[iz * m.res + ix] = zc;
 					}
 					// player + origin markers
-					Dot(0f, 0f, new Color(0.1f, 0.3f, 0.95f), ref m);
-					if (Player.m_localPlayer != null) Dot(pp.x, pp.z, new Color(0.95f, 0.15f, 0.1f), ref m);
+					MarkPoint(0f, 0f, new Color(0.1f, 0.3f, 0.95f), ref m);
+					if (Player.m_localPlayer != null) MarkPoint(pp.x, pp.z, new Color(0.95f, 0.15f, 0.1f), ref m);
 
 					var tex = new Texture2D(m.res, m.res, TextureFormat.RGBA32, false);
 					tex.SetPixels(NorthUp(ref m)); tex.Apply();

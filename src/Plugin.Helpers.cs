@@ -493,7 +493,7 @@ namespace ProceduralTerrain
             return rows;
         }
 
-        private static void Dot(int x, int y, float rad, Color c, ref MapCanvas m)
+        private static void FillDisc(int x, int y, float rad, Color c, ref MapCanvas m)
         {
             int r = Mathf.CeilToInt(rad);
             for (int dy = -r; dy <= r; dy++)
@@ -508,7 +508,7 @@ namespace ProceduralTerrain
             }
         }
 
-        private static void MapLine(float x0, float y0, float x1, float y1, float th, Color c, ref MapCanvas m)
+        private static void DrawThickLine(float x0, float y0, float x1, float y1, float th, Color c, ref MapCanvas m)
         {
             // Length plus one steps keeps samples at most one pixel apart, so the line has no
             // gaps.
@@ -516,7 +516,7 @@ namespace ProceduralTerrain
             for (int k = 0; k <= steps; k++)
             {
                 float t = (float)k / (float)steps;
-                Dot((int)(x0 + (x1 - x0) * t), (int)(y0 + (y1 - y0) * t), th, c, ref m);
+                FillDisc((int)(x0 + (x1 - x0) * t), (int)(y0 + (y1 - y0) * t), th, c, ref m);
             }
         }
 
@@ -552,9 +552,9 @@ namespace ProceduralTerrain
             }
         }
 
-        private static void Dot(float wx, float wz, Color c, ref MapCanvas m)
+        private static void MarkPoint(float wx, float wz, Color c, ref MapCanvas m)
         {
-            Dot(PixelX(wx, ref m), PixelY(wz, ref m), 4f, c, ref m);
+            FillDisc(PixelX(wx, ref m), PixelY(wz, ref m), 4f, c, ref m);
         }
 
         private static void SaveGrayPng(float[] data, string name, ref MapCanvas st)
