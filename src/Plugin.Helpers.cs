@@ -456,7 +456,7 @@ namespace ProceduralTerrain
             };
         }
 
-        private static Placement Spawner(string name, string[] cands, string creature, float weight, int cap, IEnumerable<Heightmap.Biome> biomes = null)
+        private static Placement MakeSpawnerPlacement(string name, string[] cands, string creature, float weight, int cap, IEnumerable<Heightmap.Biome> biomes = null)
         {
             return new Placement
             {

@@ -66,9 +66,9 @@ namespace ProceduralTerrain
                 Weight = 1f, Prob = 0.02f, Cap = 1, Spacing = 40f, FloorOnly = true, Upright = true,
                 DepthMin = 40f, ZoneChance = 0.20f,
             });
-            l.Add(Spawner("wolf", new[] { "Spawner_Ulv" }, creature: "Wolf", weight: 8f, cap: 7));
-            l.Add(Spawner("fenring", new[] { "Spawner_Fenring" }, creature: null, weight: 1f, cap: 2));
-            l.Add(Spawner("golem", new[] { "Spawner_StoneGolem" }, creature: null, weight: 1f, cap: 1));
+            l.Add(MakeSpawnerPlacement("wolf", new[] { "Spawner_Ulv" }, creature: "Wolf", weight: 8f, cap: 7));
+            l.Add(MakeSpawnerPlacement("fenring", new[] { "Spawner_Fenring" }, creature: null, weight: 1f, cap: 2));
+            l.Add(MakeSpawnerPlacement("golem", new[] { "Spawner_StoneGolem" }, creature: null, weight: 1f, cap: 1));
             l.Add(new Placement
             {
                 Name = "bat", Kind = PlacementKind.Spawner,
