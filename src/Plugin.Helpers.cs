@@ -123,7 +123,7 @@ namespace ProceduralTerrain
             }
         }
 
-        private static void TryEnqueue(int idx, ref IslandScan scan)
+        private static void EnqueueOpenCell(int idx, ref IslandScan scan)
         {
             // Only non-negative cells are enqueued here, unlike seeding, which takes negative
             // ones.

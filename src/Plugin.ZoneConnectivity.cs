@@ -373,24 +373,24 @@ namespace ProceduralTerrain
                     zc.negZ[kf] = _cb.visitedBuf[bx * stXz + bz * bwZ + terNZZ];
                     zc.posZ[kf] = _cb.visitedBuf[bx * stXz + bz * bwZ + terPZZ];
                 }
-            // Second flood, over non-negative cells, with TryEnqueue handed every cell of the top
+            // Second flood, over non-negative cells, with EnqueueOpenCell handed every cell of the top
             // layer and of the four outer walls.
             Array.Clear(_cb.visitedBuf, 0, nTotZ);
             qHZ = 0; qTZ = 0; scan.qTail = 0;
             for (int ix = 0; ix < bwZ; ix++)
                 for (int iz2 = 0; iz2 < bwZ; iz2++)
-                    TryEnqueue(ix * stXz + (bhZ - 1) * bwZ + iz2, ref scan);
+                    EnqueueOpenCell(ix * stXz + (bhZ - 1) * bwZ + iz2, ref scan);
             for (int imin = 0; imin < bhZ; imin++)
                 for (int ix = 0; ix < bwZ; ix++)
                 {
-                    TryEnqueue(imin * bwZ + ix, ref scan);
-                    TryEnqueue((bwZ - 1) * stXz + imin * bwZ + ix, ref scan);
+                    EnqueueOpenCell(imin * bwZ + ix, ref scan);
+                    EnqueueOpenCell((bwZ - 1) * stXz + imin * bwZ + ix, ref scan);
                 }
             for (int ix = 0; ix < bwZ; ix++)
                 for (int iy = 0; iy < bhZ; iy++)
                 {
-                    TryEnqueue(ix * stXz + iy * bwZ, ref scan);
-                    TryEnqueue(ix * stXz + iy * bwZ + (bwZ - 1), ref scan);
+                    EnqueueOpenCell(ix * stXz + iy * bwZ, ref scan);
+                    EnqueueOpenCell(ix * stXz + iy * bwZ + (bwZ - 1), ref scan);
                 }
             qTZ = scan.qTail;
             while (qHZ < qTZ)
