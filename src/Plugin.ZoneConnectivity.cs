@@ -331,15 +331,15 @@ namespace ProceduralTerrain
             while (qHZ < qTZ)
             {
                 int cell = _cb.islandQueue[qHZ++];
-                // Cells are x * stXz + y * bwZ + z. Here rem is the x index and lx is the y index.
-                int rem = cell / stXz;
-                int ly = cell % stXz;
-                int lx = ly / bwZ;
-                int lz = ly % bwZ;
-                if (rem > 0) { int nb = cell - stXz; if (!_cb.visitedBuf[nb] && bufZ[nb] < 0f) { _cb.visitedBuf[nb] = true; _cb.islandQueue[qTZ++] = nb; } }
-                if (rem < bwZ - 1) { int nb = cell + stXz; if (!_cb.visitedBuf[nb] && bufZ[nb] < 0f) { _cb.visitedBuf[nb] = true; _cb.islandQueue[qTZ++] = nb; } }
-                if (lx > 0) { int nb = cell - bwZ; if (!_cb.visitedBuf[nb] && bufZ[nb] < 0f) { _cb.visitedBuf[nb] = true; _cb.islandQueue[qTZ++] = nb; } }
-                if (lx < bhZ - 1) { int nb = cell + bwZ; if (!_cb.visitedBuf[nb] && bufZ[nb] < 0f) { _cb.visitedBuf[nb] = true; _cb.islandQueue[qTZ++] = nb; } }
+                // Cells are x * stXz + y * bwZ + z.
+                int lx = cell / stXz;
+                int localC = cell % stXz;
+                int ly = localC / bwZ;
+                int lz = localC % bwZ;
+                if (lx > 0) { int nb = cell - stXz; if (!_cb.visitedBuf[nb] && bufZ[nb] < 0f) { _cb.visitedBuf[nb] = true; _cb.islandQueue[qTZ++] = nb; } }
+                if (lx < bwZ - 1) { int nb = cell + stXz; if (!_cb.visitedBuf[nb] && bufZ[nb] < 0f) { _cb.visitedBuf[nb] = true; _cb.islandQueue[qTZ++] = nb; } }
+                if (ly > 0) { int nb = cell - bwZ; if (!_cb.visitedBuf[nb] && bufZ[nb] < 0f) { _cb.visitedBuf[nb] = true; _cb.islandQueue[qTZ++] = nb; } }
+                if (ly < bhZ - 1) { int nb = cell + bwZ; if (!_cb.visitedBuf[nb] && bufZ[nb] < 0f) { _cb.visitedBuf[nb] = true; _cb.islandQueue[qTZ++] = nb; } }
                 if (lz > 0) { int nb = cell - 1; if (!_cb.visitedBuf[nb] && bufZ[nb] < 0f) { _cb.visitedBuf[nb] = true; _cb.islandQueue[qTZ++] = nb; } }
                 if (lz < bwZ - 1) { int nb = cell + 1; if (!_cb.visitedBuf[nb] && bufZ[nb] < 0f) { _cb.visitedBuf[nb] = true; _cb.islandQueue[qTZ++] = nb; } }
             }
@@ -396,15 +396,15 @@ namespace ProceduralTerrain
             while (qHZ < qTZ)
             {
                 int cell = _cb.islandQueue[qHZ++];
-                int rem = cell / stXz;
-                int ly = cell % stXz;
-                int lx = ly / bwZ;
-                int lz = ly % bwZ;
+                int lx = cell / stXz;
+                int localC = cell % stXz;
+                int ly = localC / bwZ;
+                int lz = localC % bwZ;
                 int nb;
-                if (rem > 0) { nb = cell - stXz; if (!_cb.visitedBuf[nb] && bufZ[nb] >= 0f) { _cb.visitedBuf[nb] = true; _cb.islandQueue[qTZ++] = nb; } }
-                if (rem < bwZ - 1) { nb = cell + stXz; if (!_cb.visitedBuf[nb] && bufZ[nb] >= 0f) { _cb.visitedBuf[nb] = true; _cb.islandQueue[qTZ++] = nb; } }
-                if (lx > 0) { nb = cell - bwZ; if (!_cb.visitedBuf[nb] && bufZ[nb] >= 0f) { _cb.visitedBuf[nb] = true; _cb.islandQueue[qTZ++] = nb; } }
-                if (lx < bhZ - 1) { nb = cell + bwZ; if (!_cb.visitedBuf[nb] && bufZ[nb] >= 0f) { _cb.visitedBuf[nb] = true; _cb.islandQueue[qTZ++] = nb; } }
+                if (lx > 0) { nb = cell - stXz; if (!_cb.visitedBuf[nb] && bufZ[nb] >= 0f) { _cb.visitedBuf[nb] = true; _cb.islandQueue[qTZ++] = nb; } }
+                if (lx < bwZ - 1) { nb = cell + stXz; if (!_cb.visitedBuf[nb] && bufZ[nb] >= 0f) { _cb.visitedBuf[nb] = true; _cb.islandQueue[qTZ++] = nb; } }
+                if (ly > 0) { nb = cell - bwZ; if (!_cb.visitedBuf[nb] && bufZ[nb] >= 0f) { _cb.visitedBuf[nb] = true; _cb.islandQueue[qTZ++] = nb; } }
+                if (ly < bhZ - 1) { nb = cell + bwZ; if (!_cb.visitedBuf[nb] && bufZ[nb] >= 0f) { _cb.visitedBuf[nb] = true; _cb.islandQueue[qTZ++] = nb; } }
                 if (lz > 0) { nb = cell - 1; if (!_cb.visitedBuf[nb] && bufZ[nb] >= 0f) { _cb.visitedBuf[nb] = true; _cb.islandQueue[qTZ++] = nb; } }
                 if (lz < bwZ - 1) { nb = cell + 1; if (!_cb.visitedBuf[nb] && bufZ[nb] >= 0f) { _cb.visitedBuf[nb] = true; _cb.islandQueue[qTZ++] = nb; } }
             }
