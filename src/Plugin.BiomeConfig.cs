@@ -196,7 +196,7 @@ public partial class Plugin : BaseUnityPlugin
                     if (k == "prefetch") ZonePrefetcher.Enabled = (v == "1" || v == "true");
                     // Integers parse with the current culture. Floats below use the invariant
                     // culture, so "0.5" parses in every locale.
-                    if (k == "prefetchradius" && int.TryParse(v, out int pr)) ZonePrefetcher.RadiusZones = Mathf.Clamp(pr, 1, MaxBiomeSlots);
+                    if (k == "prefetchradius" && int.TryParse(v, out int pr)) ZonePrefetcher.RadiusZones = Mathf.Clamp(pr, 1, 16);
                     if (k == "prefetchthreads" && int.TryParse(v, out int pt)) ZonePrefetcher.ThreadCount = Mathf.Clamp(pt, 0, 32);
                     if (k == "rollingbake") RollingBake.Enabled = (v == "1" || v == "true");
                     if (k == "rollinghud") RollingBake.ShowHud = (v == "1" || v == "true");
@@ -206,7 +206,7 @@ public partial class Plugin : BaseUnityPlugin
                     if (k == "rollingradius" && float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float rr)) { RollingBake.RadiusMeters = Mathf.Clamp(rr, 64f, 5000f); RollingBake.ForceRescan(); }
                     if (k == "rollingmovestep" && float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float rm)) RollingBake.MoveStep = Mathf.Clamp(rm, 8f, 1000f);
                     if (k == "rollingflushzones" && int.TryParse(v, out int rfz)) RollingBake.FlushZones = Mathf.Clamp(rfz, 1, 1000);
-                    if (k == "rollingflushseconds" && float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float rfs)) RollingBake.FlushSeconds = Mathf.Clamp(rfs, 1f, BakeSAT);
+                    if (k == "rollingflushseconds" && float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float rfs)) RollingBake.FlushSeconds = Mathf.Clamp(rfs, 1f, 120f);
                     if (k == "rollingfill") RollingBake.Fill = (v == "1" || v == "true");
                     if (k == "rollingfillradius" && float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float rfrr)) RollingBake.FillRadius = Mathf.Max(64f, rfrr);
                     if (k == "bakeautodownload") _bakeAutoDownload = (v == "1" || v == "true");
@@ -228,7 +228,7 @@ public partial class Plugin : BaseUnityPlugin
                     if (k == "vegvizradius" && float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float vr)) DebugViz.Radius = vr;
                     if (k == "debugvizocclude") DebugViz.Occlude = (v == "1" || v == "true");
                     // Overlap is never below 2.
-                    if (k == "overlap" && int.TryParse(v, out int ov)) _overlap = Mathf.Clamp(ov, 2, MaxBiomeSlots);
+                    if (k == "overlap" && int.TryParse(v, out int ov)) _overlap = Mathf.Clamp(ov, 2, 16);
                     if (k == "fielddepthlo" && float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float fdl)) _fieldDepthLo = Mathf.Max(0f, fdl);
                     if (k == "biomeblendradius" && float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float br)) _biomeBlendRadius = Mathf.Max(1f, br);
                     if (k == "biomeblendsmooth") _biomeBlendSmooth = !(v == "0" || v == "false");
@@ -265,10 +265,10 @@ public partial class Plugin : BaseUnityPlugin
                     if (k == "bakevanilla") _bakeVanilla = !(v == "0" || v == "false");
                     // On-disk bake format: 'grid' (default) or 'crossings' (run-list format).
                     if (k == "bakeformat") _bakeCrossings = v.Trim().Equals("crossings", StringComparison.OrdinalIgnoreCase);
-                    // Noise pool size: clamped to the bake cache cap; a change rebuilds the pool live.
+                    // Noise pool size: clamped to 10..256; a change rebuilds the pool live.
                     if (k == "noise_count" && int.TryParse(v, out int nc))
                     {
-                        nc = Mathf.Clamp(nc, 10, _bakeCacheCap);
+                        nc = Mathf.Clamp(nc, 10, 256);
                         // The pool is rebuilt only when the clamped count actually changes.
                         if (nc != _noiseCount) RebuildNoisePool(nc);
                     }
@@ -488,7 +488,7 @@ public partial class Plugin : BaseUnityPlugin
         // Domain-warp fields.
         _warpX = MakeNoise(2); _warpZ = MakeNoise(3);
         _warpX2 = MakeNoise(13); _warpZ2 = MakeNoise(14); _warpY = MakeNoise(15);
-        _warpY2 = MakeNoise(MaxBiomeSlots);
+        _warpY2 = MakeNoise(16);
         // heightmap-input field warp
         _hmWarpX = MakeNoise(4); _hmWarpZ = MakeNoise(5);
         RebuildNoisePool(_noiseCount);

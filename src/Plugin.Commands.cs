@@ -297,17 +297,17 @@ public partial class Plugin : BaseUnityPlugin {
 						sites.Add(new CanalRouter.Site(pos.x, pos.y, LocProtectRadius(pos, loc)));
 					}
 
-					// Seeds: non-cap cells with an ocean cell within coastDist.
+					// Seeds: land cells with an ocean cell within coastDist.
 					var seeds = new List<(Vector2 coast, Vector2 interior)>();
-					// One seed test per BakeSAT metres on each axis, over a (2 × range)² square,
+					// One seed test per 120 metres on each axis, over a (2 × range)² square,
 					// so a larger range grows the cost quadratically.
-					float scanStep = BakeSAT;                       // coarse grid; fine for a coast map
+					float scanStep = 120f;                       // coarse grid; fine for a coast map
 					float ocHalf = coast;                           // search radius for the nearest ocean
 					for (float x = cx - range; x <= cx + range; x += scanStep) {
 						for (float z = cz - range; z <= cz + range; z += scanStep) {
-							// Cells whose biome equals _bakeCacheCap are never seeds. Only the
-							// other cells are checked for nearby ocean.
-							if ((int)wg.GetBiome(x, z, 0.02f, false) == _bakeCacheCap) continue;   // skip cap-biome cells
+							// Ocean cells are never seeds. Only the other cells are checked for
+							// nearby ocean.
+							if (wg.GetBiome(x, z, 0.02f, false) == Heightmap.Biome.Ocean) continue;   // skip ocean cells
 							// A cell with no ocean within coastDist is not a seed.
 							if (!CanalNearestOcean(wg, x, z, ocHalf, out var ocCell)) continue;
 							seeds.Add((new Vector2(x, z), ocCell));
@@ -382,14 +382,14 @@ public partial class Plugin : BaseUnityPlugin {
 					v.px = new Color[res * res];
 					for (int i = 0; i < v.px.Length; i++) v.px[i] = Color.white;
 
-					// Coastline: cap-biome cells vs the rest, with a shore outline.
+					// Coastline: ocean cells vs the rest, with a shore outline.
 					var land = new bool[res * res];
 					for (int iz = 0; iz < res; iz++)
 						for (int ix = 0; ix < res; ix++) {
 							// Row iz = 0 is the maximum z (north up), so images read like a map.
 							// pt_noisemap and pt_forestmap instead put iz = 0 at the minimum z.
 							float gx = v.cx - v.range + ix * v.step, gz = v.cz + v.range - iz * v.step;
-							land[iz * res + ix] = (int)wg.GetBiome(gx, gz, 0.02f, false) != _bakeCacheCap;
+							land[iz * res + ix] = wg.GetBiome(gx, gz, 0.02f, false) != Heightmap.Biome.Ocean;
 						}
 					Color shore = new Color(0.1f, 0.5f, 0.55f);
 					for (int iz = 0; iz < res; iz++)
@@ -963,7 +963,7 @@ public partial class Plugin : BaseUnityPlugin {
 				args.Context?.AddString("[ProceduralTerrain] asked the server for its bake; downloading if available (watch the progress bar).");
 			});
 
-		// Render the bake coverage as a PNG: every baked zone in green over a cap-biome map with a teal
+		// Render the bake coverage as a PNG: every baked zone in green over an ocean map with a teal
 		// outline. Auto-fits the baked extent; an optional radius centres the view on the player instead.
 		new Terminal.ConsoleCommand("pt_bakemap", "pt_bakemap [radius] — render a PNG of which zones ARE/AREN'T baked for the current world, over a coastline map. auto-fits to the baked extent; pass a radius (m, centred on you) to override. -> BepInEx/config/ProceduralTerrain/pt_bakemap.png",
 			delegate(Terminal.ConsoleEventArgs args) {
@@ -1001,22 +1001,22 @@ public partial class Plugin : BaseUnityPlugin {
 					m.res = res; m.step = m.range * 2f / res;
 					m.px = new Color[res * res];
 
-					// base: cap-biome cells pale, the rest dark
-					var capCell = new bool[res * res];
+					// base: ocean cells pale, the rest dark
+					var oceanCell = new bool[res * res];
 					for (int iz = 0; iz < res; iz++)
 						for (int ix = 0; ix < res; ix++) {
 							// As in pt_voronoi, the top row is the maximum z.
 							float gx = m.cx - m.range + ix * m.step, gz = m.cz + m.range - iz * m.step;
-							bool isCap = (int)wg.GetBiome(gx, gz, 0.02f, false) == _bakeCacheCap;
-							capCell[iz * res + ix] = isCap;
-							m.px[iz * res + ix] = isCap ? new Color(0.82f, 0.9f, 0.95f) : new Color(0.2f, 0.19f, 0.16f);
+							bool isOcean = wg.GetBiome(gx, gz, 0.02f, false) == Heightmap.Biome.Ocean;
+							oceanCell[iz * res + ix] = isOcean;
+							m.px[iz * res + ix] = isOcean ? new Color(0.82f, 0.9f, 0.95f) : new Color(0.2f, 0.19f, 0.16f);
 						}
 					// teal outline: cells whose right or lower neighbour differs
 					Color shore = new Color(0.1f, 0.5f, 0.55f);
 					for (int iz = 0; iz < res; iz++)
 						for (int ix = 0; ix < res; ix++) {
-							bool l = capCell[iz * res + ix];
-							bool edge = (ix + 1 < res && capCell[iz * res + ix + 1] != l) || (iz + 1 < res && capCell[(iz + 1) * res + ix] != l);
+							bool l = oceanCell[iz * res + ix];
+							bool edge = (ix + 1 < res && oceanCell[iz * res + ix + 1] != l) || (iz + 1 < res && oceanCell[(iz + 1) * res + ix] != l);
 							if (edge) m.px[iz * res + ix] = shore;
 						}
 					// green: baked zones
@@ -1304,7 +1304,7 @@ public partial class Plugin : BaseUnityPlugin {
 				float blurRadius = 64f;
 				if (args.Length >= 3 && float.TryParse(args[2], out float blArg)) blurRadius = blArg;
 
-				st.cw = (2 * zones + 1) * MaxBiomeSlots + 1;
+				st.cw = (2 * zones + 1) * 16 + 1;
 				float ox = player.transform.position.x;
 				float oz = player.transform.position.z;
 				// The grid is centred on the player: cw / 2 uses integer division, so an odd cw

@@ -369,11 +369,11 @@ namespace ProceduralTerrain
                         int gz0 = Mathf.FloorToInt(fieldMinZ / spacing) - pad, gz1 = Mathf.FloorToInt(fieldMaxZ / spacing) + pad;
                         int gy0 = Mathf.FloorToInt(fieldMinY / spacing) - pad, gy1 = Mathf.FloorToInt(fieldMaxY / spacing) + pad;
 
-                        var centers = new List<Vector3>(_bakeCacheCap);
-                        var radii = new List<float>(_bakeCacheCap);
-                        var axisN = new List<Vector3>(_bakeCacheCap);
-                        var axisU = new List<Vector3>(_bakeCacheCap);
-                        var axisV = new List<Vector3>(_bakeCacheCap);
+                        var centers = new List<Vector3>(256);
+                        var radii = new List<float>(256);
+                        var axisN = new List<Vector3>(256);
+                        var axisU = new List<Vector3>(256);
+                        var axisV = new List<Vector3>(256);
                         var shafts = new List<(Vector3 c, float r)>();
                         var bridges = new List<(Vector3 c, float r)>();
                         var atriums = new List<(Vector3 c, float r, float sy, float sx, float sz, float cos, float sin, float exp)>();
