@@ -142,7 +142,7 @@ namespace ProceduralTerrain
 
                 var sb = new StringBuilder(64 * 1024);
                 sb.Append("{\n");
-                Kv(sb, "ptVersion", "0.0.3", 2);
+                Kv(sb, "ptVersion", Plugin.Version, 2);
                 // Every field but the last in an object is followed by Comma; the last one is
                 // closed by the literal "\n  }" instead.
                 Comma(sb);

@@ -11,7 +11,7 @@ namespace ProceduralTerrain
     {
         internal const string Name = "PT_DustMotes";
 
-        internal static readonly int Hash = "PT_DustMotes".GetStableHashCode();
+        internal static readonly int Hash = Name.GetStableHashCode();
 
         private static GameObject _prefab;
         private static Texture2D _dot;

@@ -537,7 +537,7 @@ namespace ProceduralTerrain
             // The queue can hold duplicates when a key is re-stored. The key just written is never
             // evicted, so the fresh entry survives an older copy of itself in the queue. The loop
             // also stops when the queue is empty.
-            while (_sdfCache.Count > 1024 && _sdfOrder.TryDequeue(out string old))
+            while (_sdfCache.Count > SdfCacheCap && _sdfOrder.TryDequeue(out string old))
             {
                 if (!old.Equals(key)) _sdfCache.TryRemove(old, out _);
             }
@@ -559,7 +559,7 @@ namespace ProceduralTerrain
             {
                 _surfHCache[key] = v;
                 _surfHOrder.Enqueue(key);
-                while (_surfHCache.Count > 1024 && _surfHOrder.Count > 0)
+                while (_surfHCache.Count > SurfHCacheCap && _surfHOrder.Count > 0)
                 {
                     (int, int) old = _surfHOrder.Dequeue();
                     if (!old.Equals(key)) _surfHCache.Remove(old);
@@ -577,7 +577,7 @@ namespace ProceduralTerrain
             _zoneFaceCache[key] = c;
             _zoneFaceOrder.Enqueue(key);
             // Same eviction rule as PutSdf: the key just stored is never removed.
-            while (_zoneFaceCache.Count > 1024 && _zoneFaceOrder.TryDequeue(out (int, int) old))
+            while (_zoneFaceCache.Count > ZoneFaceCap && _zoneFaceOrder.TryDequeue(out (int, int) old))
             {
                 if (!old.Equals(key)) _zoneFaceCache.TryRemove(old, out _);
             }

@@ -549,7 +549,7 @@ namespace ProceduralTerrain
                 return;
 
             byte[] data = File.ReadAllBytes(bakePathRb);
-            int total = (int)Math.Ceiling(data.Length / (double)(256 * 1024));
+            int total = (int)Math.Ceiling(data.Length / (double)BakeChunkSize);
             Log.LogInfo($"[ProceduralTerrain] Streaming bake to {sender}: {data.Length} bytes in {total} chunks.");
             ZNetScene.instance.StartCoroutine(StreamBakeCoroutine(sender, data, total));
         }
@@ -563,8 +563,8 @@ namespace ProceduralTerrain
                     yield return null; // pace below ~2 MB queued
                 if (peer == null || !peer.m_socket.IsConnected())
                     { yield break; } // receiver gone mid-stream
-                int off = i * (256 * 1024);
-                int len = Math.Min(256 * 1024, data.Length - off);
+                int off = i * BakeChunkSize;
+                int len = Math.Min(BakeChunkSize, data.Length - off);
                 var chunk = new byte[len];
                 Array.Copy(data, off, chunk, 0, len);
                 var cp = new ZPackage();
@@ -599,7 +599,7 @@ namespace ProceduralTerrain
 
             Log.LogInfo($"[ProceduralTerrain] Server bake available ({size / 1024 / 1024} MB) — requesting download.");
             _bakeDownloadBuffer = new MemoryStream();
-            _bakeChunksExpected = (int)Math.Ceiling(size / (double)(256 * 1024));
+            _bakeChunksExpected = (int)Math.Ceiling(size / (double)BakeChunkSize);
             _bakeChunksReceived = 0;
             _bakeDownloadActive = true;
             RollingBake.Stop();

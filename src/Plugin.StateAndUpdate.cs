@@ -121,7 +121,7 @@ namespace ProceduralTerrain
                     var pos = player.transform.position;
                     // Positive when the carved surface lies above the player. Exactly 4m below the
                     // surface does not count as underground.
-                    _playerUnderground = FindCarvedSurfaceY(pos.x, pos.y, pos.z) - pos.y > 4f;
+                    _playerUnderground = FindCarvedSurfaceY(pos.x, pos.y, pos.z) - pos.y > LOD_UndergroundMargin;
                 }
                 else _playerUnderground = false;
             }

@@ -304,17 +304,17 @@ namespace ProceduralTerrain
         {
             var key = (gx, gz);
             if (_composedSurfCache.TryGetValue(key, out float v)) return v;
-            v = ComposedSurfaceHeight(gx * 8f, gz * 8f, wg);
+            v = ComposedSurfaceHeight(gx * SurfGridStep, gz * SurfGridStep, wg);
             // Only the thread that inserts the node queues it; past the cap the
             // oldest nodes are evicted.
             if (_composedSurfCache.TryAdd(key, v))
             {
                 _composedSurfOrder.Enqueue(key);
-                // Eviction starts once the cache holds more than 262144 nodes. Two threads can
+                // Eviction starts once the cache holds more than SurfCacheCap nodes. Two threads can
                 // compute the same node, but only the one whose TryAdd succeeds queues it, so a
                 // key is queued once per insertion. The node just added is never removed by its
                 // own insertion.
-                while (_composedSurfCache.Count > 262144 && _composedSurfOrder.TryDequeue(out var old))
+                while (_composedSurfCache.Count > SurfCacheCap && _composedSurfOrder.TryDequeue(out var old))
                     if (!old.Equals(key)) _composedSurfCache.TryRemove(old, out _);
             }
             return v;
@@ -324,8 +324,7 @@ namespace ProceduralTerrain
         internal static float ComposedSurfaceSample(float wx, float wz, WorldGenerator wg)
         {
             if (wg == null) return 0f;
-            const float g = 8f;
-            float fx = wx / g, fz = wz / g;
+            float fx = wx / SurfGridStep, fz = wz / SurfGridStep;
             // FloorToInt keeps negative coordinates in the right cell. For wx = -3: fx = -0.375,
             // gx = -1, tx = 0.625.
             int gx = Mathf.FloorToInt(fx), gz = Mathf.FloorToInt(fz);
