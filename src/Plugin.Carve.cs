@@ -225,7 +225,7 @@ namespace ProceduralTerrain
             bool shaped = !vanillaOnly && _pipeline.Length != 0 && _cb.bkModeParams != null
                 && _pipeline.Any(m => _cb.bkModeParams[m.PipelineIndex][0].Any(v => v > 0f));
             if (shaped)
-                FillPhase1(buf, bw, bh, extLo, scale, ox, oz, overlap, wg, cw4Early, nearbyLocs, heightGrid);
+                FillTile(buf, bw, bh, extLo, scale, ox, oz, overlap, wg, cw4Early, nearbyLocs, heightGrid);
             else
                 VanillaFill(buf, bw, bh, extLo, scale, ox, oz, overlap, wg, heightGrid);
             long tFill = Stopwatch.GetTimestamp();

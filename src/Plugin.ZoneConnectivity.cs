@@ -297,7 +297,7 @@ namespace ProceduralTerrain
                     locsZ.Add((vzPos, LocProtectRadius(vzPos, vzR)));
             }
             BakeSdfSetup(ox, oz, ov, s, exLo, bhZ, bwZ, cw4Z, wg, locsZ, null);
-            FillPhase1(bufZ, bwZ, bhZ, exLo, s, ox, oz, ov, wg, cw4Z, locsZ, null);
+            FillTile(bufZ, bwZ, bhZ, exLo, s, ox, oz, ov, wg, cw4Z, locsZ, null);
 
             int stXz = bhZ * bwZ;
             int nTotZ = bwZ * bhZ * bwZ;

@@ -661,7 +661,7 @@ namespace ProceduralTerrain
         /// GroundHeight), Location flattening and domes, river domes, the
         /// formation pipeline (or the composed run SDF in compose mode) and the
         /// floor fade, blended into buf at [(lx*bh + ly)*bw + lz].</summary>
-        private static void FillPhase1(float[] buf, int bw, int bh, int extLo, float s,
+        private static void FillTile(float[] buf, int bw, int bh, int extLo, float s,
             int ox, int oz, int overlap, WorldGenerator wg, int cw4,
             List<(Vector2 xz, float flat)> nearbyLocs, Voxheim.Core.HeightGrid heightGrid = null)
         {
