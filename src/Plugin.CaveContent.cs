@@ -144,7 +144,7 @@ namespace ProceduralTerrain
                     if (adx * adx + adz * adz <= reach2) nearAtriums.Add(a);
                 }
             }
-            // Light field: air-only BFS from each column's deepest crossing,
+            // Light field: air-only BFS from each column's top crossing,
             // computed once per zone when any placement has a LightRange.
             float maxLightRange = 0f;
             foreach (Placement p in headP) if (p.LightRange > maxLightRange) maxLightRange = p.LightRange;
@@ -163,7 +163,7 @@ namespace ProceduralTerrain
                     int start = f.colStart[idx];
                     if (start < 0) continue;                 // all-air XZ column
                     int len = f.colLen[idx], off = f.colOff[idx];
-                    // Deepest sign change in the column; columns without one are skipped.
+                    // Top sign change in the column; columns without one are skipped.
                     int sweepCyAbs = -1;
                     // Keeps the sign change with the largest index, which has the highest y
                     // because y = (extLo + cyAbs) * S.
@@ -175,8 +175,8 @@ namespace ProceduralTerrain
                     int crossN = 0;
                     for (int iy = 1; iy < len; iy++)
                     {
-                        bool belowAir = f.band[off + iy - 1] < 0, belowRock = f.band[off + iy] < 0;
-                        if (belowAir == belowRock) continue; // need a sign change
+                        bool lowerSolid = f.band[off + iy - 1] < 0, upperSolid = f.band[off + iy] < 0;
+                        if (lowerSolid == upperSolid) continue; // need a sign change
                         int cyAbs = start + iy;
                         crossN++;
                         float zy = (f.extLo + cyAbs) * S;
@@ -186,24 +186,24 @@ namespace ProceduralTerrain
                         float conf = cyY - zy;
                         bool flat = conf <= 1f;
                         if (flat) conf = 0f;
-                        bool ceiling = belowAir && !belowRock;
+                        bool isFloor = lowerSolid && !upperSolid;
                         // Stable per-(zone,column,crossing) angle — same every regen.
                         float angle = CCRand(ox + cx, oz + cz, crossN, 7) * 360f;
                         {
                             // Object group: at most one object per crossing roll.
                             if (objSpawned < _ccObjectCap && headP.Count > 0 && CCRand(ox + cx, oz + cz, crossN, 1) < _ccObjectProb)
                             {
-                                Placement ho = PickPlacement(headP, ceiling, conf, cx, cz, crossN, 3, ox, oz);
+                                Placement ho = PickPlacement(headP, isFloor, conf, cx, cz, crossN, 3, ox, oz);
                                 // Only a successful placement counts toward _ccObjectCap. The cap
                                 // spans the whole zone, and columns are swept by increasing cx,
                                 // then cz, so once it is reached the later columns get none.
-                                if (ho != null) { if (TryPlace(ref ctx, ho, cx, cz, crossN, ceiling, flat, zy, p0X, p0Z, angle, null)) objSpawned++; }
+                                if (ho != null) { if (TryPlace(ref ctx, ho, cx, cz, crossN, isFloor, flat, zy, p0X, p0Z, angle, null)) objSpawned++; }
                             }
                             // Spawner group, capped by _ccSpawnerCap.
                             if (spawnerSpawned < _ccSpawnerCap && spawnerP.Count > 0 && CCRand(ox + cx, oz + cz, crossN, 2) < _ccSpawnerProb)
                             {
-                                Placement hs = PickPlacement(spawnerP, ceiling, conf, cx, cz, crossN, 10, ox, oz);
-                                if (hs != null) { if (TryPlace(ref ctx, hs, cx, cz, crossN, ceiling, flat, zy, p0X, p0Z, angle, null)) spawnerSpawned++; }
+                                Placement hs = PickPlacement(spawnerP, isFloor, conf, cx, cz, crossN, 10, ox, oz);
+                                if (hs != null) { if (TryPlace(ref ctx, hs, cx, cz, crossN, isFloor, flat, zy, p0X, p0Z, angle, null)) spawnerSpawned++; }
                             }
                             // Field group: each active placement rolls its own
                             // probability, scaled by its ramp; wall-only ones are
@@ -221,7 +221,7 @@ namespace ProceduralTerrain
                                 if (CCRand(ox + cx, oz + cz, crossN, 20 + fi) >= p.Prob * ramp) continue;
                                 // The result is ignored because field placements have no zone-wide
                                 // cap.
-                                TryPlace(ref ctx, p, cx, cz, crossN, ceiling, flat, zy, p0X, p0Z, angle, null);
+                                TryPlace(ref ctx, p, cx, cz, crossN, isFloor, flat, zy, p0X, p0Z, angle, null);
                             }
                         }
                     }
@@ -515,7 +515,7 @@ namespace ProceduralTerrain
         }
 
         // Light-reach BFS over air, 6-neighbour, step = S, seeded at every
-        // column's deepest crossing. Cells at or beyond maxRange are not
+        // column's top crossing. Cells at or beyond maxRange are not
         // expanded; unreached cells keep float.MaxValue. Result is a
         // column-padded flat [width*width*H] array.
         private static LitField ComputeLitField(ZoneField e, int width, float S, float maxRange)
@@ -566,7 +566,7 @@ namespace ProceduralTerrain
                 if (cy >= colStart + len) return true;
                 return e.band[e.colOff[ci] + (cy - colStart)] >= 0;
             }
-            // Seed: the deepest crossing of every column.
+            // Seed: the top crossing of every column.
             for (int ix = 0; ix < width; ix++)
                 for (int iz = 0; iz < width; iz++)
                 {
@@ -574,12 +574,12 @@ namespace ProceduralTerrain
                     int colStart = e.colStart[ci];
                     if (colStart < 0) continue;
                     int len = e.colLen[ci], off = e.colOff[ci];
-                    int deepest = -1;
+                    int topCrossing = -1;
                     for (int iy = 1; iy < len; iy++)
                         if ((e.band[off + iy - 1] < 0) != (e.band[off + iy] < 0))
-                            deepest = colStart + iy;
-                    if (deepest < 0) continue;
-                    int v = deepest - yLo;
+                            topCrossing = colStart + iy;
+                    if (topCrossing < 0) continue;
+                    int v = topCrossing - yLo;
                     if (v < 0 || v >= H) continue;
                     int idx = (ix * width + iz) * H + v;
                     if (dist[idx] == float.MaxValue)
@@ -657,16 +657,16 @@ namespace ProceduralTerrain
                         int colStart = f.colStart[ci];
                         if (colStart < 0) continue;
                         int len = f.colLen[ci], off = f.colOff[ci];
-                        int deepest = -1;
+                        int topCrossing = -1;
                         for (int iy = 1; iy < len; iy++)
                             if ((f.band[off + iy - 1] < 0) != (f.band[off + iy] < 0))
-                                deepest = colStart + iy;
-                        if (deepest < 0) continue;
+                                topCrossing = colStart + iy;
+                        if (topCrossing < 0) continue;
                         float wx = (zx + ix) * S, wz = (zz + iz) * S;
                         if ((wx - center.x) * (wx - center.x) + (wz - center.z) * (wz - center.z) > r2) continue;
                         // Samples every second cell from the band start to just below the top
                         // crossing, which halves the marker count.
-                        for (int cy = colStart; cy < deepest - 1; cy += 2)
+                        for (int cy = colStart; cy < topCrossing - 1; cy += 2)
                         {
                             float d = lit.DistAt(ix, iz, cy);
                             // Skips seeds (distance 0), unreached cells (float.MaxValue) and cells
