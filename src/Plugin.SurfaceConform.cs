@@ -15,7 +15,7 @@ namespace ProceduralTerrain {
       var (zox, zoz) = ZoneOriginFromWorld(worldX, worldZ, scale);
 
       // Cache lookup
-      (int nx, int nz, float cell, float[] corners) hit;
+      (int bw, int extLo, float s, float[] surfH) hit;
       lock (_surfHCache) {
         if (!_surfHCache.TryGetValue((zox, zoz), out hit)) { return false; }
       }
@@ -25,18 +25,18 @@ namespace ProceduralTerrain {
       float localZ = worldZ / scale - (zoz - ov);
 
       // Points outside the grid clamp to the edge cell.
-      int ix0 = Mathf.Clamp(Mathf.FloorToInt(localX), 0, hit.nx - 1);
-      int ix1 = Mathf.Clamp(ix0 + 1, 0, hit.nx - 1);
-      int iz0 = Mathf.Clamp(Mathf.FloorToInt(localZ), 0, hit.nx - 1);
-      int iz1 = Mathf.Clamp(iz0 + 1, 0, hit.nx - 1);
+      int ix0 = Mathf.Clamp(Mathf.FloorToInt(localX), 0, hit.bw - 1);
+      int ix1 = Mathf.Clamp(ix0 + 1, 0, hit.bw - 1);
+      int iz0 = Mathf.Clamp(Mathf.FloorToInt(localZ), 0, hit.bw - 1);
+      int iz1 = Mathf.Clamp(iz0 + 1, 0, hit.bw - 1);
       float fx = Mathf.Clamp01(localX - ix0);
       float fz = Mathf.Clamp01(localZ - iz0);
 
       // Bilinear sample from 4 cached corner heights
-      float h00 = hit.corners[ix0 * hit.nx + iz0];
-      float h10 = hit.corners[ix1 * hit.nx + iz0];
-      float h01 = hit.corners[ix0 * hit.nx + iz1];
-      float h11 = hit.corners[ix1 * hit.nx + iz1];
+      float h00 = hit.surfH[ix0 * hit.bw + iz0];
+      float h10 = hit.surfH[ix1 * hit.bw + iz0];
+      float h01 = hit.surfH[ix0 * hit.bw + iz1];
+      float h11 = hit.surfH[ix1 * hit.bw + iz1];
 
       // Any NaN corner skips interpolation and returns the first valid corner as a flat height;
       // false only when all four are NaN.
