@@ -354,7 +354,7 @@ namespace ProceduralTerrain
             }
         }
 
-        internal static void RPC_ClearBake(long sender, ZPackage _pkg)
+        internal static void RPC_ClearBake(long sender, ZPackage pkg)
         {
             bool admin = sender == 0L; // DS console
             if (!admin)
@@ -367,7 +367,7 @@ namespace ProceduralTerrain
             { Log.LogWarning($"[ProceduralTerrain] ClearBake from non-admin peer {sender} rejected."); return; }
 
             // Optional any-world flag: wipe EVERY bake file (any seed / cfg hash).
-            bool anyWorld = _pkg != null && _pkg.GetPos() < _pkg.Size() && _pkg.ReadBool();
+            bool anyWorld = pkg != null && pkg.GetPos() < pkg.Size() && pkg.ReadBool();
             int seed = WorldSeed();
             string pattern = anyWorld ? "procedural_terrain_bake_*.bin"
                                       : $"procedural_terrain_bake_{seed:X8}_*.bin";
@@ -392,8 +392,8 @@ namespace ProceduralTerrain
 
             if (sender != 0L)
             {
-                var pkg = new ZPackage(); pkg.Write(msg);
-                ZRoutedRpc.instance.InvokeRoutedRPC(sender, "PTClearBakeResult", pkg);
+                var result = new ZPackage(); result.Write(msg);
+                ZRoutedRpc.instance.InvokeRoutedRPC(sender, "PTClearBakeResult", result);
             }
         }
 
