@@ -59,7 +59,7 @@ namespace ProceduralTerrain
                 // The delegate types must match the parameters of Add exactly, or Invoke throws
                 // and the registration is logged as failed.
                 Func<float, float, float, float> dFunc = Delta;
-                Func<float, float, float, float, float, uint> hashFunc = Print;
+                Func<float, float, float, float, float, uint> hashFunc = Fingerprint;
                 // The returned handle is what Remove takes to drop this contributor.
                 _handle = addMethod.Invoke(null, new object[] { "ProceduralTerrain", dFunc, null, hashFunc, null });
                 _registered = true;
@@ -100,7 +100,7 @@ namespace ProceduralTerrain
             catch { return 0f; }
         }
 
-        private static uint Print(float minX, float minZ, float maxX, float maxZ, float spacing)
+        private static uint Fingerprint(float minX, float minZ, float maxX, float maxZ, float spacing)
         {
             try
             {
