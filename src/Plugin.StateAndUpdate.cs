@@ -307,19 +307,19 @@ namespace ProceduralTerrain
         internal static GroundworkOverlay BuildGroundworkOverlay(
             HeightGrid gw, HeightGrid van, int width, float scale, int extLo, int bh)
         {
-            // Both grids are read as [lz, lx] and flattened row-major with lz as the row. Example:
-            // width 64, lz 2, lx 5 → index 133.
+            // Both grids are read as [lx, lz] and flattened row-major with lx as the row. Example:
+            // width 64, lx 2, lz 5 → index 133.
             var did = new bool[width * width];
             var tgt = new float[width * width];
-            for (int lz = 0; lz < width; lz++)
-                for (int lx = 0; lx < width; lx++)
+            for (int lx = 0; lx < width; lx++)
+                for (int lz = 0; lz < width; lz++)
                 {
-                    int i = lz * width + lx;
+                    int i = lx * width + lz;
                     // The target height is stored for every cell, including unflagged ones.
-                    tgt[i] = gw[lz, lx];
+                    tgt[i] = gw[lx, lz];
                     // Differences of 0.05 or less are treated as unmodified, to absorb float noise
                     // between the two grids.
-                    did[i] = Math.Abs(gw[lz, lx] - van[lz, lx]) > 0.05f;
+                    did[i] = Math.Abs(gw[lx, lz] - van[lx, lz]) > 0.05f;
                 }
             return new GroundworkOverlay(width, scale, did, tgt);
         }
