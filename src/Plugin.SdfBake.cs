@@ -107,7 +107,7 @@ namespace ProceduralTerrain
                 float worldX = gXg * s, worldZ = gZg * s;
                 int cellIdx = cx4 * cw4 + cz4;
 
-                var cb = new BakeCellArgs
+                var args = new BakeCellArgs
                 {
                     worldX = worldX, worldZ = worldZ, cx4 = cx4, cz4 = cz4, cellIdx = cellIdx,
                     cw4 = cw4, bh = bh, s = s, extLoS = extLo * s, wg = wg
@@ -120,11 +120,11 @@ namespace ProceduralTerrain
                     {
                         // Blend mode 1 routes each mode's column through BakeColumnSdfBlend
                         // instead of the mode's own BakeColumn.
-                        foreach (var mode in pipe) BakeColumnSdfBlend(mode, ref _cb, cb, cw4);
+                        foreach (var mode in pipe) BakeColumnSdfBlend(mode, ref _cb, args, cw4);
                     }
                     else
                     {
-                        foreach (var mode in pipe) mode.BakeColumn(ref _cb, cb);
+                        foreach (var mode in pipe) mode.BakeColumn(ref _cb, args);
                     }
                 }
             }
