@@ -33,7 +33,7 @@ internal static class SpawnRejectProbe
         string reason = "other";
         // Altitude here is ground Y minus 30, and the spawn's min/max altitude are compared
         // against that value.
-        float distToGround = spawnPoint.y - 30f;
+        float altitude = spawnPoint.y - 30f;
         float normalY = 1f;
         Heightmap.Biome actualBiome = Heightmap.Biome.None;
         try
@@ -44,14 +44,14 @@ internal static class SpawnRejectProbe
             Vector3 center = spawnPoint;
             zs.GetGroundData(ref center, out Vector3 normal, out actualBiome, out Heightmap.BiomeArea biomeArea, out Heightmap _);
             normalY = normal.y;
-            distToGround = center.y - 30f;
+            altitude = center.y - 30f;
             // Gates are tested in a fixed order and only the first failure is recorded, so later
             // gates are undercounted.
             if ((spawn.m_biome & actualBiome) == 0) reason = "biome";
             else if ((spawn.m_biomeArea & biomeArea) == 0) reason = "biomeArea";
             else if (zs.IsBlocked(center)) reason = "blocked";
-            else if (distToGround < spawn.m_minAltitude) reason = "altLow";
-            else if (distToGround > spawn.m_maxAltitude) reason = "altHigh";
+            else if (altitude < spawn.m_minAltitude) reason = "altLow";
+            else if (altitude > spawn.m_maxAltitude) reason = "altHigh";
             else
             {
                 float cosMax = Mathf.Cos(Mathf.Deg2Rad * spawn.m_maxTilt);
@@ -72,7 +72,7 @@ internal static class SpawnRejectProbe
             parts.Sort();
             Plugin.Log.LogInfo($"[PT-spawnprobe] passed={_passed} rejected={_rejected} | {string.Join(" ", parts)} " +
                 $"| last: {(spawn.m_prefab != null ? spawn.m_prefab.name : "?")} reason={reason} " +
-                $"alt={distToGround:F0} band=[{spawn.m_minAltitude:F0},{spawn.m_maxAltitude:F0}] normal.y={normalY:F2} maxTilt={spawn.m_maxTilt:F0} biome={actualBiome}");
+                $"alt={altitude:F0} band=[{spawn.m_minAltitude:F0},{spawn.m_maxAltitude:F0}] normal.y={normalY:F2} maxTilt={spawn.m_maxTilt:F0} biome={actualBiome}");
         }
     }
 
