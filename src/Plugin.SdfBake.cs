@@ -12,7 +12,7 @@ namespace ProceduralTerrain
         // Per-zone SDF bake: sizes the per-mode scratch, runs every mode's BakeBegin and per-column bake, and in
         // compose mode builds `_runSDF` from the ground surface and then folds each active mode into it.
         private static void BakeSdfSetup(int ox, int oz, int overlap, float s, int extLo,
-            int bh, int bw, int cw4, WorldGenerator wg, List<(Vector2 p, float rem)> nearbyLocs,
+            int bh, int bw, int cw4, WorldGenerator wg, List<(Vector2 p, float radius)> nearbyLocs,
             HeightGrid heightGrid = null)
         {
             var pipe = _pipeline;
@@ -89,11 +89,11 @@ namespace ProceduralTerrain
                 // The peak position is reset only when the gradient is computed. Otherwise the
                 // previous zone's peak stays.
                 _mdPeakX = 0f; _mdPeakZ = 0f;
-                for (int cx = 0; cx < cw4; cx++) for (int cy = 0; cy < cw4; cy++)
+                for (int cx = 0; cx < cw4; cx++) for (int cz = 0; cz < cw4; cz++)
                 {
-                    float h = _cb.bk2dBlurH[cx * (cw4 + 1) + cy];
+                    float h = _cb.bk2dBlurH[cx * (cw4 + 1) + cz];
                     // The strict > keeps the first cell on ties.
-                    if (h > peak) { peak = h; _mdPeakX = (ox - overlap + cx * CellVox) * s; _mdPeakZ = (oz - overlap + cy * CellVox) * s; }
+                    if (h > peak) { peak = h; _mdPeakX = (ox - overlap + cx * CellVox) * s; _mdPeakZ = (oz - overlap + cz * CellVox) * s; }
                 }
             }
 
@@ -134,10 +134,10 @@ namespace ProceduralTerrain
             if (_composeMode == 1)
             {
                 int cvXZ = CellVox;                      // XZ grid spacing
-                int cw   = CellVoxY;                     // Y cell spacing
-                // Number of Y samples: ceil(bh / cw) + 1, so the top sample reaches the top of the
-                // column. Example: bh 128 and cw 4 give 33, bh 130 gives 34.
-                int ch   = (bh + cw - 1) / cw + 1;       // Y resolution, cells
+                int cvY  = CellVoxY;                     // Y cell spacing
+                // Number of Y samples: ceil(bh / cvY) + 1, so the top sample reaches the top of the
+                // column. Example: bh 128 and cvY 4 give 33, bh 130 gives 34.
+                int ch   = (bh + cvY - 1) / cvY + 1;     // Y resolution, cells
                 int cellCount4 = cw4 * cw4;
                 // _runSDF is stored per cell, with ch samples up each column: index cell * ch + y.
                 if (_runSDF == null || _runSDF.Length < cellCount4 * ch) _runSDF = new float[cellCount4 * ch];
@@ -154,7 +154,7 @@ namespace ProceduralTerrain
                 float scale = _scale ?? 1f;
                 float extLoS = extLo * s;
                 float cellXZ = cvXZ * s;
-                float yStep  = cw   * s;
+                float yStep  = cvY  * s;
                 for (int cx4 = 0; cx4 < cw4; cx4++) for (int cz4 = 0; cz4 < cw4; cz4++)
                 {
                     int c = cx4 * cw4 + cz4;
@@ -1444,10 +1444,10 @@ namespace ProceduralTerrain
                             float groundY = _composeHCell[c];
                             for (int cy = 0; cy < ch; cy++)
                             {
-                                // Compose samples are cw voxels apart. The last one is clamped to
-                                // the top voxel. Example: cw 4, bh 128, ch 33: cy 32 maps to 128,
+                                // Compose samples are cvY voxels apart. The last one is clamped to
+                                // the top voxel. Example: cvY 4, bh 128, ch 33: cy 32 maps to 128,
                                 // which is clamped to 127.
-                                int vy = Math.Min(cy * cw, bh - 1);
+                                int vy = Math.Min(cy * cvY, bh - 1);
                                 float cellY = extLoS + cy * yStep;
                                 float val = modeField[fieldOff + vy] * scale;
                                 if (smoothY > 0)
