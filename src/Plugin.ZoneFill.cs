@@ -358,41 +358,41 @@ namespace ProceduralTerrain
                 var tbl = modeTable[idx];
                 // Index 15 is read, so a row needs at least 16 entries.
                 if (tbl == null || tbl.Length < 16) continue;
-                float sLamp = tbl[0];
-                if (sLamp <= 0f) continue;
+                float amplitude = tbl[0];
+                if (amplitude <= 0f) continue;
                 float freq = tbl[1], warpAmp = tbl[2], warpFreq = tbl[3];
                 float vscale = tbl[4], threshold = tbl[5], twist = tbl[6];
-                float twistVar = tbl[7], twistFreq = tbl[8], lampVar = tbl[9];
-                float lampVarFreq = tbl[10], flare = tbl[11];
-                float heightOffset = tbl[12], topFreq = tbl[13], topAmp = tbl[15];
+                float twistVar = tbl[7], twistFreq = tbl[8], ampVary = tbl[9];
+                float ampFreq = tbl[10], flare = tbl[11];
+                float heightOffset = tbl[12], smoothRadius = tbl[13], yAnchor = tbl[15];
                 // Pattern warp (2D).
                 float wx2 = pool[3].GetNoise(wx * warpFreq, wz * warpFreq, 0f) * warpAmp;
                 float wz2 = pool[4].GetNoise(wx * warpFreq, wz * warpFreq, 0f) * warpAmp;
                 // Base height: fixed value, 3x3 ground average, or warped ground sample.
-                float addh;
-                if (topAmp != 0f)
+                float baseline;
+                if (yAnchor != 0f)
                 {
-                    addh = topAmp - heightOffset;
+                    baseline = yAnchor - heightOffset;
                 }
-                else if (topFreq > 0f)
+                else if (smoothRadius > 0f)
                 {
                     float sum = 0f;
                     for (int lx = -1; lx <= 1; lx++)
                     for (int lz = -1; lz <= 1; lz++)
-                        sum += GroundHeight(wx + lx * topFreq + wx2, wz + lz * topFreq + wz2, wg);
-                    addh = sum / 9f - heightOffset;
+                        sum += GroundHeight(wx + lx * smoothRadius + wx2, wz + lz * smoothRadius + wz2, wg);
+                    baseline = sum / 9f - heightOffset;
                 }
                 else
                 {
-                    addh = GroundHeight(wx + wx2, wz + wz2, wg) - heightOffset;
+                    baseline = GroundHeight(wx + wx2, wz + wz2, wg) - heightOffset;
                 }
-                // Floored at 0.001 because localS divides cannonDist in the kernel.
-                float localS = Mathf.Max(sLamp * (1f + lampVar * pool[5].GetNoise(wx * lampVarFreq, wz * lampVarFreq, 0f)), 0.001f);
+                // Floored at 0.001 because localAmp divides dy in the kernel.
+                float localAmp = Mathf.Max(amplitude * (1f + ampVary * pool[5].GetNoise(wx * ampFreq, wz * ampFreq, 0f)), 0.001f);
                 float localTwist = 1f + twistVar * pool[6].GetNoise(wx * twistFreq, wz * twistFreq, 0f);
-                float kernel(float cannonDist)
+                float kernel(float dy)
                 {
-                    float sampleHeight = addh + cannonDist;
-                    float zs = cannonDist * vscale;
+                    float sampleHeight = baseline + dy;
+                    float zs = dy * vscale;
                     float twA = sampleHeight * twist * localTwist;
                     float co = Mathf.Cos(twA), si = Mathf.Sin(twA);
                     float torsionedSDF = pool[7].GetNoise(
@@ -401,13 +401,13 @@ namespace ProceduralTerrain
                         (wx * si + wz * co) * freq);
                     // u is clamped, so offsets at or below the base get no flare. The flare term
                     // 4u(1-u) is 1 at u = 0.5 and 0 at u = 0 and u = 1.
-                    float u = Mathf.Clamp01(cannonDist / localS);
+                    float u = Mathf.Clamp01(dy / localAmp);
                     float thresh = threshold - flare * (4f * u * (1f - u));
-                    return cannonDist - (torsionedSDF - thresh) * localS;
+                    return dy - (torsionedSDF - thresh) * localAmp;
                 }
-                // Twelve steps of 0.25 * localS scan ±1.5 * localS around the base height for the
+                // Twelve steps of 0.25 * localAmp scan ±1.5 * localAmp around the base height for the
                 // first sign change.
-                float tlo = -1.5f * localS, thi = 1.5f * localS;
+                float tlo = -1.5f * localAmp, thi = 1.5f * localAmp;
                 float flo = kernel(tlo), prevT = tlo, prevF = flo;
                 bool have = false;
                 float res = 0f;
@@ -418,7 +418,7 @@ namespace ProceduralTerrain
                     if ((prevF <= 0f) != (cf <= 0f))
                     {
                         float a = prevT, b = ct;
-                        // Fourteen halvings shrink the bracket by 2^14, to 0.25 * localS / 16384.
+                        // Fourteen halvings shrink the bracket by 2^14, to 0.25 * localAmp / 16384.
                         for (int it = 0; it < 14; it++)
                         {
                             float m = (a + b) * 0.5f;
@@ -431,9 +431,9 @@ namespace ProceduralTerrain
                     prevF = cf;
                     prevT = ct;
                 }
-                // Without a crossing the surface is the base height addh, not the ground. A later
+                // Without a crossing the surface is the base height baseline, not the ground. A later
                 // isotropic formation replaces the h set by an earlier one.
-                h = addh + (have ? res : 0f);
+                h = baseline + (have ? res : 0f);
             }
             return h;
         }
