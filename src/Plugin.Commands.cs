@@ -119,8 +119,8 @@ public partial class Plugin : BaseUnityPlugin {
 					const int res = 512;
 					// With the default radius of 200, step = 400 / 512 ≈ 0.78 m per pixel.
 					float step = radius * 2f / res;
-					float afx = 0.02f, hScale = 26f, tAmp = 0.01f, oct = 0.4f;
-					float waterY = 7f;
+					float smallFreq = 0.02f, warpStrength = 26f, warpFreq = 0.01f, ellipseY = 0.4f;
+					float threshold = 7f;
 					var tRaw  = new Texture2D(res, res, TextureFormat.RGBA32, false);
 					var tWarp = new Texture2D(res, res, TextureFormat.RGBA32, false);
 					var tGrad = new Texture2D(res, res, TextureFormat.RGBA32, false);
@@ -131,18 +131,18 @@ public partial class Plugin : BaseUnityPlugin {
 							// spans [-radius, radius) around them.
 							float gx = cx + (ix - res / 2) * step;
 							float gz = cz + (iz - res / 2) * step;
-							// The y coordinate is fixed at waterY × oct × afx = 7 × 0.4 × 0.02 =
+							// The y coordinate is fixed at threshold × ellipseY × smallFreq = 7 × 0.4 × 0.02 =
 							// 0.056, so every pixel samples the same horizontal slice of the 3D
 							// noise. × 0.5 + 0.5 remaps a [-1, 1] noise value to [0, 1] for the
 							// grey level.
-							float nRaw = _noisePool[7].GetNoise(gx * afx, waterY * oct * afx, gz * afx) * 0.5f + 0.5f;
+							float nRaw = _noisePool[7].GetNoise(gx * smallFreq, threshold * ellipseY * smallFreq, gz * smallFreq) * 0.5f + 0.5f;
 							tRaw.SetPixel(ix, iz, new Color(nRaw, nRaw, nRaw));
 							// Domain warp: two independent noises shift the sample point by up to
-							// hScale (26) times their output on each axis before the warped
+							// warpStrength (26) times their output on each axis before the warped
 							// lookup.
-							float wx = _noisePool[3].GetNoise(gx * tAmp, gz * tAmp) * hScale;
-							float wz = _noisePool[4].GetNoise(gx * tAmp, gz * tAmp) * hScale;
-							float nWarp = _noisePool[7].GetNoise((gx + wx) * afx, waterY * oct * afx, (gz + wz) * afx);
+							float wx = _noisePool[3].GetNoise(gx * warpFreq, gz * warpFreq) * warpStrength;
+							float wz = _noisePool[4].GetNoise(gx * warpFreq, gz * warpFreq) * warpStrength;
+							float nWarp = _noisePool[7].GetNoise((gx + wx) * smallFreq, threshold * ellipseY * smallFreq, (gz + wz) * smallFreq);
 							float nWarpN = nWarp * 0.5f + 0.5f;
 							tWarp.SetPixel(ix, iz, new Color(nWarpN, nWarpN, nWarpN));
 							// ground height gradient (central difference)
@@ -157,11 +157,10 @@ public partial class Plugin : BaseUnityPlugin {
 							// means flat along that axis.
 							tGrad.SetPixel(ix, iz, new Color(Mathf.Clamp01(mag), gdx * 0.5f + 0.5f, gdz * 0.5f + 0.5f));
 							// SDF slice from the warped noise
-							float sdfSlice = GroundHeight(gx + wx, gz + wz, wg);
 							// dist = 7 − 14 × nWarp, then v = dist / 2 + 0.5 clamped. For example,
 							// nWarp = 0.5 gives dist 0 and mid-grey 0.5; nWarp ≤ 0.43 is already
 							// white.
-							float dist = waterY - nWarp * 14f; float v = Mathf.Clamp01(dist * 0.5f + 0.5f);
+							float dist = threshold - nWarp * 14f; float v = Mathf.Clamp01(dist * 0.5f + 0.5f);
 							tSdf.SetPixel(ix, iz, new Color(v, v, v));
 						}
 					}
