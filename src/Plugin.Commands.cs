@@ -867,17 +867,17 @@ public partial class Plugin : BaseUnityPlugin {
 		new Terminal.ConsoleCommand("pt_bakeinfo", "pt_bakeinfo — current bake status: file, whether a bake is loaded/serving, rolling-bake state, download mode",
 			delegate(Terminal.ConsoleEventArgs args) {
 				// World seed → the exact bake file this world needs, + whether it's on disk and whether it's being used.
-				int ws = WorldSeed();
+				int seed = WorldSeed();
 				// The bake file name is keyed by world seed and config hash, so changing any
 				// config value that feeds the hash points at a different file.
-				uint wch = ComputeCfgHash();
+				uint cfgHash = ComputeCfgHash();
 				string seedName = WorldGenerator.instance?.m_world?.m_seedName;
-				string path = BakeFilePath(ws, wch);
+				string path = BakeFilePath(seed, cfgHash);
 				string file = Path.GetFileName(path);
 				bool exists = File.Exists(path);
 				// The size uses 1048576 bytes per MB, e.g. 52428800 bytes shows as 50.0 MB.
 				string sizeStr = exists ? $"{new FileInfo(path).Length / 1048576f:F1} MB" : "—";
-				string seedDesc = string.IsNullOrEmpty(seedName) ? $"seed={ws:X8} ({ws})" : $"seed=\"{seedName}\" → {ws:X8} ({ws})";
+				string seedDesc = string.IsNullOrEmpty(seedName) ? $"seed={seed:X8} ({seed})" : $"seed=\"{seedName}\" → {seed:X8} ({seed})";
 
 				// The count sums both stores. The mode label prefers in-RAM when _bakeData is set.
 				int loadedCount = (_bakeData?.Count ?? 0) + (_bakeIndex?.Count ?? 0);
@@ -896,7 +896,7 @@ public partial class Plugin : BaseUnityPlugin {
 				           : "client (serverCfgHash=" + (_serverCfgHash.HasValue ? _serverCfgHash.Value.ToString("X8") : "none")
 				             + ", autoDownload=" + (_bakeAutoDownload ? "on" : "off") + (_bakeDownloadActive ? ", DOWNLOADING" : "") + ")";
 
-				string info = $"[ProceduralTerrain] {seedDesc}  cfgHash={wch:X8}\n"
+				string info = $"[ProceduralTerrain] {seedDesc}  cfgHash={cfgHash:X8}\n"
 					        + $"  file: {file}  exists={exists} ({sizeStr})\n"
 					        + $"  serving from bake: {bakedNow}\n  rolling: {rbState}\n  network: {net}";
 				Log.LogInfo(info);
@@ -1105,9 +1105,9 @@ public partial class Plugin : BaseUnityPlugin {
 				string name = filename;
 				if (name.Length == 0) {
 					// default: delete the bake for the current world (matches what the game is actually using)
-					int cws = WorldSeed();
-					uint cch = ComputeCfgHash();
-					string curPath = BakeFilePath(cws, cch);
+					int seed = WorldSeed();
+					uint cfgHash = ComputeCfgHash();
+					string curPath = BakeFilePath(seed, cfgHash);
 					if (File.Exists(curPath)) {
 						CloseBakeStream();
 						File.Delete(curPath);

@@ -271,9 +271,9 @@ namespace ProceduralTerrain
                     return false;
                 if (_locInstType == null)
                 {
-                    var kv = inst.GetType().GetGenericArguments();
-                    if (kv.Length != 2) return false;
-                    _locInstType = kv[1];
+                    var typeArgs = inst.GetType().GetGenericArguments();
+                    if (typeArgs.Length != 2) return false;
+                    _locInstType = typeArgs[1];
                     _liLoc = _locInstType.GetField("m_location");
                     _liPos = _locInstType.GetField("m_position");
                     _liPlaced = _locInstType.GetField("m_placed");
@@ -537,18 +537,18 @@ namespace ProceduralTerrain
             // The bake is streamed from a coroutine in 256 KB chunks, paced on the
             // peer's send queue size, followed by an end message with the byte count.
             int seed = WorldSeed();
-            uint hashRb = ComputeCfgHash();
-            string bakePathRb = BakeFilePath(seed, hashRb);
+            uint cfgHash = ComputeCfgHash();
+            string bakePath = BakeFilePath(seed, cfgHash);
             if (_parallelBakeActive)
             {
                 // No response while a bake is running (client times out).
                 Log.LogInfo($"[ProceduralTerrain] Bake request from {sender} refused: bake still running.");
                 return;
             }
-            if (!File.Exists(bakePathRb))
+            if (!File.Exists(bakePath))
                 return;
 
-            byte[] data = File.ReadAllBytes(bakePathRb);
+            byte[] data = File.ReadAllBytes(bakePath);
             int total = (int)Math.Ceiling(data.Length / (double)BakeChunkSize);
             Log.LogInfo($"[ProceduralTerrain] Streaming bake to {sender}: {data.Length} bytes in {total} chunks.");
             ZNetScene.instance.StartCoroutine(StreamBakeCoroutine(sender, data, total));
