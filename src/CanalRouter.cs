@@ -114,7 +114,7 @@ internal static class CanalRouter
         int qi = nodes.Count;
         nodes.Add(start);
         var adj = new Dictionary<int, List<(int to, double cost)>>();
-        void ha(int a, int b)
+        void AddEdge(int a, int b)
         {
             double l = Dist(nodes[a], nodes[b]);
             double c = edgeCost(nodes[a], nodes[b]);
@@ -123,9 +123,9 @@ internal static class CanalRouter
             if (c > l * 100) return; // edge passes within boat clearance of a site: impassable
             Link(adj, a, b, c); Link(adj, b, a, c);
         }
-        foreach (var (a, b) in vedges) ha(a, b);
+        foreach (var (a, b) in vedges) AddEdge(a, b);
         // connect the query node to its nearest Voronoi vertices
-        foreach (var i in NearestK(nodes, qi, 6)) ha(qi, i);
+        foreach (var i in NearestK(nodes, qi, 6)) AddEdge(qi, i);
 
         var (dist, prv) = Dijkstra(adj, qi);
         // goal: the node with the most inland progress, nudged toward the intended direction
