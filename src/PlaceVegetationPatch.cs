@@ -86,19 +86,19 @@ namespace ProceduralTerrain
             if (world != null && Plugin._vegetationConform)
             {
                 float s = Plugin.ActiveScale();
-                var (ex, ez) = Plugin.ZoneOriginFromWorld(zoneCenterPos.x, zoneCenterPos.z, s);
-                bool hasSurf; lock (Plugin._surfHCache) hasSurf = Plugin._surfHCache.ContainsKey((ex, ez));
+                var (ox, oz) = Plugin.ZoneOriginFromWorld(zoneCenterPos.x, zoneCenterPos.z, s);
+                bool hasSurf; lock (Plugin._surfHCache) hasSurf = Plugin._surfHCache.ContainsKey((ox, oz));
                 if (!hasSurf)
                 {
                     Plugin.EnsureBakeLoaded();
                     // The same 64 goes to the bounds and the carve so both cover the same tile.
-                    var (cyFirst, cyLast) = Plugin.ComputeYBoundsPublic(ex, ez, 64, s, world);
+                    var (cyFirst, cyLast) = Plugin.ComputeYBoundsPublic(ox, oz, 64, s, world);
                     // A failed carve is logged and placement continues; the zone then has no
                     // cached surface and conform falls back to vanilla height per point.
-                    try { Plugin.Carve(null, ex, ez, 64, cyFirst, cyLast, s, null, int.MinValue); }
-                    catch (Exception ex2) { Plugin.Log.LogWarning($"[PT-veg] on-demand carve ({ex},{ez}) failed: {ex2.Message}"); }
-                    if (_vegLog <= 20) { lock (Plugin._surfHCache) hasSurf = Plugin._surfHCache.ContainsKey((ex, ez));
-                        Plugin.Log.LogInfo($"[PT-veg] on-demand carve ({ex},{ez}) scale={s:F2} → surfHCached={hasSurf} cacheN={Plugin._surfHCache.Count}"); }
+                    try { Plugin.Carve(null, ox, oz, 64, cyFirst, cyLast, s, null, int.MinValue); }
+                    catch (Exception ex2) { Plugin.Log.LogWarning($"[PT-veg] on-demand carve ({ox},{oz}) failed: {ex2.Message}"); }
+                    if (_vegLog <= 20) { lock (Plugin._surfHCache) hasSurf = Plugin._surfHCache.ContainsKey((ox, oz));
+                        Plugin.Log.LogInfo($"[PT-veg] on-demand carve ({ox},{oz}) scale={s:F2} → surfHCached={hasSurf} cacheN={Plugin._surfHCache.Count}"); }
                 }
             }
 
