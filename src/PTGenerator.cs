@@ -53,14 +53,14 @@ namespace ProceduralTerrain
             if (!bakedFile)
             {
                 // No cached field for this zone: carve it now and read it back from the cache.
-                long g0 = System.Diagnostics.Stopwatch.GetTimestamp();
+                long t0 = System.Diagnostics.Stopwatch.GetTimestamp();
                 // A failed carve returns before SetFloor, so nothing at all is written for this
                 // zone.
                 try { Plugin.Carve(context.Heights, originX, originZ, width, context.InitialScanLo, context.InitialScanHi, context.Heights.Scale, context.Heights, context.Floor.Y); }
                 catch (Exception ex) { Plugin.Log.LogError($"[PT] Carve ({originX},{originZ}): {ex.Message}"); return; }
                 // Ticks to milliseconds: with Frequency = 10,000,000, a 30,000-tick carve is 3.00
                 // ms, which is not above the 3.0 ms logging threshold.
-                double gms = (System.Diagnostics.Stopwatch.GetTimestamp() - g0) * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
+                double gms = (System.Diagnostics.Stopwatch.GetTimestamp() - t0) * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
                 PtPerf.CarveMs += gms;
                 if (gms > 3.0) Plugin.Log.LogDebug($"[PT-load] Carve ({originX},{originZ}) = {gms:F2}ms (live/unbaked)");
                 // If the carve left no entry under this key, the zone stays unwritten.
@@ -137,11 +137,11 @@ namespace ProceduralTerrain
                     int colOffset = baked.colOff[fieldIndex];
 
                     // Inner y loop: only the stored range colStart..colStart+colLen-1.
-                    for (int cb = 0; cb < colLen; cb++)
+                    for (int i = 0; i < colLen; i++)
                     {
-                        // Example: extLo = -10, colStart = 3, cb = 0 writes worldY = -7.
-                        int worldY = baked.extLo + colStart + cb;
-                        writer.Set(worldX, worldY, worldZ, baked.band[colOffset + cb]);
+                        // Example: extLo = -10, colStart = 3, i = 0 writes worldY = -7.
+                        int worldY = baked.extLo + colStart + i;
+                        writer.Set(worldX, worldY, worldZ, baked.band[colOffset + i]);
                         setCount++;
                     }
                 }
