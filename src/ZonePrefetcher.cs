@@ -145,13 +145,12 @@ namespace ProceduralTerrain
                     if (wgP != null)
                     {
                         Plugin.EnsureBakeLoaded();
-                        const int colW = 64;
                         float s = Plugin.ActiveScale();
-                        var (yLoTop, yHiBot) = Plugin.ComputeYBoundsPublic(zone.Item1, zone.Item2, colW, s, wgP);
+                        var (yLo, yHi) = Plugin.ComputeYBoundsPublic(zone.Item1, zone.Item2, ZoneW, s, wgP);
                         // Always uses a 64-wide zone at the active scale, with no height grid
                         // supplied.
-                        Plugin.Carve(null, zone.Item1, zone.Item2, colW,
-                                     yLoTop, yHiBot, 0f, null, int.MinValue);
+                        Plugin.Carve(null, zone.Item1, zone.Item2, ZoneW,
+                                     yLo, yHi, 0f, null, int.MinValue);
                         // Counted only when a WorldGenerator exists; otherwise the zone is neither
                         // carved nor counted as failed.
                         Interlocked.Increment(ref _carved);
