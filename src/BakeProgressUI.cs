@@ -204,8 +204,8 @@ namespace ProceduralTerrain {
                 // Without a local player, the current-zone line is left out.
                 if (lp != null) {
                     Vector3 p = lp.transform.position;
-                    var (XZ, YZ) = Plugin.ZoneOriginFromWorld(p.x, p.z, Plugin.ActiveScale());
-                    curFull = Plugin.IsZoneBaked(XZ, YZ);
+                    var (ox, oz) = Plugin.ZoneOriginFromWorld(p.x, p.z, Plugin.ActiveScale());
+                    curFull = Plugin.IsZoneBaked(ox, oz);
                     haveCur = true;
                 }
 
