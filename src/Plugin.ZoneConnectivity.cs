@@ -288,13 +288,13 @@ namespace ProceduralTerrain
             float woz = (oz + w * 0.5f) * s;
             float reachR = w * s * 0.5f + 200f + LocFadeR;
             var locsZ = new List<(Vector2 pos, float r)>();
-            foreach (var (vzPos, vzR) in _locationPositions)
+            foreach (var (locPos, locR) in _locationPositions)
             {
-                float dzx = vzPos.x - wox, dzz = vzPos.y - woz;
-                float protA = Mathf.Max(vzR, LocProtectR) + LocFade(vzR);
+                float dzx = locPos.x - wox, dzz = locPos.y - woz;
+                float protA = Mathf.Max(locR, LocProtectR) + LocFade(locR);
                 // This keeps only locations whose protected circle can reach this zone's extent.
                 if (dzx * dzx + dzz * dzz < (reachR + protA) * (reachR + protA))
-                    locsZ.Add((vzPos, LocProtectRadius(vzPos, vzR)));
+                    locsZ.Add((locPos, LocProtectRadius(locPos, locR)));
             }
             BakeSdfSetup(ox, oz, ov, s, exLo, bhZ, bwZ, cw4Z, wg, locsZ, null);
             FillTile(bufZ, bwZ, bhZ, exLo, s, ox, oz, ov, wg, cw4Z, locsZ, null);
@@ -602,13 +602,13 @@ namespace ProceduralTerrain
                 zone.colXOff = xoff;
             }
 
-            int nx = zone.colNCross[col] & 0x7F;
-            if (nx == 0) return false;
+            int nCross = zone.colNCross[col] & 0x7F;
+            if (nCross == 0) return false;
 
-            float lastWorld = zone.colCross[xoff[col] + nx - 1];
+            float lastCross = zone.colCross[xoff[col] + nCross - 1];
             // Crossings are stored relative to extLo in voxels. For example, 12.7 with extLo -40
             // at s 0.5 gives (12 - 40) * 0.5 = -14.
-            sh = (Mathf.Floor(lastWorld) + zone.extLo) * s;
+            sh = (Mathf.Floor(lastCross) + zone.extLo) * s;
             return true;
         }
     }
