@@ -360,18 +360,18 @@ namespace ProceduralTerrain
             };
             // For X faces, kf = y * bw + z. For Z faces below, kf = y * bw + x.
             for (int by = 0; by < bhZ; by++)
+                for (int bz = 0; bz < bwZ; bz++)
+                {
+                    int kf = by * bwZ + bz;
+                    zc.negX[kf] = _cb.visitedBuf[terNXZ * stXz + by * bwZ + bz];
+                    zc.posX[kf] = _cb.visitedBuf[terPXZ * stXz + by * bwZ + bz];
+                }
+            for (int by = 0; by < bhZ; by++)
                 for (int bx = 0; bx < bwZ; bx++)
                 {
                     int kf = by * bwZ + bx;
-                    zc.negX[kf] = _cb.visitedBuf[terNXZ * stXz + by * bwZ + bx];
-                    zc.posX[kf] = _cb.visitedBuf[terPXZ * stXz + by * bwZ + bx];
-                }
-            for (int bz = 0; bz < bhZ; bz++)
-                for (int bx = 0; bx < bwZ; bx++)
-                {
-                    int kf = bz * bwZ + bx;
-                    zc.negZ[kf] = _cb.visitedBuf[bx * stXz + bz * bwZ + terNZZ];
-                    zc.posZ[kf] = _cb.visitedBuf[bx * stXz + bz * bwZ + terPZZ];
+                    zc.negZ[kf] = _cb.visitedBuf[bx * stXz + by * bwZ + terNZZ];
+                    zc.posZ[kf] = _cb.visitedBuf[bx * stXz + by * bwZ + terPZZ];
                 }
             // Second flood, over non-negative cells, with EnqueueOpenCell handed every cell of the top
             // layer and of the four outer walls.
@@ -380,11 +380,11 @@ namespace ProceduralTerrain
             for (int ix = 0; ix < bwZ; ix++)
                 for (int iz2 = 0; iz2 < bwZ; iz2++)
                     EnqueueOpenCell(ix * stXz + (bhZ - 1) * bwZ + iz2, ref scan);
-            for (int imin = 0; imin < bhZ; imin++)
-                for (int ix = 0; ix < bwZ; ix++)
+            for (int iy = 0; iy < bhZ; iy++)
+                for (int iz = 0; iz < bwZ; iz++)
                 {
-                    EnqueueOpenCell(imin * bwZ + ix, ref scan);
-                    EnqueueOpenCell((bwZ - 1) * stXz + imin * bwZ + ix, ref scan);
+                    EnqueueOpenCell(iy * bwZ + iz, ref scan);
+                    EnqueueOpenCell((bwZ - 1) * stXz + iy * bwZ + iz, ref scan);
                 }
             for (int ix = 0; ix < bwZ; ix++)
                 for (int iy = 0; iy < bhZ; iy++)
@@ -409,18 +409,18 @@ namespace ProceduralTerrain
                 if (lz < bwZ - 1) { nb = cell + 1; if (!_cb.visitedBuf[nb] && bufZ[nb] >= 0f) { _cb.visitedBuf[nb] = true; _cb.islandQueue[qTZ++] = nb; } }
             }
             for (int by = 0; by < bhZ; by++)
+                for (int bz = 0; bz < bwZ; bz++)
+                {
+                    int kf = by * bwZ + bz;
+                    zc.negXAir[kf] = _cb.visitedBuf[terNXZ * stXz + by * bwZ + bz];
+                    zc.posXAir[kf] = _cb.visitedBuf[terPXZ * stXz + by * bwZ + bz];
+                }
+            for (int by = 0; by < bhZ; by++)
                 for (int bx = 0; bx < bwZ; bx++)
                 {
                     int kf = by * bwZ + bx;
-                    zc.negXAir[kf] = _cb.visitedBuf[terNXZ * stXz + by * bwZ + bx];
-                    zc.posXAir[kf] = _cb.visitedBuf[terPXZ * stXz + by * bwZ + bx];
-                }
-            for (int bz = 0; bz < bhZ; bz++)
-                for (int bx = 0; bx < bwZ; bx++)
-                {
-                    int kf = bz * bwZ + bx;
-                    zc.negZAir[kf] = _cb.visitedBuf[bx * stXz + bz * bwZ + terNZZ];
-                    zc.posZAir[kf] = _cb.visitedBuf[bx * stXz + bz * bwZ + terPZZ];
+                    zc.negZAir[kf] = _cb.visitedBuf[bx * stXz + by * bwZ + terNZZ];
+                    zc.posZAir[kf] = _cb.visitedBuf[bx * stXz + by * bwZ + terPZZ];
                 }
             // Cells marked by the second flood are passed as the exclusion set for the
             // face-to-face test.
@@ -458,10 +458,10 @@ namespace ProceduralTerrain
                 if (startFace <= 1)
                 {
                     int tx = startFace == 0 ? terNegX : terPosX;
-                    for (int pz = 0; pz < bhD; pz++)
-                        for (int px = terNegZ; px <= terPosZ; px++)
+                    for (int py = 0; py < bhD; py++)
+                        for (int pz = terNegZ; pz <= terPosZ; pz++)
                         {
-                            int flat = tx * stX + pz * bwD + px;
+                            int flat = tx * stX + py * bwD + pz;
                             if (buf[flat] < 0f && (exclude == null || !exclude[flat]) && !percolVisited[flat])
                             { percolVisited[flat] = true; queue[qT2++] = flat; }
                         }
