@@ -379,8 +379,8 @@ namespace ProceduralTerrain
         }
 
         /// <summary>
-        /// Bitmask of Heightmap.Biome slots whose metric row has atriumBaseAreaFrac>0 — DERIVED from
-        /// _biomeParams, NEVER hardcoded, because a live biome_params.cfg may give ANY
+        /// Bitmask of Heightmap.Biome slots whose metric row has atriumradius>0 — DERIVED from
+        /// _biomeParams, NEVER hardcoded, because a live biomes.cfg may give ANY
         /// biome an atrium. Zero configured atriums → 0.
         /// </summary>
         internal static int AtriumBiomeMask()
@@ -393,7 +393,7 @@ namespace ProceduralTerrain
                 if (p == null) continue;
                 for (int ch = 0; ch < p.Length; ch++)
                 {
-                    // Slot 56 is atriumBaseAreaFrac. One positive channel is enough to mark the
+                    // Slot 56 is atriumradius. One positive channel is enough to mark the
                     // biome, hence the break.
                     if (p[ch] != null && p[ch].Length > 56 && p[ch][56] > 0f)
                     {
