@@ -122,19 +122,19 @@ namespace ProceduralTerrain
                 fldActive[fi] = fieldP[fi].ZoneChance >= 1f || CCRand(ox, oz, fi, 6) < fieldP[fi].ZoneChance;
             int width = f.width;
 
-            float atriumNone = 0f;
-            foreach (Placement p in headP) if (p.AtriumOnly > atriumNone) atriumNone = p.AtriumOnly;
-            foreach (Placement p in spawnerP) if (p.AtriumOnly > atriumNone) atriumNone = p.AtriumOnly;
-            foreach (Placement p in fieldP) if (p.AtriumOnly > atriumNone) atriumNone = p.AtriumOnly;
+            float maxAtriumOnly = 0f;
+            foreach (Placement p in headP) if (p.AtriumOnly > maxAtriumOnly) maxAtriumOnly = p.AtriumOnly;
+            foreach (Placement p in spawnerP) if (p.AtriumOnly > maxAtriumOnly) maxAtriumOnly = p.AtriumOnly;
+            foreach (Placement p in fieldP) if (p.AtriumOnly > maxAtriumOnly) maxAtriumOnly = p.AtriumOnly;
             List<Vector3> nearAtriums = null;
-            // atriumNone holds the largest AtriumOnly radius. When it is 0, nearAtriums stays
+            // maxAtriumOnly holds the largest AtriumOnly radius. When it is 0, nearAtriums stays
             // null.
-            if (atriumNone > 0f)
+            if (maxAtriumOnly > 0f)
             {
                 nearAtriums = new List<Vector3>();
                 // Zone-local queries only: carved atriums farther than the largest
                 // AtriumOnly radius plus 96m from the zone centre are ignored.
-                float reach = atriumNone + 96f;
+                float reach = maxAtriumOnly + 96f;
                 // Squared-distance test. Example: a largest AtriumOnly of 40 gives reach 136m and
                 // reach2 18496.
                 float reach2 = reach * reach;
@@ -248,7 +248,7 @@ namespace ProceduralTerrain
                 }
                 // Normals whose |y| is above this are too close to vertical. Example: WallSlopeMin
                 // 60 gives 0.5, so a normal must tilt at least 60° away from straight up or down.
-                float smoothCoast = Mathf.Cos(minWallDot * Mathf.Deg2Rad);
+                float maxWallNormalY = Mathf.Cos(minWallDot * Mathf.Deg2Rad);
                 Dictionary<long, Vector3> wCand = new Dictionary<long, Vector3>();
                 // First stage: exposed voxels whose gradient normal is steep enough.
                 for (int px = 0; px < width; px++)
@@ -261,15 +261,15 @@ namespace ProceduralTerrain
                         for (int ey = 0; ey < l; ey++)
                         {
                             int cyAbs = s0 + ey;
-                            bool at = f.band[o + ey] < 0;
+                            bool isSolid = f.band[o + ey] < 0;
                             bool expSlope = false;
-                            // This parses as (sign < 0) != at. The voxel is exposed when a
+                            // This parses as (sign < 0) != isSolid. The voxel is exposed when a
                             // horizontal neighbour inside a band has the opposite sign; neighbours
                             // that return 0 never count.
-                            if (WallSign(f, px + 1, pz, cyAbs, width) != 0f && WallSign(f, px + 1, pz, cyAbs, width) < 0f != at) expSlope = true;
-                            else if (WallSign(f, px - 1, pz, cyAbs, width) != 0f && WallSign(f, px - 1, pz, cyAbs, width) < 0f != at) expSlope = true;
-                            else if (WallSign(f, px, pz + 1, cyAbs, width) != 0f && WallSign(f, px, pz + 1, cyAbs, width) < 0f != at) expSlope = true;
-                            else if (WallSign(f, px, pz - 1, cyAbs, width) != 0f && WallSign(f, px, pz - 1, cyAbs, width) < 0f != at) expSlope = true;
+                            if (WallSign(f, px + 1, pz, cyAbs, width) != 0f && WallSign(f, px + 1, pz, cyAbs, width) < 0f != isSolid) expSlope = true;
+                            else if (WallSign(f, px - 1, pz, cyAbs, width) != 0f && WallSign(f, px - 1, pz, cyAbs, width) < 0f != isSolid) expSlope = true;
+                            else if (WallSign(f, px, pz + 1, cyAbs, width) != 0f && WallSign(f, px, pz + 1, cyAbs, width) < 0f != isSolid) expSlope = true;
+                            else if (WallSign(f, px, pz - 1, cyAbs, width) != 0f && WallSign(f, px, pz - 1, cyAbs, width) < 0f != isSolid) expSlope = true;
                             if (!expSlope) continue;
                             // Gradient over the 3x3x3 sign neighbourhood.
                             Vector3 acc = Vector3.zero;
@@ -293,7 +293,7 @@ namespace ProceduralTerrain
                             // normal.
                             if (acc.sqrMagnitude < 1e-4f) continue;
                             Vector3 nrm = acc.normalized;
-                            if (Mathf.Abs(nrm.y) > smoothCoast) continue;
+                            if (Mathf.Abs(nrm.y) > maxWallNormalY) continue;
                             wCand[ColumnKey(px, pz, cyAbs, ref ctx)] = nrm;
                         }
                     }
@@ -336,15 +336,15 @@ namespace ProceduralTerrain
                         float cyY = (f.extLo + cyAbs) * S;
                         // True when the candidate voxel itself is rock. Neighbours of the other
                         // sign pull the attach point toward them.
-                        bool solidAboveIsAir = WallSign(f, px, pz, cyAbs, width) < 0f;
+                        bool isSolid = WallSign(f, px, pz, cyAbs, width) < 0f;
                         // Shift the attach point half a cell toward the exposed side.
                         float tu = 0f, tv = 0f; int signN = 0;
                         float sxp = WallSign(f, px + 1, pz, cyAbs, width), sxn = WallSign(f, px - 1, pz, cyAbs, width),
                               szp = WallSign(f, px, pz + 1, cyAbs, width), szn = WallSign(f, px, pz - 1, cyAbs, width);
-                        if (sxp != 0f && sxp < 0f != solidAboveIsAir) { tu += 1f; signN++; }
-                        if (sxn != 0f && sxn < 0f != solidAboveIsAir) { tu -= 1f; signN++; }
-                        if (szp != 0f && szp < 0f != solidAboveIsAir) { tv += 1f; signN++; }
-                        if (szn != 0f && szn < 0f != solidAboveIsAir) { tv -= 1f; signN++; }
+                        if (sxp != 0f && sxp < 0f != isSolid) { tu += 1f; signN++; }
+                        if (sxn != 0f && sxn < 0f != isSolid) { tu -= 1f; signN++; }
+                        if (szp != 0f && szp < 0f != isSolid) { tv += 1f; signN++; }
+                        if (szn != 0f && szn < 0f != isSolid) { tv -= 1f; signN++; }
                         // Averaging keeps the shift within half a cell. +x alone moves 0.5S in x,
                         // +x and +z together move 0.25S on each axis, and opposite neighbours
                         // cancel.
