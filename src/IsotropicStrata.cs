@@ -75,7 +75,7 @@ internal sealed class IsotropicStrata : NativeModeDef
             cullLoThreshold = surfSample - cvDepthHi;
         }
 
-        float yOffset = pool[9].GetNoise(worldX * holeFreq, 0, worldZ * holeFreq);
+        float holeNoise = pool[9].GetNoise(worldX * holeFreq, 0, worldZ * holeFreq);
         float nTaper  = taper   > 0f ? pool[8].GetNoise(worldX * taperFreq,  0, worldZ * taperFreq)  : 0f;
         float nTilt   = tilt    > 0f ? tilt     * pool[11].GetNoise(worldX * tiltFreq,  0, worldZ * tiltFreq)  : 0f;
         float nPillar = pillar > 0f
@@ -103,7 +103,7 @@ internal sealed class IsotropicStrata : NativeModeDef
             // the band opens up to just above the surface.
             if (surfSampled && y > cullHiThreshold - period)
             {
-                float hole = yOffset;
+                float hole = holeNoise;
                 if (drift > 0f)
                 {
                     float driftXO = drift * pool[12].GetNoise(worldX * driftFreq,  y * driftFreq,  worldZ * driftFreq);
