@@ -175,11 +175,11 @@ namespace ProceduralTerrain
                 {
                     int x = (centerIx + dx) * 64 + gridOffset;
                     int z = (centerIz + dz) * 64 + gridOffset;
-                    float ox = x * scale - centerX;
-                    float oz = z * scale - centerZ;
+                    float relX = x * scale - centerX;
+                    float relZ = z * scale - centerZ;
                     // The circle test measures from the zone's x,z coordinate in world units
                     // relative to the centre.
-                    if (radius > 0f && ox * ox + oz * oz > radius * radius) continue;
+                    if (radius > 0f && relX * relX + relZ * relZ > radius * radius) continue;
                     // A file baked at a different step is treated as stale, so every zone in range
                     // is carved again.
                     if (_bakeFileStep != _bakeStep || !IsZoneBaked(x, z))
