@@ -245,10 +245,10 @@ public partial class Plugin : BaseUnityPlugin {
 					// search. This keeps locations centred outside but whose protection reaches
 					// in. Distances are compared squared to avoid a square root per location.
 					float search = radius * 1.5f + 500f;
-					foreach (var (pos, locType) in _locationPositions) {
+					foreach (var (pos, flatR) in _locationPositions) {
 						float ddx = pos.x - ccx, ddz = pos.y - ccz;
 						if (ddx * ddx + ddz * ddz >= search * search) continue;
-						active.Add((pos, LocProtectRadius(pos, locType)));
+						active.Add((pos, LocProtectRadius(pos, flatR)));
 					}
 					const int res = 512;
 					float step = radius * 2f / res;
@@ -290,10 +290,10 @@ public partial class Plugin : BaseUnityPlugin {
 					// Nodes: active locations in range.
 					var sites = new List<CanalRouter.Site>();
 					float search = range * 1.5f + 500f;
-					foreach (var (pos, loc) in _locationPositions) {
+					foreach (var (pos, flatR) in _locationPositions) {
 						float ddx = pos.x - cx, ddz = pos.y - cz;
 						if (ddx * ddx + ddz * ddz >= search * search) continue;
-						sites.Add(new CanalRouter.Site(pos.x, pos.y, LocProtectRadius(pos, loc)));
+						sites.Add(new CanalRouter.Site(pos.x, pos.y, LocProtectRadius(pos, flatR)));
 					}
 
 					// Seeds: land cells with an ocean cell within coastDist.
