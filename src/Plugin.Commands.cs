@@ -315,10 +315,10 @@ public partial class Plugin : BaseUnityPlugin {
 
 					// Routes count as reaching inland at 0.9 × range, e.g. 900 m for the default
 					// 1000 m.
-					var router = new CanalRouter.Params { InlandGoal = range * 0.9f };
+					var routeParams = new CanalRouter.Params { InlandGoal = range * 0.9f };
 					// routed is indexed in step with seeds. A null entry marks a seed whose route
 					// terminated, and the seed-marker loop below relies on that pairing.
-					var routed = CanalRouter.Route(sites, seeds, router, out int okCount, out int deadCount);
+					var routed = CanalRouter.Route(sites, seeds, routeParams, out int okCount, out int deadCount);
 
 					// Render.
 					const int res = 640;
@@ -986,9 +986,9 @@ public partial class Plugin : BaseUnityPlugin {
 						foreach (var (gcx, gcz) in zones) {
 							// Keys are scaled into world metres; each zone covers zone = 64 ×
 							// scale metres, e.g. 64 m at scale 1.
-							float dx = gcx * scale, dz = gcz * scale;
-							if (dx < minX) minX = dx; if (dx > maxX) maxX = dx;
-							if (dz < minZ) minZ = dz; if (dz > maxZ) maxZ = dz;
+							float wx = gcx * scale, wz = gcz * scale;
+							if (wx < minX) minX = wx; if (wx > maxX) maxX = wx;
+							if (wz < minZ) minZ = wz; if (wz > maxZ) maxZ = wz;
 						}
 						m.cx = (minX + maxX) * 0.5f; m.cz = (minZ + maxZ) * 0.5f;
 						// The margin is 4 zones on each side of the baked extent, with at least a
@@ -1304,12 +1304,12 @@ public partial class Plugin : BaseUnityPlugin {
 				if (args.Length >= 3 && float.TryParse(args[2], out float blArg)) blurRadius = blArg;
 
 				st.cw = (2 * zones + 1) * 16 + 1;
-				float ox = player.transform.position.x;
-				float oz = player.transform.position.z;
+				float cx = player.transform.position.x;
+				float cz = player.transform.position.z;
 				// The grid is centred on the player: cw / 2 uses integer division, so an odd cw
 				// puts the player exactly on sample cw / 2, 4 m per sample.
-				float startX = ox - (st.cw / 2) * 4f;
-				float startZ = oz - (st.cw / 2) * 4f;
+				float startX = cx - (st.cw / 2) * 4f;
+				float startZ = cz - (st.cw / 2) * 4f;
 				st.dir = BepInEx.Paths.BepInExRootPath;
 
 				// ---- Raw ground height on the 4wu grid ----
