@@ -191,7 +191,7 @@ namespace ProceduralTerrain {
                 double elapsed = RollingBake.ElapsedSec;
                 // Below 0.1 s, the rate is shown as 0 so a tiny divisor does not produce a huge
                 // figure.
-                double carvedPerSec = elapsed > 0.1 ? (double)RollingBake.Carved / elapsed : 0;
+                double carvedPerSec = elapsed > 0.1 ? RollingBake.Carved / elapsed : 0;
                 int queueDepth = RollingBake.QueueDepth;
                 // Both collections are counted, and the sum is not de-duplicated.
                 int saved = (Plugin._bakeData?.Count ?? 0) + (Plugin._bakeIndex?.Count ?? 0);

@@ -168,7 +168,7 @@ namespace ProceduralTerrain
         {
             // Keeps only the fractional part of a scaled sine, giving a repeatable value for each
             // integer triple.
-            float num = Mathf.Sin((float)a * 127.1f + (float)b * 311.7f + (float)c2 * 74.7f) * 43758.547f;
+            float num = Mathf.Sin(a * 127.1f + b * 311.7f + c2 * 74.7f) * 43758.547f;
             return num - Mathf.Floor(num);
         }
 
@@ -208,7 +208,7 @@ namespace ProceduralTerrain
             int h = (int)hash + slot * -1640531535;
             h = (h ^ (int)((uint)h >> 15)) * -2048144777;
             // Divides by about 2^32 to map the mixed 32-bit value onto 0..1.
-            return (float)(uint)(h ^ (int)((uint)h >> 13)) / 4.2949673e+09f;
+            return (uint)(h ^ (int)((uint)h >> 13)) / 4.2949673e+09f;
         }
 
         internal static long VoxelKey(int bx, int by, int bz)
@@ -515,7 +515,7 @@ namespace ProceduralTerrain
             int steps = (int)Mathf.Sqrt((x1 - x0) * (x1 - x0) + (y1 - y0) * (y1 - y0)) + 1;
             for (int k = 0; k <= steps; k++)
             {
-                float t = (float)k / (float)steps;
+                float t = k / (float)steps;
                 FillDisc((int)(x0 + (x1 - x0) * t), (int)(y0 + (y1 - y0) * t), th, c, ref m);
             }
         }
@@ -525,7 +525,7 @@ namespace ProceduralTerrain
             int steps = (int)Mathf.Sqrt((x1 - x0) * (x1 - x0) + (y1 - y0) * (y1 - y0)) + 1;
             for (int k = 0; k <= steps; k++)
             {
-                float t = (float)k / (float)steps;
+                float t = k / (float)steps;
                 int px = (int)(x0 + (x1 - x0) * t);
                 int py = (int)(y0 + (y1 - y0) * t);
                 if (px >= 0 && py >= 0 && px < m.res && py < m.res)

@@ -517,7 +517,7 @@ namespace ProceduralTerrain
                     // Linear interpolation between the two samples. For example, prev = -3 and cur
                     // = 5 give frac = 3/8 = 0.375, so the crossing lies 0.375 of a voxel above
                     // sample i-1.
-                    float frac = (float)(-prev) / (float)(cur - prev);
+                    float frac = -prev / (float)(cur - prev);
                     // The height is converted back to world units: (band origin + column start +
                     // sample offset + fraction) times the scale.
                     res.Add((f.extLo + (start + i - 1) + frac) * sc);

@@ -562,8 +562,8 @@ namespace ProceduralTerrain
         private static void RecordCarvedAtrium(Vector3 c)
         {
             // The key hashes the 8 m cell. A second atrium in the same cell replaces the first.
-            long gk = ((long)Mathf.RoundToInt(c.x / 8f) * 73856093L)
-                    ^ ((long)Mathf.RoundToInt(c.z / 8f) * 19349663L);
+            long gk = (Mathf.RoundToInt(c.x / 8f) * 73856093L)
+                    ^ (Mathf.RoundToInt(c.z / 8f) * 19349663L);
             // Lock-guarded.
             lock (_carvedAtriumLock) _carvedAtriums[gk] = c;
         }
@@ -590,7 +590,7 @@ namespace ProceduralTerrain
         {
             // The key uses only ctr on a 4 m grid. A later call with the same ctr gets the cached
             // route whatever inland and inlandGoal it passes.
-            long gk = ((long)Mathf.RoundToInt(ctr.x / 4f) * 73856093L) ^ ((long)Mathf.RoundToInt(ctr.z / 4f) * 19349663L);
+            long gk = (Mathf.RoundToInt(ctr.x / 4f) * 73856093L) ^ (Mathf.RoundToInt(ctr.z / 4f) * 19349663L);
             // Per-bake cache lookup in the worker's bake-local route cache.
             lock (_canalRouteLock)
             {

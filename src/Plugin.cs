@@ -423,7 +423,7 @@ namespace ProceduralTerrain
 
                 // From here fs is owned by the using block and closed with it; zones are decoded
                 // into memory and no stream is retained.
-                using (Stream input = gzipped ? new GZipStream(fs, CompressionMode.Decompress) : (Stream)fs)
+                using (Stream input = gzipped ? new GZipStream(fs, CompressionMode.Decompress) : fs)
                 using (var reader = new BinaryReader(input))
                 {
                     if (reader.ReadUInt32() != 0x564F5846u)
@@ -566,7 +566,7 @@ namespace ProceduralTerrain
                     // entries per column, in column order.
                     int crossings = n & 0x7F;
                     for (int k = 0; k < crossings; k++)
-                        bw2.Write((ushort)Math.Max(0, Math.Min(65535, (int)Math.Round((double)(z.colCross[ci++] * 256f)))));
+                        bw2.Write((ushort)Math.Max(0, Math.Min(65535, (int)Math.Round(z.colCross[ci++] * 256f))));
                 }
                 return;
             }
