@@ -228,9 +228,7 @@ namespace ProceduralTerrain
 
             // Fallback (extractor unavailable or no changes): gather location
             // modifiers in-plugin and feed them through HeadlessBaselineBuilder.
-            float centerX2 = centerX, centerZ2 = centerZ;
-
-            var pos = new Vector3(centerX2, centerY, centerZ2);
+            var pos = new Vector3(centerX, centerY, centerZ);
             // Half the zone extent: width 64 at scale 1 gives 32, so a modifier with r = 10 is
             // kept within 46 on each axis. This is a square test, not a circular one.
             float half = width * scale * 0.5f;

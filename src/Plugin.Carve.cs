@@ -235,15 +235,14 @@ namespace ProceduralTerrain
                 blurProf = _blendedProfs[(cw4Early / 2) * cw4Early + cw4Early / 2];
             // Shaped zones get at least _transitionBlurPasses passes. Vanilla fills get none.
             int blurPasses = shaped ? Mathf.Max(Mathf.CeilToInt(blurProf.blur_passes), _transitionBlurPasses) : 0;
-            int passSize = bw * bh * bw;
             for (int pass = 0; pass < blurPasses; pass++)
             {
                 // orig is refreshed before each BlurPass, so the second step reads the output of
                 // the first rather than the state at the start of the pass.
-                Array.Copy(buf, orig, passSize);
-                BlurPass(0.5f, buf, tmp, orig, bw, bh, extLo, blurProf, passSize);
-                Array.Copy(buf, orig, passSize);
-                BlurPass(-0.53f, buf, tmp, orig, bw, bh, extLo, blurProf, passSize);
+                Array.Copy(buf, orig, volume);
+                BlurPass(0.5f, buf, tmp, orig, bw, bh, extLo, blurProf, volume);
+                Array.Copy(buf, orig, volume);
+                BlurPass(-0.53f, buf, tmp, orig, bw, bh, extLo, blurProf, volume);
             }
             long tBlur = Stopwatch.GetTimestamp();
 
@@ -251,7 +250,6 @@ namespace ProceduralTerrain
             // unless they reach a zone face (then neighbours' cached faces are used as extra seeds).
             if (_islandRemoval && shaped)
             {
-                int total = bw * bh * bw;
                 int strideX = bh * bw;
                 // Faces are the zone's own boundary columns inside the padding, not the edges of
                 // the padded buffer.
@@ -259,10 +257,10 @@ namespace ProceduralTerrain
                 int facePosX = overlap + width - 1;
                 int faceNegZ = overlap;
                 int facePosZ = overlap + width - 1;
-                if (_cb.visitedBuf == null || _cb.visitedBuf.Length < total)
-                    _cb.visitedBuf = new bool[total];
-                if (_cb.islandQueue == null || _cb.islandQueue.Length < total)
-                    _cb.islandQueue = new int[total];
+                if (_cb.visitedBuf == null || _cb.visitedBuf.Length < volume)
+                    _cb.visitedBuf = new bool[volume];
+                if (_cb.islandQueue == null || _cb.islandQueue.Length < volume)
+                    _cb.islandQueue = new int[volume];
                 bool[] visited = _cb.visitedBuf;
 
                 void SeedSolidFloor(ref int tail)
@@ -283,7 +281,7 @@ namespace ProceduralTerrain
                     }
                 }
 
-                Array.Clear(visited, 0, total);
+                Array.Clear(visited, 0, volume);
                 int queueTail = 0;
                 SeedSolidFloor(ref queueTail);
                 Flood(buf, bw, bh, 0, ref queueTail, true);
@@ -329,7 +327,7 @@ namespace ProceduralTerrain
                     EnsureFixpoint(ox, oz, width, leakNegX, leakPosX, leakNegZ, leakPosZ);
                     // The neighbours' flood may have grown _cb.visitedBuf, which Flood marks.
                     visited = _cb.visitedBuf;
-                    Array.Clear(visited, 0, total);
+                    Array.Clear(visited, 0, volume);
                     queueTail = 0;
                     SeedSolidFloor(ref queueTail);
                     if (_zoneFaceCache.TryGetValue((ox - width, oz), out ZoneFaceCache west))
@@ -381,15 +379,15 @@ namespace ProceduralTerrain
                         faces.posZ[faceIdx] = visited[t * strideX + y * bw + facePosZ];
                     }
                 }
-                if (_cb.percolVisited == null || _cb.percolVisited.Length < total)
-                    _cb.percolVisited = new bool[total];
+                if (_cb.percolVisited == null || _cb.percolVisited.Length < volume)
+                    _cb.percolVisited = new bool[volume];
                 faces.percol = ComputePercolFaces(buf, null, _cb.percolVisited, _cb.islandQueue, bw, bh, strideX, faceNegX, facePosX, faceNegZ, facePosZ);
                 faces.percolValid = true;
                 PutZoneFace((ox, oz), faces);
 
                 // Unreached solid becomes air by being set to +scale.
                 int removed = 0;
-                for (int i = 0; i < total; i++)
+                for (int i = 0; i < volume; i++)
                 {
                     if (!visited[i] && buf[i] < 0f)
                     {
@@ -408,14 +406,13 @@ namespace ProceduralTerrain
                 // These counters are shared by concurrent Carve calls, so they are updated
                 // atomically.
                 Interlocked.Increment(ref _pocketZonesTotal);
-                int total = bw * bh * bw;
                 // The buffers are sized again because island removal may have been skipped for
                 // this zone. Island marks are cleared before reuse.
-                if (_cb.visitedBuf == null || _cb.visitedBuf.Length < total)
-                    _cb.visitedBuf = new bool[total];
-                if (_cb.islandQueue == null || _cb.islandQueue.Length < total)
-                    _cb.islandQueue = new int[total];
-                Array.Clear(_cb.visitedBuf, 0, total);
+                if (_cb.visitedBuf == null || _cb.visitedBuf.Length < volume)
+                    _cb.visitedBuf = new bool[volume];
+                if (_cb.islandQueue == null || _cb.islandQueue.Length < volume)
+                    _cb.islandQueue = new int[volume];
+                Array.Clear(_cb.visitedBuf, 0, volume);
                 int layer = bh * bw;
                 int queueTail = 0;
                 // Air is seeded from the top layer and the four side faces but not the bottom, so
@@ -444,7 +441,7 @@ namespace ProceduralTerrain
                 Flood(buf, bw, bh, 0, ref queueTail, false);
 
                 int filled = 0;
-                for (int i = 0; i < total; i++)
+                for (int i = 0; i < volume; i++)
                 {
                     if (!_cb.visitedBuf[i] && buf[i] >= 0f)
                     {
@@ -524,7 +521,6 @@ namespace ProceduralTerrain
                 int[] colLen = new int[width * width];
                 int[] colOff = new int[width * width];
                 int bandLen = 0;
-                int floorY = voxelFloorY;
                 for (int cx = 0; cx < width; cx++)
                 {
                     for (int cz = 0; cz < width; cz++)
@@ -579,11 +575,11 @@ namespace ProceduralTerrain
                         {
                             sbyte sv = crossSet[y] ? crossVal[y] : ToSDFByte(buf[(bx * bh + y) * bw + bz], scale);
                             colV[y] = sv;
-                            // Below floorY a column is expected to be fully solid (-127) and
+                            // Below voxelFloorY a column is expected to be fully solid (-127) and
                             // elsewhere fully air (127). Only bytes that differ from that
                             // expectation widen the stored band. With the default int.MinValue
                             // floor, only 127 counts as uniform.
-                            bool uniform = extLo + y < floorY ? sv == -127 : sv == 127;
+                            bool uniform = extLo + y < voxelFloorY ? sv == -127 : sv == 127;
                             if (!uniform)
                             {
                                 if (first < 0)
@@ -618,7 +614,7 @@ namespace ProceduralTerrain
 
             if (Ms(tStart, tEnd) > 5d)
             {
-                Log.LogDebug(string.Format("[PT-phases] ({0},{1}) setup={2:F1} fill={3:F1} blur={4:F1} island={5:F1} pocket={6:F1} stage={7:F1} surf={8:F1} sparse={9:F1} total={10:F1}ms (bh={11})",
+                Log.LogDebug(string.Format("[PT-phases] ({0},{1}) setup={2:F1} fill={3:F1} blur={4:F1} island={5:F1} pocket={6:F1} stage={7:F1} surf={8:F1} sparse={9:F1} volume={10:F1}ms (bh={11})",
                     ox, oz, Ms(tStart, tSetup), Ms(tSetup, tFill), Ms(tFill, tBlur), Ms(tBlur, tIsland), Ms(tIsland, tPocket), Ms(tPocket, tStage), Ms(tStage, tSurf), Ms(tSurf, tEnd), Ms(tStart, tEnd), bh));
             }
             if (_dumpZonesRemaining > 0)

@@ -301,14 +301,13 @@ public partial class Plugin : BaseUnityPlugin {
 					// One seed test per 120 metres on each axis, over a (2 × range)² square,
 					// so a larger range grows the cost quadratically.
 					float scanStep = 120f;                       // coarse grid; fine for a coast map
-					float ocHalf = coast;                           // search radius for the nearest ocean
 					for (float x = cx - range; x <= cx + range; x += scanStep) {
 						for (float z = cz - range; z <= cz + range; z += scanStep) {
 							// Ocean cells are never seeds. Only the other cells are checked for
 							// nearby ocean.
 							if (wg.GetBiome(x, z, 0.02f, false) == Heightmap.Biome.Ocean) continue;   // skip ocean cells
 							// A cell with no ocean within coastDist is not a seed.
-							if (!CanalNearestOcean(wg, x, z, ocHalf, out var ocCell)) continue;
+							if (!CanalNearestOcean(wg, x, z, coast, out var ocCell)) continue;
 							seeds.Add((new Vector2(x, z), ocCell));
 						}
 					}
@@ -322,10 +321,9 @@ public partial class Plugin : BaseUnityPlugin {
 
 					// Render.
 					const int res = 640;
-					float storedRange = range;
 					// The map step is range × 2 / res, e.g. 2000 / 640 = 3.125 m per pixel for the
 					// default 1000 m range.
-					var ms = new MapCanvas { res = res, cx = cx, cz = cz, range = storedRange, step = storedRange * 2f / res };
+					var ms = new MapCanvas { res = res, cx = cx, cz = cz, range = range, step = range * 2f / res };
 					ms.px = new Color[res * res];
 					for (int i = 0; i < ms.px.Length; i++) ms.px[i] = Color.white;
 					// The halo (r + 10 m, pale) is drawn first and the red core second, so the
