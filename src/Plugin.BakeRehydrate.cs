@@ -662,7 +662,7 @@ namespace ProceduralTerrain
             {
                 if (_rollIndex != null)
                 {
-                    foreach (var (ox, oz, off, len) in _rollIndex)
+                    foreach (var (ox, oz, _, _) in _rollIndex)
                         keys.Add((ox, oz));
                 }
             }

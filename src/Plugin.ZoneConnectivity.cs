@@ -273,13 +273,12 @@ namespace ProceduralTerrain
                 belowCapCells = Mathf.Max(belowCapCells, (int)Mathf.Ceil(_fieldDepthLo / s));
             int exLo = yLo - belowCapCells;
             int yHi2 = yHi + aboveCapCells;
-            int hoHi = yHi2 - exLo;
 
             // The +1 is needed because exLo..yHi2 is an inclusive range.
-            int bhZ = hoHi + 1;
+            int bhZ = yHi2 - exLo + 1;
             int volZ = bwZ * bhZ * bwZ;
             // Scratch buffers in _cb are shared and only ever grown, so sizes must be computed
-            // from volZ and nTotZ, never from Length.
+            // from volZ, never from Length.
             if (_cb.precomputeBuf == null || _cb.precomputeBuf.Length < volZ) _cb.precomputeBuf = new float[volZ];
             float[] bufZ = _cb.precomputeBuf;
             InitNoise();
@@ -300,10 +299,9 @@ namespace ProceduralTerrain
             FillTile(bufZ, bwZ, bhZ, exLo, s, ox, oz, ov, wg, cw4Z, locsZ, null);
 
             int stXz = bhZ * bwZ;
-            int nTotZ = bwZ * bhZ * bwZ;
-            if (_cb.visitedBuf == null || _cb.visitedBuf.Length < nTotZ) _cb.visitedBuf = new bool[nTotZ];
-            if (_cb.islandQueue == null || _cb.islandQueue.Length < nTotZ) _cb.islandQueue = new int[nTotZ];
-            Array.Clear(_cb.visitedBuf, 0, nTotZ);
+            if (_cb.visitedBuf == null || _cb.visitedBuf.Length < volZ) _cb.visitedBuf = new bool[volZ];
+            if (_cb.islandQueue == null || _cb.islandQueue.Length < volZ) _cb.islandQueue = new int[volZ];
+            Array.Clear(_cb.visitedBuf, 0, volZ);
             int qHZ = 0, qTZ = 0;
             // First flood, over negative cells, seeded from every negative cell in the bottom
             // layer (y = 0).
@@ -375,7 +373,7 @@ namespace ProceduralTerrain
                 }
             // Second flood, over non-negative cells, with EnqueueOpenCell handed every cell of the top
             // layer and of the four outer walls.
-            Array.Clear(_cb.visitedBuf, 0, nTotZ);
+            Array.Clear(_cb.visitedBuf, 0, volZ);
             qHZ = 0; qTZ = 0; scan.qTail = 0;
             for (int ix = 0; ix < bwZ; ix++)
                 for (int iz2 = 0; iz2 < bwZ; iz2++)
@@ -424,7 +422,7 @@ namespace ProceduralTerrain
                 }
             // Cells marked by the second flood are passed as the exclusion set for the
             // face-to-face test.
-            if (_cb.percolVisited == null || _cb.percolVisited.Length < nTotZ) _cb.percolVisited = new bool[nTotZ];
+            if (_cb.percolVisited == null || _cb.percolVisited.Length < volZ) _cb.percolVisited = new bool[volZ];
             zc.percol = ComputePercolFaces(bufZ, _cb.visitedBuf, _cb.percolVisited, _cb.islandQueue,
                 bwZ, bhZ, stXz, terNXZ, terPXZ, terNZZ, terPZZ);
             // Setting percolValid is what lets EnsureFixpoint skip this zone next time.

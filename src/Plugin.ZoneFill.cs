@@ -295,8 +295,7 @@ namespace ProceduralTerrain
         internal static void ClearComposedSurfCache()
         {
             _composedSurfCache.Clear();
-            (int, int) k;
-            while (_composedSurfOrder.TryDequeue(out k)) { }
+            while (_composedSurfOrder.TryDequeue(out _)) { }
         }
 
         /// <summary>One cached node: the composed surface at an 8 m lattice site.</summary>
@@ -621,8 +620,7 @@ namespace ProceduralTerrain
             // Legacy path below. With fewer than three Locations no route is
             // made and null is cached.
             List<Vector3> res = null;
-            List<(Vector2 xz, float flat)> st;
-            st = _locationPositions;
+            List<(Vector2 xz, float flat)> st = _locationPositions;
             if (st.Count >= 3)
             {
                 var sites = new List<CanalRouter.Site>();
