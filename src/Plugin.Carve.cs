@@ -331,13 +331,13 @@ namespace ProceduralTerrain
                     queueTail = 0;
                     SeedSolidFloor(ref queueTail);
                     if (_zoneFaceCache.TryGetValue((ox - width, oz), out ZoneFaceCache west))
-                        SeedFromNeighbourFace(west.posX, west.extLo, west.bh, west.bw, faceNegX, true, buf, extLo, bh, bw, strideX, ref queueTail);
+                        SeedFromNeighborFace(west.posX, west.extLo, west.bh, west.bw, faceNegX, true, buf, extLo, bh, bw, strideX, ref queueTail);
                     if (_zoneFaceCache.TryGetValue((ox + width, oz), out ZoneFaceCache east))
-                        SeedFromNeighbourFace(east.negX, east.extLo, east.bh, east.bw, facePosX, true, buf, extLo, bh, bw, strideX, ref queueTail);
+                        SeedFromNeighborFace(east.negX, east.extLo, east.bh, east.bw, facePosX, true, buf, extLo, bh, bw, strideX, ref queueTail);
                     if (_zoneFaceCache.TryGetValue((ox, oz - width), out ZoneFaceCache south))
-                        SeedFromNeighbourFace(south.posZ, south.extLo, south.bh, south.bw, faceNegZ, false, buf, extLo, bh, bw, strideX, ref queueTail);
+                        SeedFromNeighborFace(south.posZ, south.extLo, south.bh, south.bw, faceNegZ, false, buf, extLo, bh, bw, strideX, ref queueTail);
                     if (_zoneFaceCache.TryGetValue((ox, oz + width), out ZoneFaceCache north))
-                        SeedFromNeighbourFace(north.negZ, north.extLo, north.bh, north.bw, facePosZ, false, buf, extLo, bh, bw, strideX, ref queueTail);
+                        SeedFromNeighborFace(north.negZ, north.extLo, north.bh, north.bw, facePosZ, false, buf, extLo, bh, bw, strideX, ref queueTail);
                     Flood(buf, bw, bh, 0, ref queueTail, true);
                 }
 

@@ -592,7 +592,7 @@ namespace ProceduralTerrain
         /// (negative) cells on our side start as visited. Neighbour Y is shifted by the difference
         /// in extLo so rows line up across zones with different vertical extents.
         /// </summary>
-        private static void SeedFromNeighbourFace(bool[] nFace, int nExtLo, int nBh, int nBw, int ourCx, bool xFace,
+        private static void SeedFromNeighborFace(bool[] nFace, int nExtLo, int nBh, int nBw, int ourCx, bool xFace,
             float[] buf, int extLo, int bh, int bw, int strideX, ref int qTail)
         {
             if (nFace == null)
