@@ -873,8 +873,8 @@ namespace ProceduralTerrain
                     if (j2 < 0 || j2 >= nBh) continue;
                     int a2 = j2 * nBw + i;
                     if (a2 >= nFace.Length || !nFace[a2]) continue;
-                    // With xFace the face sits at x = ourCx, with j as z and i as y. Otherwise i
-                    // is x and ourCx is the y index.
+                    // With xFace the face sits at x = ourCx, with j as y and i as z. Otherwise i
+                    // is x and ourCx is the z index.
                     int ck = xFace ? ourCx * tail.stride_x + j * ctx.bw + i : i * tail.stride_x + j * ctx.bw + ourCx;
                     // Only carved cells (< 0) are seeded here. Marking a cell visited when it is
                     // queued keeps it from entering the queue twice.
