@@ -145,7 +145,11 @@ namespace ProceduralTerrain.Tests
             string input = "";
             for (int x = -80; x <= 80; x += 40)
                 for (int z = -80; z <= 80; z += 40) input += $"vx_column {x} {z}\n";
-            var cols = Columns(h.Run(input));
+            // The tunnels make these zones slow to carve: read the columns once all nine have spawned.
+            using var live = h.Start();
+            Assert.True(live.WaitFor("PlaceVegetation zone(64,64)"), live.Output);
+            live.Type(input.TrimEnd('\n'));
+            var cols = Columns(live.Stop());
             Assert.Equal(25, cols.Count);
             Assert.All(cols, c => Assert.Contains("solid", c));
             Assert.True(cols.Count(c => Regex.Matches(c, "solid").Count > 1) > 10, string.Join("\n", cols));
