@@ -164,8 +164,7 @@ namespace ProceduralTerrain
                     float worldX = (ox - overlap + gXl) * s;
                     float worldZ = (oz - overlap + gZl) * s;
                     // Base ground: the supplied height grid when there is one, else the generator's ground height.
-                    int hgx = gXl - overlap, hgz = gZl - overlap, hgn = bw - 2 * overlap;
-                    float gndY = heightGrid != null && hgx >= 0 && hgx < hgn && hgz >= 0 && hgz < hgn ? heightGrid[hgx, hgz] * s
+                    float gndY = TryGridHeight(heightGrid, gXl, gZl, overlap, bw, s, out float gridH) ? gridH
                         : wg != null ? GroundHeight(worldX, worldZ, wg) : 0f;
                     _composeHCell[c] = gndY;
                     for (int ch2 = 0; ch2 < ch; ch2++)

@@ -437,24 +437,28 @@ namespace ProceduralTerrain
             return h;
         }
 
+        /// <summary>The height grid's ground at tile column (lx, lz). The grid covers only the
+        /// tile's interior, so overlap columns, and every column when there is no grid, give
+        /// false.</summary>
+        private static bool TryGridHeight(Voxheim.Core.HeightGrid grid, int lx, int lz, int overlap, int bw, float s, out float h)
+        {
+            int gx = lx - overlap, gz = lz - overlap, n = bw - 2 * overlap;
+            bool inside = grid != null && gx >= 0 && gx < n && gz >= 0 && gz < n;
+            h = inside ? grid[gx, gz] * s : 0f;
+            return inside;
+        }
+
         /// <summary>Fills a tile's SDF from the ground height alone: the height
         /// grid where it covers the column, GroundHeight elsewhere. No carving,
         /// modes or locations.</summary>
         private static void VanillaFill(float[] buf, int bw, int bh, int extLo, float s,
             int ox, int oz, int overlap, WorldGenerator wg, Voxheim.Core.HeightGrid heightGrid)
         {
-            int n = bw - 2 * overlap;
             for (int lx = 0; lx < bw; lx++)
             for (int lz = 0; lz < bw; lz++)
             {
-                int gx = lx - overlap;
-                int gz = lz - overlap;
-                float gh;
-                // The height grid covers only the n×n interior. Overlap columns, and every column
-                // when there is no grid, fall back to GroundHeight.
-                if (heightGrid != null && gx >= 0 && gx < n && gz >= 0 && gz < n)
-                    gh = heightGrid[gx, gz] * s;
-                else
+                // Columns the height grid does not cover fall back to GroundHeight.
+                if (!TryGridHeight(heightGrid, lx, lz, overlap, bw, s, out float gh))
                     gh = wg != null ? GroundHeight((ox - overlap + lx) * s, (oz - overlap + lz) * s, wg) : 0f;
                 // Positive above the ground (empty), non-positive at or below it (solid). Layout
                 // is [(lx*bh + ly)*bw + lz].
@@ -696,10 +700,9 @@ namespace ProceduralTerrain
                 float floorLevel = BL(_cb.bk2dFlLevel, i00, i10, i01, i11, fx, fz);
 
                 float groundH;
-                int hgx = lx - overlap, hgz = lz - overlap, hgn = bw - 2 * overlap;
-                if (heightGrid != null && hgx >= 0 && hgx < hgn && hgz >= 0 && hgz < hgn)
+                if (TryGridHeight(heightGrid, lx, lz, overlap, bw, s, out float gridH))
                 {
-                    groundH = heightGrid[hgx, hgz] * s;
+                    groundH = gridH;
                 }
                 else if (wg == null)
                 {
