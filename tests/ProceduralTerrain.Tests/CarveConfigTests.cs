@@ -10,6 +10,8 @@ namespace ProceduralTerrain.Tests
     public class CarveConfigTests
     {
         // "vx_column x z zone (ox,oz): air 87..65 solid 64..58 ..." -> the runs, top first.
+        private static readonly string[] Biomes = { "Meadows", "BlackForest", "Swamp", "Mountain", "Plains", "Mistlands", "AshLands", "DeepNorth", "Ocean", "None" };
+
         private static List<string> Columns(string log) =>
             Regex.Matches(log, @"^vx_column \S+ \S+ zone \([-\d,]+\): (.+)$", RegexOptions.Multiline)
                 .Select(m => m.Groups[1].Value.Trim()).ToList();
@@ -74,8 +76,7 @@ namespace ProceduralTerrain.Tests
             string log = h.Run("wait 5\n");
             // Loaded at start, at world start and at logout: the change poll sees no edit.
             Assert.Equal(3, Regex.Matches(log, "Config reloaded").Count);
-            string[] biomes = { "Meadows", "BlackForest", "Swamp", "Mountain", "Plains", "Mistlands", "AshLands", "DeepNorth", "Ocean", "None" };
-            foreach (string b in biomes) Assert.Contains($"[PT-modes] {b}: formation=14", log);
+            foreach (string b in Biomes) Assert.Contains($"[PT-modes] {b}: formation=14", log);
             Assert.Contains("Config reloaded: 1 modes, 11 profiles, 10 biomes, pipeline=1.", log);
             Assert.Contains("Placement config loaded: 12 placements, cavecontent=False", log);
             Assert.Contains("[Placement:bat]", Cfg(h, "placements.cfg"));
@@ -139,7 +140,7 @@ namespace ProceduralTerrain.Tests
             string cfg = "[Mode:formation]\ntype = isotropic_formation\nblend = min\n[Mode:tunnels]\ntype = isotropic_tunnel\n" +
                 "blend = max\namplitude = 0.6\ndepthlo = 4\ndepthhi = 30\n[Pipeline]\nmodes = formation, tunnels\n" +
                 "[Profile:Caves]\nmodes = formation, tunnels\nfloordepth = 40\n";
-            foreach (string b in new[] { "Meadows", "BlackForest", "Swamp", "Mountain", "Plains", "Mistlands", "AshLands", "DeepNorth", "Ocean", "None" })
+            foreach (string b in Biomes)
                 cfg += $"[{b}]\nprofile = Caves\n";
             File.WriteAllText(Path.Combine(h.ConfigDir, "biomes.cfg"), cfg);
             string input = "";
