@@ -323,12 +323,9 @@ namespace ProceduralTerrain
                                         remaining = (_etaEmaSecPerZone > 0f ? _etaEmaSecPerZone : done > 0 ? elapsed / done : 0f) * (toCarve.Count - done);
                                     }
                                     Log.LogInfo($"[ProceduralTerrain] bake: {done}/{toCarve.Count} zones — {FmtMMSS(remaining)} remaining ({FmtMMSS(elapsed)} elapsed)");
-                                    var pkg = new ZPackage();
-                                    pkg.Write(done);
-                                    pkg.Write(toCarve.Count);
                                     // With no routed RPC instance, the broadcast is skipped and
                                     // the bake continues.
-                                    ZRoutedRpc.instance?.InvokeRoutedRPC(0L, "PTBakeProgress", pkg);
+                                    SendBakeProgress(done, toCarve.Count);
                                 }
                                 catch (Exception ex)
                                 {
@@ -405,12 +402,16 @@ namespace ProceduralTerrain
             // A cancelled or aborted bake sent no last progress report: with the partial file in
             // place, this one ends the bake for the clients as after a finished one.
             if (doneCount < toCarve.Count)
-            {
-                var endPkg = new ZPackage();
-                endPkg.Write(doneCount);
-                endPkg.Write(doneCount);
-                ZRoutedRpc.instance?.InvokeRoutedRPC(0L, "PTBakeProgress", endPkg);
-            }
+                SendBakeProgress(doneCount, doneCount);
+        }
+
+        // Broadcasts a bake's progress, done of total zones, to every peer; done == total ends it.
+        private static void SendBakeProgress(int done, int total)
+        {
+            var pkg = new ZPackage();
+            pkg.Write(done);
+            pkg.Write(total);
+            ZRoutedRpc.instance?.InvokeRoutedRPC(0L, "PTBakeProgress", pkg);
         }
 
         internal static void ResetWorldState()
