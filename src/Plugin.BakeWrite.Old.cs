@@ -51,7 +51,6 @@ namespace ProceduralTerrain
             int gridOffset = (-(int)(32f / scale) % 64 + 64) % 64;
             Log.LogDebug($"[ProceduralTerrain] bake: zone grid offset={gridOffset}");
             _bakePending.Clear();
-            _bakeData = null;
 
             var toCarve = new List<(int, int)>();
             for (int xi = -h; xi <= h; xi++)
@@ -97,6 +96,7 @@ namespace ProceduralTerrain
 
             string path = BakeFilePath(seed, cfgHash);
             Directory.CreateDirectory(PTConfigDir);
+            _bakeData = null;
             CloseBakeStream(); // releases the read FileStream and invalidates zone cache
             string tmp = path + ".tmp";
             var index = new List<(int zoneX, int zoneZ, long off, int len)>(toCarve.Count + carried.Count);

@@ -166,7 +166,6 @@ namespace ProceduralTerrain
                 Log.LogInfo($"[ProceduralTerrain] bake: centred on world ({centerX:F0},{centerZ:F0}) → zone index ({centerIx},{centerIz}).");
 
             _bakePending.Clear();
-            _bakeData = null;
 
             var toCarve = new List<(int, int)>();
             for (int dx = -zoneRadius; dx <= zoneRadius; dx++)
@@ -220,6 +219,7 @@ namespace ProceduralTerrain
 
             string bakePath = BakeFilePath(seed, cfgHash);
             Directory.CreateDirectory(PTConfigDir);
+            _bakeData = null;
             CloseBakeStream();
             // Writing goes to .tmp and is moved into place afterwards, so an interrupted bake
             // leaves the previous file untouched.

@@ -1,5 +1,7 @@
+using System;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -85,8 +87,27 @@ namespace ProceduralTerrain.Tests
             Assert.True(h.WaitFor("bake stats →"), h.Output);
             h.Type("pt_bakereload");
             Assert.True(h.WaitFor("[PT] bakereload:"), h.Output);
-            // Cut the file short: the loader refuses it and the world carves live again.
             string bin = Bin(run);
+            string stats = File.ReadAllText(Path.ChangeExtension(bin, ".json"));
+            // The same zones as an older v3 file (the header, then the bodies in a row) load into RAM; a
+            // bake of the origin zone keeps them in the file it writes.
+            byte[] v5 = File.ReadAllBytes(bin);
+            int n = BitConverter.ToInt32(v5, 18);
+            using (var f = new FileStream(bin, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
+            {
+                f.Write(v5, 0, 4);
+                f.Write(BitConverter.GetBytes((ushort)3));
+                f.Write(v5, 6, 16);
+                for (long at = BitConverter.ToInt64(v5, v5.Length - 8); at < v5.Length - 8; at += 20)
+                    new GZipStream(new MemoryStream(v5, (int)BitConverter.ToInt64(v5, (int)at + 8), BitConverter.ToInt32(v5, (int)at + 16)), CompressionMode.Decompress).CopyTo(f);
+            }
+            int ram = h.Output.Length;
+            h.Type("pt_bakereload");
+            Assert.True(h.WaitFor($"Bake loaded: {n} zones (v3 sparse, RAM)", 60, ram), h.Output);
+            h.Type("pt_bake 0");
+            Assert.True(h.WaitFor("bake stats →", 120, ram), h.Output);
+            Assert.Contains($"Bake written (v5 streamed): {n + 1} zones", h.Output.Substring(ram));
+            // Cut the file short: the loader refuses it and the world carves live again.
             using (var f = new FileStream(bin, FileMode.Open, FileAccess.Write, FileShare.ReadWrite)) f.SetLength(f.Length - 5);
             int mark = h.Output.Length;
             h.Type("pt_bakereload");
@@ -94,12 +115,12 @@ namespace ProceduralTerrain.Tests
             string log = h.Stop();
             Assert.Contains("[ProceduralTerrain] no bake in progress.", log);
             Assert.Contains("bake: centred on world (1000,-500) → zone index (15,-8).", log);
-            int n = int.Parse(Regex.Match(log, @"bake cancelled after (\d+) zones; finalizing partial bake").Groups[1].Value);
+            Assert.Equal(n, int.Parse(Regex.Match(log, @"bake cancelled after (\d+) zones; finalizing partial bake").Groups[1].Value));
             int total = int.Parse(Regex.Match(log, @"bake: (\d+) zones to carve \(radius=300m").Groups[1].Value);
             Assert.True(n > 0 && n < total, log);
             Assert.Contains($"Bake streamed: {n} zones (v5)", log);
-            Match stats = Regex.Match(File.ReadAllText(Path.ChangeExtension(bin, ".json")), "\"cancelled\": true,\n  \"zonesCarved\": (\\d+),\n  \"zonesPreserved\": 0,");
-            Assert.True(stats.Success && int.Parse(stats.Groups[1].Value) is int c && c >= n && c < total, log);
+            Match carved = Regex.Match(stats, "\"cancelled\": true,\n  \"zonesCarved\": (\\d+),\n  \"zonesPreserved\": 0,");
+            Assert.True(carved.Success && int.Parse(carved.Groups[1].Value) is int c && c >= n && c < total, log);
             Assert.Matches(@"bake: incomplete/corrupt \(cnt=\d+, indexOff=-?\d+\) — likely an interrupted bake", log.Substring(mark));
             Assert.Contains("[PT] bakereload: no bake found — still live-carving", log);
         }
